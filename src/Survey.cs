@@ -42,7 +42,8 @@ internal static class Survey
         var rocks = map.GetSpawnedEntities<Rock>().Where(r => !OreVeins.IsVein(r.Dec))
             .OrderBy(r => OreWorldgen.Unit(r.PositionWorld.ToMapSpace().X, r.PositionWorld.ToMapSpace().Z, (uint)map.Data.Seed)).ToList();
         var grown = new List<string>();
-        foreach (OreTable.Ore ore in OreTable.All.Where(o => o.Name != "Iron" && !o.RichOnly))
+        // Titanium goes first, so the other ores' seams cannot take the rocks its guarantee needs.
+        foreach (OreTable.Ore ore in OreTable.All.Where(o => o.Name != "Iron" && !o.RichOnly).OrderBy(o => o.Name != "Titanium"))
         {
             RockDec vein = OreTable.Vein(ore.Name, "common");
             if (vein == null) continue;
