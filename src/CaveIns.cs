@@ -83,7 +83,7 @@ internal static class CaveIns
         foreach (Vector3I at in Pending.ToList())
         {
             if (Warned.ContainsKey(at)) continue;
-            if (CliffAt(map, at) || !RockAbove(map, at) || Held(map, at)) { Pending.Remove(at); continue; }
+            if (!RockAbove(map, at) || Held(map, at)) { Pending.Remove(at); continue; }
             if (Rng.NextDouble() < ChancePerSpan * Span(map, at) * RateScale) Now(map, at);
         }
     }

@@ -20,14 +20,21 @@ public class MainMenu : Control
 
     internal static void Show(Node root)
     {
-        if (!IsOpen) { Instance = new MainMenu { Name = "MainMenu" }; root.AddChild(Instance); }
+        if (Instance == null || !GodotObject.IsInstanceValid(Instance))
+        {
+            Instance = new MainMenu { Name = "MainMenu" };
+            WidgetMaker.MakeText("Title", "Ascent", Instance);
+            Instance.AddChild(new Control { Name = "Buttons" });
+            root.AddChild(Instance);
+        }
+        Instance.Visible = true;
         GD.Print("[menu] main menu");
     }
 
+    /// <summary>A colony hides the menu; it stays in the scene for the next time.</summary>
     internal static void Hide()
     {
-        if (Instance != null && GodotObject.IsInstanceValid(Instance)) Instance.QueueFree();
-        Instance = null;
+        if (Instance != null && GodotObject.IsInstanceValid(Instance)) Instance.Visible = false;
     }
 }
 
