@@ -94,6 +94,7 @@ namespace AshMining
                     // A second WorldClosed subscriber; furnace effects are released independently
                     // of the state reset above.
                     host.Subscribe("WorldClosed", _ => FurnaceFx.ReleaseWorld());
+                    host.Subscribe("WorldClosed", _ => ForgeMotion.ReleaseWorld());
                     host.AddDevCommand("Deep Veins", "Furnace: report its effects", () => Log("[furnace] " + FurnaceFx.Report()));
                 }
                 catch (Exception e) { Log("[furnace] effects not scheduled: " + e.GetType().Name + " — " + e.Message); }

@@ -72,7 +72,8 @@ public static class GameConsole
 
     public static void Frames(int n)
     {
-        for (int i = 0; i < n; i++) GameRoot.Frame(FrameSeconds);
+        // A paused game has nothing to catch up: its frames come at the display's pace.
+        for (int i = 0; i < n; i++) { GameRoot.Frame(FrameSeconds); if (GameRoot.Paused) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds)); }
     }
 
     private static Map MapOrSay() => World.Active?.ActiveMap ?? throw new InvalidOperationException("no colony: start one with `new`");
@@ -102,6 +103,17 @@ public static class GameConsole
             if (n is Label l) Console.WriteLine(indent + l.Text);
             Labels(n, indent);
         }
+    }
+
+    private static string V(Vector3 v) => string.Create(CultureInfo.InvariantCulture, $"({v.X:0.###}, {v.Y:0.###}, {v.Z:0.###})");
+
+    /// <summary>A render node and its children: name, position, rotation, hidden or not, and its material's and outline pass's colours.</summary>
+    private static void Nodes(Node3D n, string indent)
+    {
+        Material m = (n as GeometryInstance3D)?.MaterialOverride;
+        Console.WriteLine($"{indent}{n.Name} at {V(n.Position)} turned {V(n.Rotation)}{(n.Visible ? "" : " hidden")}"
+            + $"{(m is BaseMaterial3D b ? " colour " + b.AlbedoColor : "")}{(m?.NextPass is BaseMaterial3D o ? " outline " + o.AlbedoColor : "")}");
+        foreach (Node c in n.GetChildren()) if (c is Node3D c3) Nodes(c3, indent + "  ");
     }
 
     /// <summary>Runs one command, then one frame.</summary>
@@ -144,8 +156,19 @@ public static class GameConsole
                 {
                     var shown = h.Rig?.GetCurrentAttachments() ?? default;
                     Console.WriteLine($"  {h} Mining {h.Skills.GetLevel(SkillDecOf.Mining)} Mechanics {h.Skills.GetLevel(SkillDecOf.Mechanics)}, health {h.Health.CurrentHealth:0}{(h.Health.IsDead ? " (dead)" : "")}; "
-                        + $"{h.ActiveTask?.InfoReadoutString ?? "idle"} / {h.ActiveTask?.CurrentToil?.GetType().Name ?? "-"}; holds {shown.HeldTool?.DecName ?? "-"}, carries {shown.HauledItem?.ShortNameOrLabel ?? "-"}");
+                        + $"{h.ActiveTask?.InfoReadoutString ?? "idle"} / {h.ActiveTask?.CurrentToil?.GetType().Name ?? "-"}{(h.ActiveTask?.CurrentAnimation is { } clip ? " (" + clip.DecName + ")" : "")}; holds {shown.HeldTool?.DecName ?? "-"}, carries {shown.HauledItem?.ShortNameOrLabel ?? "-"}");
                 }
+                break;
+            case "node":
+                Nodes(At(Tile(a, 1)).Select(e => e.Renderer?.Node).FirstOrDefault(n => n != null) ?? throw new ArgumentException("nothing drawn at " + Tile(a, 1)), "  ");
+                break;
+            case "pause":
+                GameRoot.Paused = !GameRoot.Paused;
+                Console.WriteLine(GameRoot.Paused ? "[game] paused" : "[game] running");
+                break;
+            case "clear":
+                Colonist(a[1]).Tasks.Clear();
+                Console.WriteLine($"[game] {a[1]}'s tasks cleared");
                 break;
             case "skill":
                 Colonist(a[1]).Skills.SetLevel(Dec<SkillDec>(a[2]), int.Parse(a[3]));

@@ -49,15 +49,20 @@ public abstract class Task : IRecordable
     {
         if (!CanComplete()) { Agent.EndTask(); return; }
         toils ??= GetToils().GetEnumerator();
-        if (CurrentToil == null)
-        {
-            if (!toils.MoveNext()) { Agent.EndTask(); return; }
-            CurrentToil = toils.Current;
-            Agent.Posture.Require(CurrentToil.RequiredPosture);
-        }
+        if (CurrentToil == null && !Next()) return;
         float facing = CurrentToil.GetFacingAngle();
         if (!float.IsNaN(facing)) Agent.Rotation = new Vector3(0, facing, 0);
-        if (CurrentToil.DoWork(deltaTime)) CurrentToil = null;
+        if (CurrentToil.DoWork(deltaTime)) Next();
+    }
+
+    /// <summary>Moves on to the next toil at once, so what the task does after a toil happens before its fail conditions are checked again.</summary>
+    private bool Next()
+    {
+        CurrentToil = null;
+        if (!toils.MoveNext()) { Agent.EndTask(); return false; }
+        CurrentToil = toils.Current;
+        Agent.Posture.Require(CurrentToil.RequiredPosture);
+        return true;
     }
 
     public virtual void Terminate()

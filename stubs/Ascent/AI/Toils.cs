@@ -15,6 +15,7 @@ public class ToilMove : Toil
 {
     private readonly Vector3 destination;
     private readonly Pathfinder.PathEndBehavior end;
+    private System.Collections.Generic.List<Vector3> path;
     public float SpeedFactor { get; private set; } = 1f;
     public Vector2 MovementDirection { get; private set; }
 
@@ -26,13 +27,16 @@ public class ToilMove : Toil
         RequiredPosture = PostureTypeOf.Standing;
     }
 
-    /// <summary>Walks straight at the agent's move speed until close enough for the path's end behaviour.</summary>
+    /// <summary>Walks at the agent's move speed from tile to tile round anything solid, then straight until close enough for the path's end behaviour.</summary>
     public override bool DoWork(double deltaTime)
     {
         if (Agent.Map == null || !Agent.PathFinder.IsPathReachable(destination, end)) return true;
-        Vector3 to = destination - Agent.PositionWorld;
+        path ??= Agent.PathFinder.PathTo(destination) ?? new();
+        Vector3 goal = path.Count > 0 ? path[0] : destination;
+        Vector3 to = goal - Agent.PositionWorld;
         to.Y = 0;
-        float d = to.Length(), stop = Agent.PathFinder.StopDistance(destination, end);
+        float d = to.Length(), stop = path.Count > 0 ? 0f : Agent.PathFinder.StopDistance(destination, end);
+        if (d <= stop + 0.001f && path.Count > 0) { path.RemoveAt(0); return false; }
         if (d <= stop + 0.001f) { MovementDirection = Vector2.Zero; return true; }
         float speed = Agent.Stats.GetValue(StatDecOf.MoveSpeed) * Agent.Posture.GetCurrentPosture().MoveSpeed;
         float step = Math.Min(d - stop, speed * (float)deltaTime);

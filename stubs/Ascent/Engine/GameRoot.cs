@@ -36,12 +36,16 @@ public static class GameRoot
         MainMenu.Show(root);
     }
 
+    /// <summary>While paused, a frame runs the scene tree only: the clock, the mods' hooks and the entities stand still.</summary>
+    public static bool Paused;
+
     /// <summary>One frame: the clock, the scene tree, the mods' hooks, every entity, deferred spawns, then dirty renderers.</summary>
     public static void Frame(double delta)
     {
         World world = World.Active;
-        world?.Time.Advance(delta);
+        if (!Paused) world?.Time.Advance(delta);
         Tree.RunFrame(delta);
+        if (Paused) return;
         ModHooks.RaiseFrame(delta);
         Map map = World.Active?.ActiveMap;
         if (map == null) { EntitySpawner.Flush(); return; }

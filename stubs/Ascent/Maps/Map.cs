@@ -127,6 +127,34 @@ public class Pathfinder
         return map.PositionInBounds(new Vector3I(t.X, 0, t.Z)) && map.GetTerrainHeightAtPosition(t.X, t.Z) >= 0;
     }
 
+    /// <summary>The tile centres to walk through to the target's tile, round anything solid (four ways, breadth first); null when there is no way.</summary>
+    internal List<Vector3> PathTo(Vector3 target)
+    {
+        Map map = agent.Map;
+        Vector3I a = agent.PositionWorld.ToMapSpace(), t = target.ToMapSpace();
+        (int, int) from = (a.X, a.Z), to = (t.X, t.Z);
+        var back = new Dictionary<(int, int), (int, int)> { [from] = from };
+        var open = new Queue<(int x, int z)>(new[] { from });
+        while (open.Count > 0)
+        {
+            var c = open.Dequeue();
+            if (c == to)
+            {
+                var path = new List<Vector3>();
+                for (var p = back[c]; p != from; p = back[p]) path.Insert(0, new Vector3I(p.Item1, map.GetTerrainHeightAtPosition(p.Item1, p.Item2), p.Item2).ToWorldSpace());
+                return path;
+            }
+            foreach (var n in new[] { (c.x + 1, c.z), (c.x - 1, c.z), (c.x, c.z + 1), (c.x, c.z - 1) })
+            {
+                int h = map.GetTerrainHeightAtPosition(n.Item1, n.Item2);
+                if (h < 0 || back.ContainsKey(n) || (n != to && map.Blocked(new Vector3I(n.Item1, h, n.Item2), agent))) continue;
+                back[n] = c;
+                open.Enqueue(n);
+            }
+        }
+        return null;
+    }
+
     /// <summary>How close a walk comes to its target: onto a free spot, beside anything solid.</summary>
     internal float StopDistance(Vector3 target, PathEndBehavior end) =>
         end == PathEndBehavior.ClosestAdjacentAccessible && !agent.Map.Blocked(target.ToMapSpace(), agent) ? 0f : 1f;
