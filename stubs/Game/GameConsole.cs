@@ -134,6 +134,7 @@ public static class GameConsole
             case "help":
                 Console.WriteLine("new [seed] [biome] [size] | tick SECONDS | dev [N] | colonists | skill NAME SKILL LEVEL | mine X Y Z | drag X0 Z0 X1 Z1 | info X Y Z\n"
                     + "context NAME X Y Z | research NAME | researchdialog NAME | build DEC X Z | spawn ITEM COUNT X Z | bill STATION ITEM [COUNT] | items\n"
+                    + "node X Y Z | pause | clear NAME\n"
                     + "alerts | alert N | settings | set KEY VALUE | cap ID | save FILE | load FILE | close | start loader|native | quit");
                 break;
             case "new":
