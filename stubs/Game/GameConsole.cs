@@ -144,7 +144,7 @@ public static class GameConsole
                 {
                     var shown = h.Rig?.GetCurrentAttachments() ?? default;
                     Console.WriteLine($"  {h} Mining {h.Skills.GetLevel(SkillDecOf.Mining)} Mechanics {h.Skills.GetLevel(SkillDecOf.Mechanics)}, health {h.Health.CurrentHealth:0}{(h.Health.IsDead ? " (dead)" : "")}; "
-                        + $"{h.ActiveTask?.InfoReadoutString ?? "idle"} / {h.ActiveTask?.CurrentToil?.GetType().Name ?? "-"}; holds {shown.HeldTool?.DecName ?? "-"}, carries {shown.HauledItem?.ShortNameOrLabel ?? "-"}");
+                        + $"{h.ActiveTask?.InfoReadoutString ?? "idle"} / {h.ActiveTask?.CurrentToil?.GetType().Name ?? "-"}; holds {shown.HeldTool?.DecName ?? (shown.HeldTool?.Material as StandardMaterial3D)?.AlbedoTexture?.ResourcePath ?? "-"}, carries {shown.HauledItem?.ShortNameOrLabel ?? "-"}");
                 }
                 break;
             case "skill":

@@ -92,6 +92,15 @@ public static class ReservationManager
     }
 
     public static void Clear() => All.Clear();
+
+    /// <summary>The holds a save keeps, and putting them back after a load.</summary>
+    internal static Dictionary<Entity, Dictionary<FactionDec, Agent>> Held =>
+        All.Where(kv => !kv.Key.IsDestroyed && kv.Value.Count > 0).ToDictionary(kv => kv.Key, kv => kv.Value);
+
+    internal static void Restore(Dictionary<Entity, Dictionary<FactionDec, Agent>> held)
+    {
+        foreach (var kv in held ?? new()) All[kv.Key] = kv.Value;
+    }
 }
 
 public static class TaskUtility

@@ -48,6 +48,7 @@ public class Map : IRecordable
     private int[] heights;
     private List<Entity> entities = new();
     private readonly Dictionary<Vector3I, TileData> tiles = new();
+    private Dictionary<Entity, Dictionary<FactionDec, Agent>> reservations;
 
     public Map() { OrderManager = new OrderManager(this); }
 
@@ -99,6 +100,8 @@ public class Map : IRecordable
         recorder.Record(ref Data, "Data");
         recorder.Record(ref heights, "Heights");
         recorder.Shared().Record(ref entities, "Entities");
+        if (recorder.Mode == RecorderMode.Write) reservations = ReservationManager.Held;
+        recorder.Shared().Record(ref reservations, "Reservations");
     }
 
     /// <summary>Puts loaded entities back on their tiles.</summary>
@@ -107,6 +110,8 @@ public class Map : IRecordable
         var loaded = entities.ToList();
         entities.Clear();
         foreach (Entity e in loaded) e.Restore(this);
+        ReservationManager.Restore(reservations);
+        reservations = null;
         foreach (Agent a in loaded.OfType<Agent>()) a.AfterLoad();
     }
 }
