@@ -121,7 +121,7 @@ public static class GameConsole
         {
             case "help":
                 Console.WriteLine("new [seed] [biome] [size] | tick SECONDS | dev [N] | colonists | skill NAME SKILL LEVEL | mine X Y Z | drag X0 Z0 X1 Z1 | info X Y Z\n"
-                    + "context NAME X Y Z | research NAME | researchdialog NAME | build DEC X Z | spawn ITEM COUNT X Z | bill STATION ITEM [COUNT] | items\n"
+                    + "context NAME X Y Z [N] | research NAME | researchdialog NAME | build DEC X Z | spawn ITEM COUNT X Z | bill STATION ITEM [COUNT] | items\n"
                     + "alerts | alert N | settings | set KEY VALUE | cap ID | save FILE | load FILE | close | start loader|native | quit");
                 break;
             case "new":
@@ -172,6 +172,7 @@ public static class GameConsole
                 Entity on = Thing(Tile(a, 2));
                 var buttons = Database<TaskDec>.List.Where(d => d.TaskWorker != null).SelectMany(d => d.TaskWorker.GetContextActionsFor(who, on)).ToList();
                 Console.WriteLine(buttons.Count == 0 ? $"  (no actions for {who.ShortNameOrLabel} on {on})" : string.Join("\n", buttons.Select(b => "  " + b.Label)));
+                if (a.Length > 5) { buttons[int.Parse(a[5]) - 1].OnClick(); Console.WriteLine("[context] clicked " + buttons[int.Parse(a[5]) - 1].Label); }
                 break;
             case "research":
                 World.Active.ResearchManager.SetGoal(Dec<ResearchItemDec>(a[1]));

@@ -36,22 +36,13 @@ public class ToilMove : Toil
         if (d <= stop + 0.001f) { MovementDirection = Vector2.Zero; return true; }
         float speed = Agent.Stats.GetValue(StatDecOf.MoveSpeed) * Agent.Posture.GetCurrentPosture().MoveSpeed;
         float step = Math.Min(d - stop, speed * (float)deltaTime);
-        Vector3 next = Agent.PositionWorld + to / d * step, alongX = new(Math.Sign(to.X) * step, 0, 0);
-        // something solid in the straight line: slide round it along one axis
-        if (Blocks(next)) next = Agent.PositionWorld + (Blocks(Agent.PositionWorld + alongX) ? new Vector3(0, 0, Math.Sign(to.Z) * step) : alongX);
+        Vector3 next = Agent.PositionWorld + to / d * step;
         int ground = Agent.Map.GetTerrainHeightAtPosition(Mathf.RoundToInt(next.X), Mathf.RoundToInt(next.Z));
         if (ground >= 0) next.Y = ground * 3f;
         Agent.Rotation = new Vector3(0, Mathf.Atan2(to.X, to.Z), 0);
         MovementDirection = new Vector2(0, 1);
         Agent.MoveTo(next);
         return false;
-    }
-
-    private bool Blocks(Vector3 v)
-    {
-        int x = Mathf.RoundToInt(v.X), z = Mathf.RoundToInt(v.Z);
-        Vector3I here = Agent.PositionWorld.ToMapSpace();
-        return (x != here.X || z != here.Z) && Agent.Map.Blocked(new Vector3I(x, Agent.Map.GetTerrainHeightAtPosition(x, z), z), Agent);
     }
 }
 
