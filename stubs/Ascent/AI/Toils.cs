@@ -185,12 +185,14 @@ public class ToilResearch : Toil
         RequiredPosture = PostureTypeOf.Standing;
     }
 
-    /// <summary>Adds research progress each frame until the active research is done.</summary>
+    /// <summary>Studies in cycles of five seconds, each adding five points to the active research, until it is done.</summary>
     public override bool DoWork(double deltaTime)
     {
         ResearchManager rm = World.Active?.ResearchManager;
         if (rm?.ActiveResearch == null) return true;
-        rm.AddProgress((float)deltaTime);
+        if ((Progress += (float)deltaTime / 5f) < 1f) return false;
+        Progress = 0;
+        rm.AddProgress(5f);
         return rm.ActiveResearch == null;
     }
 
