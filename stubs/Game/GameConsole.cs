@@ -133,7 +133,7 @@ public static class GameConsole
         {
             case "help":
                 Console.WriteLine("new [seed] [biome] [size] | tick SECONDS | dev [N] | colonists | skill NAME SKILL LEVEL | mine X Y Z | drag X0 Z0 X1 Z1 | info X Y Z\n"
-                    + "context NAME X Y Z | research NAME | researchdialog NAME | build DEC X Z | spawn ITEM COUNT X Z | bill STATION ITEM [COUNT] | items\n"
+                    + "context NAME X Y Z [N] | research NAME | researchdialog NAME | build DEC X Z | spawn ITEM COUNT X Z | bill STATION ITEM [COUNT] | items\n"
                     + "node X Y Z | pause | clear NAME\n"
                     + "alerts | alert N | settings | set KEY VALUE | cap ID | save FILE | load FILE | close | start loader|native | quit");
                 break;
@@ -157,7 +157,7 @@ public static class GameConsole
                 {
                     var shown = h.Rig?.GetCurrentAttachments() ?? default;
                     Console.WriteLine($"  {h} Mining {h.Skills.GetLevel(SkillDecOf.Mining)} Mechanics {h.Skills.GetLevel(SkillDecOf.Mechanics)}, health {h.Health.CurrentHealth:0}{(h.Health.IsDead ? " (dead)" : "")}; "
-                        + $"{h.ActiveTask?.InfoReadoutString ?? "idle"} / {h.ActiveTask?.CurrentToil?.GetType().Name ?? "-"}{(h.ActiveTask?.CurrentAnimation is { } clip ? " (" + clip.DecName + ")" : "")}; holds {shown.HeldTool?.DecName ?? "-"}, carries {shown.HauledItem?.ShortNameOrLabel ?? "-"}");
+                        + $"{h.ActiveTask?.InfoReadoutString ?? "idle"} / {h.ActiveTask?.CurrentToil?.GetType().Name ?? "-"}{(h.ActiveTask?.CurrentAnimation is { } clip ? " (" + clip.DecName + ")" : "")}; holds {shown.HeldTool?.DecName ?? (shown.HeldTool?.Material as StandardMaterial3D)?.AlbedoTexture?.ResourcePath ?? "-"}, carries {shown.HauledItem?.ShortNameOrLabel ?? "-"}");
                 }
                 break;
             case "node":
@@ -196,6 +196,7 @@ public static class GameConsole
                 Entity on = Thing(Tile(a, 2));
                 var buttons = Database<TaskDec>.List.Where(d => d.TaskWorker != null).SelectMany(d => d.TaskWorker.GetContextActionsFor(who, on)).ToList();
                 Console.WriteLine(buttons.Count == 0 ? $"  (no actions for {who.ShortNameOrLabel} on {on})" : string.Join("\n", buttons.Select(b => "  " + b.Label)));
+                if (a.Length > 5) { buttons[int.Parse(a[5]) - 1].OnClick(); Console.WriteLine("[context] clicked " + buttons[int.Parse(a[5]) - 1].Label); }
                 break;
             case "research":
                 World.Active.ResearchManager.SetGoal(Dec<ResearchItemDec>(a[1]));
