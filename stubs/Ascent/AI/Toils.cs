@@ -41,21 +41,12 @@ public class ToilMove : Toil
         float speed = Agent.Stats.GetValue(StatDecOf.MoveSpeed) * Agent.Posture.GetCurrentPosture().MoveSpeed;
         float step = Math.Min(d - stop, speed * (float)deltaTime);
         Vector3 next = Agent.PositionWorld + to / d * step;
-        // Round a blocked tile by sliding along one axis.
-        foreach (Vector3 slide in new[] { new Vector3(Math.Sign(to.X) * step, 0, 0), new Vector3(0, 0, Math.Sign(to.Z) * step) })
-            if (Solid(next) && !Solid(Agent.PositionWorld + slide)) next = Agent.PositionWorld + slide;
         int ground = Agent.Map.GetTerrainHeightAtPosition(Mathf.RoundToInt(next.X), Mathf.RoundToInt(next.Z));
         if (ground >= 0) next.Y = ground * 3f;
         Agent.Rotation = new Vector3(0, Mathf.Atan2(to.X, to.Z), 0);
         MovementDirection = new Vector2(0, 1);
         Agent.MoveTo(next);
         return false;
-    }
-
-    private bool Solid(Vector3 v)
-    {
-        Vector3I t = v.ToMapSpace();
-        return t != Agent.PositionWorld.ToMapSpace() && Agent.Map.Blocked(new Vector3I(t.X, Agent.Map.GetTerrainHeightAtPosition(t.X, t.Z), t.Z), Agent);
     }
 }
 
