@@ -106,7 +106,7 @@ public class TaskWorker_Smelt : TaskWorker
         if (target is CraftingStation station)
             if (agent is Human human
                 && TryGetTaskFor(human, station, out Task task))
-                yield return ContextMenuUtility.GetButtonDataToStartTask(station.Bills[0].OutputItem.Recipe.Label, agent, task);
+                yield return ContextMenuUtility.GetButtonDataToStartTask((CraftBill?.GetValue(task) as CraftingBill ?? station.Bills[0]).OutputItem.Recipe.Label, agent, task);
     }
 
 }
