@@ -34,6 +34,7 @@ public class Issue6Tests
     /// <summary>The game's executable in its own process, run from a mod folder with flags, its temp folder given.</summary>
     private static string Game(string folder, string temp, string flags, params string[] lines)
     {
+        Host.Boot();
         var psi = new ProcessStartInfo("dotnet", $"\"{typeof(GameConsole).Assembly.Location}\" {flags}")
             { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         psi.Environment["TMPDIR"] = temp;
