@@ -27,14 +27,17 @@ public class Issue6Tests
         "spawn AshIronOre 20 24 30", "spawn AshCoal 5 25 30", "bill AshFurnace Steel" };
 
     private static string Logged(Action a) { int n = Host.Boot().Length; a(); return Host.Boot()[n..]; }
-    private static string Dev(string label) => "dev " + (DevMenu.Commands.ToList().FindIndex(c => c.Label == label) + 1);
+    private static string Dev(string label)
+    {
+        Host.Boot();
+        return "dev " + (DevMenu.Commands.ToList().FindIndex(c => c.Label == label) + 1);
+    }
     private static CraftingStation Furnace => World.Active.ActiveMap.GetSpawnedEntities<CraftingStation>().Single();
     private static Human Colonist(string name) => World.Active.ActiveMap.GetSpawnedEntities<Human>().First(h => h.ShortNameOrLabel == name);
 
     /// <summary>The game's executable in its own process, run from a mod folder with flags, its temp folder given.</summary>
     private static string Game(string folder, string temp, string flags, params string[] lines)
     {
-        Host.Boot();
         var psi = new ProcessStartInfo("dotnet", $"\"{typeof(GameConsole).Assembly.Location}\" {flags}")
             { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         psi.Environment["TMPDIR"] = temp;
@@ -59,6 +62,7 @@ public class Issue6Tests
     [Fact]
     public void ARecipeRowWithAMissingDecIsSkippedAndNamed()
     {
+        Host.Boot();
         var rows = Smelting.NativeRecipes;
         var keep = rows[1];
         FieldInfo done = typeof(Smelting).GetField("_done", Hidden);
@@ -145,6 +149,7 @@ public class Issue6Tests
     [Fact]
     public void TheCoalIsInTheShovelFromTheStartOfItsWindowUpToButNotIncludingItsEnd()
     {
+        Host.Boot();
         var work = Database<ActionAnimType>.Get("AshFurnace_Work");
         double scale = work.ScaleFactor;
         var bill = new CraftingBill { OutputItem = Database<ItemDec>.Get("Steel"), Station = new CraftingStation(Database<CraftingStationDec>.Get("AshFurnace")) };
@@ -190,6 +195,7 @@ public class Issue6Tests
     [Fact]
     public void PickaxeHitsReplaceTheChopTheFurnaceRoarsWhileWorkedThenRumblesAndFirstPlaysAreLogged()
     {
+        Host.Boot();
         string temp = Directory.CreateTempSubdirectory("dv6-").FullName;
         string o = Game(GameConsole.ModFolder, temp, "", Smelt.Take(1).Append("mine 22 0 26").Concat(Smelt.Skip(1))
             .Concat(Enumerable.Repeat("tick 5", 60)).ToArray());
@@ -208,6 +214,7 @@ public class Issue6Tests
     [Fact]
     public void WithoutTheTakesOrTheEffectsModTheGameKeepsItsChopTheSteelLookAndDrawsNothing()
     {
+        Host.Boot();
         string root = GameConsole.ModFolder, copy = Directory.CreateTempSubdirectory("dv6-").FullName;
         foreach (string f in new[] { "Assemblies", "Decs", "Assets" }.SelectMany(d => Directory.GetFiles(Path.Combine(root, d), "*", SearchOption.AllDirectories)))
         {
