@@ -52,7 +52,7 @@ public static class GameConsole
         Frames(60);
     }
 
-    private static string FindModFolder()
+    public static string FindModFolder()
     {
         foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
             for (var d = new DirectoryInfo(start); d != null; d = d.Parent)

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using AscentGame;
 using Xunit;
@@ -15,6 +17,11 @@ public static class Host
 {
     private static readonly StringBuilder Out = new();
     private static bool _booted;
+
+    /// <summary>The mod's types resolve to the copy in the mod folder, the one the loader loads.</summary>
+    [ModuleInitializer]
+    internal static void FindTheMod() => AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+        new AssemblyName(e.Name).Name == "DeepVeins" ? Assembly.LoadFrom(Path.Combine(GameConsole.FindModFolder(), "Assemblies", "DeepVeins.dll")) : null;
 
     public static string Boot()
     {

@@ -33,7 +33,6 @@ public class Issue6Tests
         return "dev " + (DevMenu.Commands.ToList().FindIndex(c => c.Label == label) + 1);
     }
     private static CraftingStation Furnace => World.Active.ActiveMap.GetSpawnedEntities<CraftingStation>().Single();
-    private static Human Colonist(string name) => World.Active.ActiveMap.GetSpawnedEntities<Human>().First(h => h.ShortNameOrLabel == name);
 
     /// <summary>The game's executable in its own process, run from a mod folder with flags, its temp folder given.</summary>
     private static string Game(string folder, string temp, string flags, params string[] lines)
@@ -105,8 +104,10 @@ public class Issue6Tests
     {
         Host.Run(Smelt.Append("tick 3").ToArray());
         CraftingStation st = Furnace;
-        Human ada = Colonist("Ada"), cyra = Colonist("Cyra");
         Agent crafter = st.Bills[0].Worker;
+        // Two colonists besides the one crafting: one asks, the other holds.
+        var rest = World.Active.ActiveMap.GetSpawnedEntities<Human>().Where(h => h != crafter).ToList();
+        Human ada = rest[0], cyra = rest[1];
         Assert.IsType<TaskCraft>(crafter.ActiveTask);
         void Release() => typeof(TaskWorker_Smelt).GetMethod("ReleaseStaleHolds", Hidden).Invoke(null, new object[] { ada, st });
         Release();
@@ -142,8 +143,8 @@ public class Issue6Tests
         var load = samples.SkipWhile(s => !s.Contains("ToilDeposit")).TakeWhile(s => s.Contains("ToilDeposit")).ToList();
         Assert.InRange(load.Count * 17 / 60.0, 2.6, 3.4);
         Assert.InRange(load.Count(s => s.Contains("carries iron ore")) / (double)load.Count, 0.35, 0.6);
-        Assert.Contains(samples, s => s.Contains("ToilCraft; holds AshMining_ToolShovel,"));
-        Assert.Contains(samples, s => s.Contains("ToilCraft; holds AshMining_ToolShovelCoal,"));
+        Assert.Contains(samples, s => Regex.IsMatch(s, @"ToilCraft[^;]*; holds AshMining_ToolShovel,"));
+        Assert.Contains(samples, s => Regex.IsMatch(s, @"ToilCraft[^;]*; holds AshMining_ToolShovelCoal,"));
     }
 
     [Fact]

@@ -41,20 +41,12 @@ public class ToilMove : Toil
         float speed = Agent.Stats.GetValue(StatDecOf.MoveSpeed) * Agent.Posture.GetCurrentPosture().MoveSpeed;
         float step = Math.Min(d - stop, speed * (float)deltaTime);
         Vector3 next = Agent.PositionWorld + to / d * step;
-        // Something solid in the way: slide along whichever axis is free.
-        if (Solid(next)) next = Agent.PositionWorld + (Solid(Agent.PositionWorld + new Vector3(Math.Sign(to.X) * step, 0, 0)) ? new Vector3(0, 0, Math.Sign(to.Z) * step) : new Vector3(Math.Sign(to.X) * step, 0, 0));
         int ground = Agent.Map.GetTerrainHeightAtPosition(Mathf.RoundToInt(next.X), Mathf.RoundToInt(next.Z));
         if (ground >= 0) next.Y = ground * 3f;
         Agent.Rotation = new Vector3(0, Mathf.Atan2(to.X, to.Z), 0);
         MovementDirection = new Vector2(0, 1);
         Agent.MoveTo(next);
         return false;
-    }
-
-    private bool Solid(Vector3 p)
-    {
-        int x = Mathf.RoundToInt(p.X), z = Mathf.RoundToInt(p.Z);
-        return Agent.Map.Blocked(new Vector3I(x, Math.Max(0, Agent.Map.GetTerrainHeightAtPosition(x, z)), z), Agent);
     }
 }
 
