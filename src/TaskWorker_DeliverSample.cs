@@ -102,7 +102,7 @@ public class TaskDeliverSample : Task
     protected override IEnumerable<Toil> GetToils()
     {
         // pick the ore up unless we are already carrying it (say, after an interrupt)
-        if (Agent.Haul.HauledItem?.ItemDec != item.ItemDec)
+        if (Agent.Haul.HauledItem != item)
         {
             // Reserved before walking, so the worker-selection filter keeps others off this stack.
             ReservationManager.ReserveFor(item, Agent);

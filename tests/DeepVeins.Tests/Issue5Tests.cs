@@ -155,7 +155,7 @@ public class Issue5Tests
         for (int i = 0; i < 50 && Ada.Haul.HauledItem == null; i++) Host.Run("tick 0.1");
         string said = Host.Run("save " + file, "load " + file, "colonists", Dev(Report));
         Assert.IsType<TaskDeliverSample>(Ada.ActiveTask);
-        Assert.Contains("Taking iron ore x4 to the research bench / ToilMove; holds -, carries iron ore x2", Host.Lines(said, "  Ada@").Single());
+        Assert.Contains("Taking iron ore x2 to the research bench / ToilMove; holds -, carries iron ore x2", Host.Lines(said, "  Ada@").Single());
         Assert.Contains("Iron pickaxes: 19/20, sample 3/5 iron ore handed in (4 more on the map)", said);
         said = Host.Run("tick 12");
         Assert.Contains("[pickaxe] Iron pickaxes: 2 iron ore handed in at the research bench (5/5)", said);

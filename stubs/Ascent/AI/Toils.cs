@@ -97,17 +97,19 @@ public class ToilPickUpHaul : Toil
         AnimType = ActionAnimTypeOf.HaulPlaceDown;
     }
 
-    /// <summary>Takes count off the stack (the whole stack if it holds no more), out of storage or off the ground.</summary>
+    /// <summary>Picks the stack up, out of storage or off the ground; past count, the rest is left behind where it lay.</summary>
     public override bool DoWork(double deltaTime)
     {
         if ((Progress += (float)deltaTime / 0.5f) < 1f) return false;
         if (item == null || item.IsDestroyed) return true;
         Agent.Haul.StopHauling();
+        Map map = item.Map ?? Agent.Map;
         var store = Agent.Map?.GetSpawnedEntities<StorageContainer>().FirstOrDefault(s => s.GetContents().Contains(item));
-        Item taken = item;
-        if (count < item.StackCount) taken = item.Split(count);
-        else store?.Take(item);
-        Agent.Haul.StartHauling(taken);
+        Item rest = count < item.StackCount ? item.Split(item.StackCount - count) : null;
+        store?.Take(item);
+        rest?.Spawn(map, item.PositionWorld, item.Rotation);
+        if (rest != null) store?.Store(rest);
+        Agent.Haul.StartHauling(item);
         return true;
     }
 }
