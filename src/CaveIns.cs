@@ -40,6 +40,10 @@ internal static class CaveIns
 
     private static bool CliffAt(Map map, Vector3I p) => map.GetTileAt(p)?.EntitiesOnTile.Any(e => e.Dec == Cliff && !e.IsDestroyed) ?? false;
 
+    /// <summary>Air at that level: on the map, at or above the ground, and no cliff block there.</summary>
+    private static bool Open(Map map, Vector3I p) =>
+        map.PositionInBounds(p) && map.GetTerrainHeightAtPosition(p.X, p.Z) is int g && g >= 0 && g <= p.Y && !CliffAt(map, p);
+
     /// <summary>Cliff blocks on higher levels of the column stand over the opening.</summary>
     private static bool RockAbove(Map map, Vector3I p)
     {
@@ -58,7 +62,7 @@ internal static class CaveIns
     {
         int span = 1;
         foreach (int dx in new[] { 1, -1 })
-            for (var q = new Vector3I(p.X + dx, p.Y, p.Z); map.PositionInBounds(q) && !CliffAt(map, q) && RockAbove(map, q) && !Held(map, q); q.X += dx)
+            for (var q = new Vector3I(p.X + dx, p.Y, p.Z); Open(map, q) && RockAbove(map, q) && !Held(map, q); q.X += dx)
                 span++;
         return span;
     }
@@ -122,12 +126,12 @@ internal static class CaveIns
     {
         int open = 0, under = 0;
         var q = new Vector3I(from.X, from.Y, from.Z);
-        for (; map.PositionInBounds(q) && !CliffAt(map, q); q.X++)
+        for (; Open(map, q); q.X++)
         {
             open++;
             if (RockAbove(map, q)) under++;
         }
-        return $"{open} open tile(s) east of {from} at level {from.Y}, {under} under rock, " + (map.PositionInBounds(q) ? $"rock at {q}" : "to the map's edge");
+        return $"{open} open tile(s) east of {from} at level {from.Y}, {under} under rock, " + (map.PositionInBounds(q) ? $"closed at {q}" : "to the map's edge");
     }
 
     internal static string Report(Map map)

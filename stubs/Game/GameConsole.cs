@@ -43,7 +43,7 @@ public static class GameConsole
         ModFolder = FindModFolder();
         var mods = new List<string> { ModFolder };
         if (!args.Contains("--no-effects")) mods.Add(Path.Combine(ModFolder, "stubs", "AshEffects"));
-        Console.WriteLine($"[game] booting: route {Route}, loader {(Loader ? "on" : "off")}, mods {string.Join(", ", mods)}");
+        Console.WriteLine($"[game] booting: route {Route}, loader {(Loader ? "on, mods " + string.Join(", ", mods) : "off")}");
         GameRoot.Boot(Path.Combine(AppContext.BaseDirectory, "Decs"), () =>
         {
             if (Loader) LoaderBridge.Boot(mods, Route == "loader");

@@ -137,7 +137,7 @@ public class Issue4Tests : IDisposable
         Colony();
         Vector3I at = DigOut(22, 0, 30);
         Assert.StartsWith("cave-ins: 1 opening(s) pending", CaveIns.Report(Map));
-        Assert.StartsWith("1 open tile(s) east of (22, 0, 30) at level 0, 1 under rock, rock at (23, 0, 30)", CaveIns.ReachEast(Map, at));
+        Assert.StartsWith("1 open tile(s) east of (22, 0, 30) at level 0, 1 under rock, closed at (23, 0, 30)", CaveIns.ReachEast(Map, at));
         CaveIns.Force(Map, new[] { at });
         Assert.DoesNotContain("came down", Host.Run("tick 1"));
         Assert.Contains("[cave-in] the rock came down at (22, 0, 30).", Host.Run("tick 2"));
