@@ -62,10 +62,7 @@ public class TaskCraft : Task
         {
             for (int need = count - station.DepositedCount(dec); need > 0; need = count - station.DepositedCount(dec))
             {
-                Item item = human.Haul.HauledItem?.ItemDec == dec ? human.Haul.HauledItem : EntitySelector.Closest(
-                    human.Map.GetSpawnedEntities<Item>().Concat(human.Map.GetSpawnedEntities<StorageContainer>().SelectMany(s => s.GetContents()))
-                        .Where(i => i.ItemDec == dec && !ReservationManager.IsReservedBySomeoneElse(i, human)),
-                    human.PositionWorld, float.MaxValue, i => human.PathFinder.IsPathReachable(i.PositionWorld, Pathfinder.PathEndBehavior.TargetTouch));
+                Item item = human.Haul.HauledItem?.ItemDec == dec ? human.Haul.HauledItem : EntitySelector.Closest(CraftingBill.Takeable(human, dec), human.PositionWorld, float.MaxValue, i => human.PathFinder.IsPathReachable(i.PositionWorld, Pathfinder.PathEndBehavior.TargetTouch));
                 if (item == null) yield break;
                 if (item != human.Haul.HauledItem)
                 {

@@ -68,9 +68,13 @@ public class CraftingBill : IRecordable
         return recipe.Ingredients.All(kv => Station.DepositedCount(kv.Key) + Available(human, kv.Key) >= kv.Value);
     }
 
-    internal static int Available(Agent agent, ItemDec dec) =>
+    /// <summary>The stacks of an item on the map that the agent may take: lying loose or in storage, held by nobody else.</summary>
+    internal static IEnumerable<Item> Takeable(Agent agent, ItemDec dec) =>
         agent.Map.GetSpawnedEntities<Item>().Concat(agent.Map.GetSpawnedEntities<StorageContainer>().SelectMany(s => s.GetContents()))
-            .Where(i => i.ItemDec == dec && !ReservationManager.IsReservedBySomeoneElse(i, agent)).Sum(i => i.StackCount)
+            .Where(i => i.ItemDec == dec && !ReservationManager.IsReservedBySomeoneElse(i, agent));
+
+    internal static int Available(Agent agent, ItemDec dec) =>
+        Takeable(agent, dec).Sum(i => i.StackCount)
         + (agent.Haul.HauledItem?.ItemDec == dec ? agent.Haul.HauledItem.StackCount : 0);
 
     public void Record(Recorder recorder)

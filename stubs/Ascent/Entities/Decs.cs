@@ -41,7 +41,7 @@ public class EntityDec : AscentDec
 
 public class StaticEntityDec : EntityDec { }
 public class RockDec : StaticEntityDec { protected override Type DefaultClass => typeof(Rock); }
-public class PlantDec : StaticEntityDec { public bool Blocks2; protected override Type DefaultClass => typeof(Plant); }
+public class PlantDec : StaticEntityDec { protected override Type DefaultClass => typeof(Plant); }
 public class WallDec : StaticEntityDec { }
 public class DoorDec : StaticEntityDec { protected override Type DefaultClass => typeof(Door); }
 public class StorageDec : StaticEntityDec { protected override Type DefaultClass => typeof(StorageContainer); }
@@ -82,9 +82,6 @@ public class FilterConfig
 {
     public HashSet<ItemCategoryDec> AllowedCategories;
     public List<ItemDec> AllowedEntities;
-
-    public bool Allows(ItemDec item) =>
-        (AllowedEntities?.Contains(item) ?? false) || (item.Category != null && (AllowedCategories?.Contains(item.Category) ?? false));
 }
 
 public class ResearchReq

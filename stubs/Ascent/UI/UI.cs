@@ -144,7 +144,6 @@ public static class ContextMenuUtility
 public static class Selection
 {
     private static readonly List<Entity> selected = new();
-    public static IReadOnlyList<Entity> Selected => selected;
     public static void Clear() => selected.Clear();
     public static bool Select(Entity e)
     {
