@@ -112,7 +112,8 @@ public static class GameConsole
     {
         Material m = (n as GeometryInstance3D)?.MaterialOverride;
         Console.WriteLine($"{indent}{n.Name} at {V(n.Position)} turned {V(n.Rotation)}{(n.Visible ? "" : " hidden")}"
-            + $"{(m is BaseMaterial3D b ? " colour " + b.AlbedoColor : "")}{(m?.NextPass is BaseMaterial3D o ? " outline " + o.AlbedoColor : "")}");
+            + $"{(m is BaseMaterial3D b ? " colour " + b.AlbedoColor : "")}{(m?.NextPass is BaseMaterial3D o ? " outline " + o.AlbedoColor : "")}"
+            + $"{(m is ShaderMaterial s && s.GetShaderParameter("Intact") is Texture2D t ? " texture " + t.ResourcePath : "")}");
         foreach (Node c in n.GetChildren()) if (c is Node3D c3) Nodes(c3, indent + "  ");
     }
 

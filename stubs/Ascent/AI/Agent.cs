@@ -36,15 +36,16 @@ public class Agent : Entity
         GameRoot.MainNode.AddChild(Rig);
     }
 
-    /// <summary>One frame of the agent: step off a blocked tile, then take or work the task.</summary>
+    /// <summary>One frame of the agent: step off a blocked tile, then take or work the task; a queued task starts without waiting out the idle time.</summary>
     public override void Update(double deltaTime)
     {
         if (Map == null) return;
         if (Map.Blocked(PositionWorld.ToMapSpace(), this)) BumpToNearestTraversableTile();
         if (ActiveTask == null)
         {
-            if ((idle -= deltaTime) > 0) return;
-            Task next = Tasks.Dequeue() ?? FindTask();
+            Task next = Tasks.Dequeue();
+            if (next == null && (idle -= deltaTime) > 0) return;
+            next ??= FindTask();
             if (next == null) { idle = 0.5; return; }
             StartTask(next);
         }
@@ -143,6 +144,7 @@ public class TaskQueue
     }
 
     internal Task Dequeue() => queue.Count > 0 ? queue.Dequeue() : null;
+    internal bool Pending => queue.Count > 0;
 }
 
 public class HaulTracker

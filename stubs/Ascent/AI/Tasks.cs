@@ -167,6 +167,7 @@ public class TaskMine : Task
     {
         AddFailCondition(new FailOnDespawn(target));
         AddFailCondition(new FailOnEntityReserved(Agent, target));
+        AddFailCondition(new FailOnPathUnreachable(Agent, target));
     }
 
     protected override IEnumerable<Toil> GetToils()

@@ -30,8 +30,7 @@ public class ToilMove : Toil
     /// <summary>Walks at the agent's move speed from tile to tile round anything solid, then straight until close enough for the path's end behaviour.</summary>
     public override bool DoWork(double deltaTime)
     {
-        if (Agent.Map == null || !Agent.PathFinder.IsPathReachable(destination, end)) return true;
-        path ??= Agent.PathFinder.PathTo(destination) ?? new();
+        if (Agent.Map == null || (path ??= Agent.PathFinder.PathTo(destination)) == null) return true;
         Vector3 goal = path.Count > 0 ? path[0] : destination;
         Vector3 to = goal - Agent.PositionWorld;
         to.Y = 0;

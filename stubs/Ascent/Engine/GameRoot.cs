@@ -39,7 +39,7 @@ public static class GameRoot
     /// <summary>While paused, a frame runs the scene tree only: the clock, the mods' hooks and the entities stand still.</summary>
     public static bool Paused;
 
-    /// <summary>One frame: the clock, the scene tree, the mods' hooks, every entity, deferred spawns, then dirty renderers.</summary>
+    /// <summary>One frame: the clock, the scene tree, the mods' hooks, every entity (agents with a queued task first, before anyone else looks for work), deferred spawns, then dirty renderers.</summary>
     public static void Frame(double delta)
     {
         World world = World.Active;
@@ -49,7 +49,7 @@ public static class GameRoot
         ModHooks.RaiseFrame(delta);
         Map map = World.Active?.ActiveMap;
         if (map == null) { EntitySpawner.Flush(); return; }
-        foreach (Entity e in map.All.ToList())
+        foreach (Entity e in map.All.OrderByDescending(e => e is Agent a && a.Tasks.Pending).ToList())
             if (!e.IsDestroyed) e.Update(delta);
         EntitySpawner.Flush();
         foreach (Entity e in map.All.ToList())

@@ -132,6 +132,8 @@ public class WallRendererProps : MeshRendererProps
         Shader = new Shader { Code = "shader_type spatial; uniform sampler2D Intact; uniform sampler2D Damaged;" },
     };
 
+    static WallRendererProps() => GameWallMaterial.SetShaderParameter("Intact", new Texture2D { ResourcePath = "res://Textures/Walls/SteelWallAlbedo.png" });
+
     public override void PostLoad() => Material ??= GameWallMaterial;
 }
 

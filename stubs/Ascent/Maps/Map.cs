@@ -123,16 +123,10 @@ public class Pathfinder
     private readonly Agent agent;
     public Pathfinder(Agent agent) { this.agent = agent; }
 
-    /// <summary>Anywhere on the agent's map with ground under it can be reached.</summary>
-    public bool IsPathReachable(Vector3 target, PathEndBehavior end)
-    {
-        Map map = agent.Map;
-        if (map == null) return false;
-        Vector3I t = target.ToMapSpace();
-        return map.PositionInBounds(new Vector3I(t.X, 0, t.Z)) && map.GetTerrainHeightAtPosition(t.X, t.Z) >= 0;
-    }
+    /// <summary>Whether the path search finds a walk to the target: onto its tile, or to a tile beside it where a solid target stops the walk short (as every end behaviour does).</summary>
+    public bool IsPathReachable(Vector3 target, PathEndBehavior end) => agent.Map != null && PathTo(target) != null;
 
-    /// <summary>The tile centres to walk through to the target's tile, round anything solid (four ways, breadth first); null when there is no way.</summary>
+    /// <summary>The tile centres to walk through to the target's tile, round anything solid (four ways, breadth first); empty when the agent stands on or beside it, null when there is no way.</summary>
     internal List<Vector3> PathTo(Vector3 target)
     {
         Map map = agent.Map;
@@ -143,7 +137,7 @@ public class Pathfinder
         while (open.Count > 0)
         {
             var c = open.Dequeue();
-            if (c == to)
+            if (c == to || c == from && Math.Abs(a.X - t.X) <= 1 && Math.Abs(a.Z - t.Z) <= 1)
             {
                 var path = new List<Vector3>();
                 for (var p = back[c]; p != from; p = back[p]) path.Insert(0, new Vector3I(p.Item1, map.GetTerrainHeightAtPosition(p.Item1, p.Item2), p.Item2).ToWorldSpace());
