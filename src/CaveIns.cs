@@ -148,5 +148,6 @@ internal static class CaveIns
     {
         Pending.Clear();
         Warned.Clear();
+        _collapses = 0;
     }
 }

@@ -13,16 +13,19 @@ namespace AshMining;
 /// A colony started before Deep Veins 2.0 has only iron. The first time such a colony is seen,
 /// with the survey setting on, a few of its natural rocks grow into seams of the new ores —
 /// enough titanium for the RenriMex where the rocks allow — only over rocks already there. Once
-/// per colony (MiningState.Surveyed, saved with it).
+/// per colony (MiningState.Surveyed, saved with it); a colony whose map the mod made counts as surveyed.
 /// </summary>
 internal static class Survey
 {
     private static System.WeakReference<World> _seen;
+    // Maps the mod's worldgen had made when the last world closed: one made since is the colony now in play.
+    private static int _mapsAtClose;
 
     internal static void Install(IModHost2 host)
     {
         // One tick binds the mining state to the world in play, then surveys it if it is new to us.
         host.ScheduleEvery(30, () => { MiningState.WatchWorld(); Tick(); });
+        host.Subscribe("WorldClosed", _ => _mapsAtClose = OreWorldgen.MapsGenerated);
         MiningMod.Log("[survey] installed: old colonies are surveyed once, " + (MiningTunables.Survey ? "on" : "off") + " in the settings.");
     }
 
@@ -31,14 +34,16 @@ internal static class Survey
         World world = World.Active;
         if (world?.HomeMap == null || (_seen != null && _seen.TryGetTarget(out World seen) && ReferenceEquals(seen, world))) return;
         _seen = new System.WeakReference<World>(world);
+        if (OreWorldgen.MapsGenerated != _mapsAtClose) MiningState.Surveyed = true;
+        _mapsAtClose = OreWorldgen.MapsGenerated;
         if (MiningState.Surveyed || !MiningTunables.Survey) return;
         Run(world.HomeMap);
     }
 
     /// <summary>Grows the new ores' seams over the map's rocks, unless it already holds an ore other than iron.</summary>
-    internal static bool Run(Map map)
+    internal static void Run(Map map)
     {
-        if (map.GetSpawnedEntities<StaticEntity>().Any(e => OreTable.TryGet(e.Dec, out var o, out _) && o.Name != "Iron")) return false;
+        if (map.GetSpawnedEntities<StaticEntity>().Any(e => OreTable.TryGet(e.Dec, out var o, out _) && o.Name != "Iron")) return;
         var rocks = map.GetSpawnedEntities<Rock>().Where(r => !OreVeins.IsVein(r.Dec))
             .OrderBy(r => OreWorldgen.Unit(r.PositionWorld.ToMapSpace().X, r.PositionWorld.ToMapSpace().Z, (uint)map.Data.Seed)).ToList();
         var grown = new List<string>();
@@ -58,7 +63,6 @@ internal static class Survey
         MiningMod.Log("[survey] this colony predates Deep Veins 2.0: its rocks were surveyed for the new ores — " + what + ".");
         DialogMaker.MakeTextBoxWithConfirm("Deep Veins: survey",
             "Your miners surveyed the rocks around the colony and found seams of the new ores: " + what + ".", () => { });
-        return true;
     }
 
     /// <summary>The first rock left and the rocks nearest it, up to a common seam, become the vein where they stood.</summary>

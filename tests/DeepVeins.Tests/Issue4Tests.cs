@@ -143,6 +143,9 @@ public class Issue4Tests : IDisposable
         Assert.Contains("[cave-in] the rock came down at (22, 0, 30).", Host.Run("tick 2"));
         Assert.NotNull(Cliff(22, 0, 30));
         Assert.Empty(CaveIns.PendingTiles);
+        Assert.Contains(", 1 collapse(s) so far", CaveIns.Report(Map));
+        Colony();
+        Assert.Contains(", 0 collapse(s) so far", CaveIns.Report(Map));
     }
 
     [Fact]

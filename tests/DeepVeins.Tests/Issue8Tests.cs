@@ -70,8 +70,7 @@ public class Issue8Tests
             Host.Run("new 7 TemperateGrassland 48", "tick 1");
             Veins().ForEach(v => v.Destroy());
             Map.GetSpawnedEntities<Rock>().Skip(keep).ToList().ForEach(r => r.Destroy());
-            Assert.True(Survey.Run(Map));
-            Assert.True(MiningState.Surveyed);
+            Survey.Run(Map);
             if (keep > need) Assert.True(Yield("Titanium") >= OreWorldgen.GuaranteedOre);
             else Assert.All(Veins(), v => Assert.Equal("AshTitaniumVein", v.Dec.DecName));
             Assert.Equal(keep, Veins().Count + Rocks().Count);
@@ -96,8 +95,22 @@ public class Issue8Tests
         Assert.Empty(Host.Lines(fresh, "[survey]"));
         int veins = Veins().Count;
         Assert.Contains(Veins(), v => OreTable.TryGet(v.Dec, out var o, out _) && o.Name != "Iron");
-        Assert.False(Survey.Run(Map));
-        Assert.False(MiningState.Surveyed);
+        Survey.Run(Map);
         Assert.Equal(veins, Veins().Count);
+    }
+
+    [Fact]
+    public void ANewColonyWithOnlyIron_CountsAsSurveyed_ThenAndOnLoad()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "dv-survey-new.sav");
+        try
+        {
+            string made = Host.Run("set every_ore false", "new 70 Arid 20", "tick 1");
+            Assert.All(Veins(), v => Assert.True(OreTable.TryGet(v.Dec, out var o, out _) && o.Name == "Iron"));
+            string again = Host.Run("save " + path, "load " + path, "tick 2");
+            Assert.Empty(Host.Lines(made + again, "[survey]"));
+            Assert.Contains("survey            : done on this colony", Report());
+        }
+        finally { Host.Run("set every_ore true"); }
     }
 }
