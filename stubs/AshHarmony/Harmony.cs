@@ -10,8 +10,6 @@ public class Harmony
 
     public Harmony(string id) => inner = new LibHarmony::HarmonyLib.Harmony(id);
 
-    public string Id => inner.Id;
-
     public MethodInfo Patch(MethodBase original, HarmonyMethod prefix = null, HarmonyMethod postfix = null,
         HarmonyMethod transpiler = null, HarmonyMethod finalizer = null)
         => inner.Patch(original, prefix?.Inner, postfix?.Inner, transpiler?.Inner, finalizer?.Inner);

@@ -20,13 +20,6 @@ public static class Database
 
     public static IReadOnlyList<Dec> All => all;
 
-    public static void Clear()
-    {
-        all.Clear();
-        byName.Clear();
-        Version++;
-    }
-
     internal static bool Add(Dec dec)
     {
         if (!byName.TryGetValue(dec.DecName, out var named)) byName[dec.DecName] = named = new List<Dec>();

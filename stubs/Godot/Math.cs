@@ -38,9 +38,6 @@ public struct Vector3 : IEquatable<Vector3>
     public Vector3 Normalized() { float l = Length(); return l == 0 ? Zero : this / l; }
     public float Dot(Vector3 b) => X * b.X + Y * b.Y + Z * b.Z;
     public Vector3 Cross(Vector3 b) => new(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
-    public Vector3 Lerp(Vector3 to, float weight) => this + (to - this) * weight;
-    /// <summary>Turned by angle radians about the (normalized) axis.</summary>
-    public Vector3 Rotated(Vector3 axis, float angle) => new Basis(axis, angle) * this;
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3 operator -(Vector3 a) => new(-a.X, -a.Y, -a.Z);
@@ -86,7 +83,6 @@ public struct Color : IEquatable<Color>
 public struct Basis
 {
     public Vector3 X, Y, Z;
-    public static readonly Basis Identity = new(new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1));
     public Basis(Vector3 x, Vector3 y, Vector3 z) { X = x; Y = y; Z = z; }
 
     /// <summary>A rotation of angle radians about a normalized axis.</summary>
@@ -130,7 +126,6 @@ public struct Transform3D
 {
     public Basis Basis;
     public Vector3 Origin;
-    public static readonly Transform3D Identity = new(Basis.Identity, Vector3.Zero);
     public Transform3D(Basis basis, Vector3 origin) { Basis = basis; Origin = origin; }
 
     public Transform3D AffineInverse()

@@ -20,8 +20,8 @@ public static class ResourceLoader
     public static bool Exists(string path, string typeHint = null) => Cache.ContainsKey(path) || File.Exists(Resolve(path) ?? "");
 
     /// <summary>
-    /// Loads by extension: .png an ImageTexture sized from its header, .glb/.gltf/.tscn/.scn a PackedScene, .ogg and .wav an
-    /// AudioStream. Null when the file is missing, unreadable, or not a T. Reuse hands back the copy cached for the path.
+    /// Loads by extension: .png an ImageTexture sized from its header, .glb a PackedScene, .ogg an AudioStream. Null when
+    /// the file is missing, unreadable, or not a T. Reuse hands back the copy cached for the path.
     /// </summary>
     public static T Load<T>(string path, string typeHint = null, CacheMode cacheMode = CacheMode.Reuse) where T : class
     {
@@ -54,9 +54,8 @@ public static class ResourceLoader
         Resource res = Path.GetExtension(file).ToLowerInvariant() switch
         {
             ".png" => Png(data),
-            ".glb" or ".gltf" or ".tscn" or ".scn" => new PackedScene(Path.GetFileNameWithoutExtension(file), new Mesh { ResourcePath = path + "::Mesh" }),
+            ".glb" => new PackedScene(Path.GetFileNameWithoutExtension(file), new Mesh { ResourcePath = path + "::Mesh" }),
             ".ogg" => new AudioStreamOggVorbis(AudioStreamOggVorbis.Seconds(data)),
-            ".wav" => new AudioStream(AudioStream.WavSeconds(data)),
             _ => null,
         };
         if (res == null) { GD.Error("Failed loading resource: " + path); return null; }

@@ -137,15 +137,6 @@ public class AudioStream : Resource
     internal readonly double Length;
     public AudioStream() { }
     internal AudioStream(double length) { Length = length; }
-
-    /// <summary>A WAV file's length: its data chunk's size over the fmt chunk's byte rate.</summary>
-    internal static double WavSeconds(ReadOnlySpan<byte> d)
-    {
-        int f = d.IndexOf("fmt "u8), k = d.IndexOf("data"u8);
-        if (f < 0 || k < 0 || f + 20 > d.Length || k + 8 > d.Length) return 0;
-        int rate = BinaryPrimitives.ReadInt32LittleEndian(d[(f + 16)..]);
-        return rate > 0 ? (double)BinaryPrimitives.ReadUInt32LittleEndian(d[(k + 4)..]) / rate : 0;
-    }
 }
 
 public class AudioStreamOggVorbis : AudioStream

@@ -181,7 +181,6 @@ public struct AttachmentData
 public class RigNode : Node3D
 {
     public Agent TrackedAgent;
-    public AttachmentData Shown;
 
     public AttachmentData GetCurrentAttachments() => new()
     {
@@ -191,7 +190,6 @@ public class RigNode : Node3D
 
     internal void Refresh()
     {
-        Shown = GetCurrentAttachments();
         if (TrackedAgent != null) Position = TrackedAgent.PositionWorld;
     }
 }
