@@ -118,10 +118,19 @@ public class DelegateHost : IModHost2
         return null;
     }
 
-    private sealed class Setting(Func<double> number, Func<bool> flag) : ISetting
+    private sealed class Setting : ISetting
     {
-        public double Number => number != null ? number() : flag() ? 1 : 0;
-        public bool Bool => flag != null ? flag() : number() != 0;
+        private readonly Func<double> _number;
+        private readonly Func<bool> _flag;
+
+        public Setting(Func<double> number, Func<bool> flag)
+        {
+            _number = number;
+            _flag = flag;
+        }
+
+        public double Number => _number != null ? _number() : _flag() ? 1 : 0;
+        public bool Bool => _flag != null ? _flag() : _number() != 0;
     }
 }
 
@@ -130,9 +139,11 @@ public class DelegateHost : IModHost2
 /// <c>AshLoader.Loader.SpecFor</c>) and serves the same contract as <see cref="DelegateHost"/>.
 /// With no loader running it logs so and serves nothing but the route.
 /// </summary>
-public sealed class NativeHost(string modId, string route, Action<string> log, string displayName)
-    : DelegateHost(Reach(modId, route, log, displayName), log)
+public sealed class NativeHost : DelegateHost
 {
+    public NativeHost(string modId, string route, Action<string> log, string displayName)
+        : base(Reach(modId, route, log, displayName), log) { }
+
     private static Dictionary<string, object> Reach(string modId, string route, Action<string> log, string displayName)
     {
         try
