@@ -16,7 +16,7 @@ using Xunit;
 namespace DeepVeins.Tests;
 
 [Collection("Game")]
-public class Issue7Tests
+public class ForgeAndDoubleDoorTests
 {
     private const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
     private static Map Map => World.Active.ActiveMap;

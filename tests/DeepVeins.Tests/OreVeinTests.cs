@@ -17,7 +17,7 @@ using Xunit;
 namespace DeepVeins.Tests;
 
 [Collection("Game")]
-public class Issue3Tests
+public class OreVeinTests
 {
     private static string Dev(string label) => "dev " + (DevMenu.Commands.ToList().FindIndex(c => c.Label == label) + 1);
 

@@ -12,7 +12,7 @@ using Xunit;
 namespace DeepVeins.Tests;
 
 [Collection("Game")]
-public class Issue8Tests
+public class SurveyTests
 {
     private static Map Map => World.Active.HomeMap;
 
@@ -63,6 +63,7 @@ public class Issue8Tests
     [Fact]
     public void Titanium_TakesTheRocksItsGuaranteeNeeds_First()
     {
+        Host.Boot();
         int perCell = OreWorldgen.YieldPerCell(OreTable.Vein("Titanium", "common"));
         int need = (OreWorldgen.GuaranteedOre + perCell - 1) / perCell;
         foreach (int keep in new[] { need + 6, need - 3 })

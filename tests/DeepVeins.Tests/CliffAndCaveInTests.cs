@@ -15,12 +15,12 @@ namespace DeepVeins.Tests;
 
 /// <summary>Issue 4: cliffs and cave-ins. Seed 7 on a 48 map: a ridge at z 30-32, levels 0-2, a coal seam at x 31-33.</summary>
 [Collection("Game")]
-public class Issue4Tests : IDisposable
+public class CliffAndCaveInTests : IDisposable
 {
     private readonly double rate = CaveIns.RateScale;
 
     /// <summary>No chance collapses unless a test asks for them.</summary>
-    public Issue4Tests() => CaveIns.RateScale = 0;
+    public CliffAndCaveInTests() => CaveIns.RateScale = 0;
 
     public void Dispose() => CaveIns.RateScale = rate;
 
@@ -44,7 +44,7 @@ public class Issue4Tests : IDisposable
     }
 
     [Fact]
-    public void Job1_CliffsBecomeMineableAndSeamsFollowTheSeed()
+    public void CliffsBecomeMineableAndSeamsFollowTheSeed()
     {
         Assert.Contains("[cliff] cliff blocks mineable: 60 s, stone by lottery (10-40 in every 6); StoneBlocks stack", Host.Boot());
         string first = Host.Lines(Colony(), "seams laid:").Single();
@@ -53,7 +53,7 @@ public class Issue4Tests : IDisposable
     }
 
     [Fact]
-    public void Job2_AnOreBlockWearsItsVeinShaderAfterARebuild()
+    public void AnOreBlockWearsItsVeinShaderAfterARebuild()
     {
         Colony();
         Entity ore = Cliff(31, 2, 30);
@@ -69,7 +69,7 @@ public class Issue4Tests : IDisposable
     }
 
     [Fact]
-    public void Job3_AColonistDigsACliffBlockAndCaveInsAreTold()
+    public void AColonistDigsACliffBlockAndCaveInsAreTold()
     {
         Colony();
         string run = Host.Run("mine 24 0 30", "tick 70");
@@ -79,7 +79,7 @@ public class Issue4Tests : IDisposable
     }
 
     [Fact]
-    public void Job3_AStonePickaxePassesOverTier4Ore()
+    public void AStonePickaxePassesOverTier4Ore()
     {
         Colony(8);
         Assert.Equal("Ashsteel", CliffMine.OreOf(Cliff(45, 0, 30)).Name);
@@ -89,7 +89,7 @@ public class Issue4Tests : IDisposable
     }
 
     [Fact]
-    public void Job4_InfoOnAnExposedOreBlockNamesItsSeam()
+    public void InfoOnAnExposedOreBlockNamesItsSeam()
     {
         Colony();
         Assert.Contains("Deep Veins: a common seam of coal runs through this rock.", Host.Run("info 31 2 30"));
@@ -97,7 +97,7 @@ public class Issue4Tests : IDisposable
     }
 
     [Fact]
-    public void Job5_DevCommandsShowDigAndReportTheSeams()
+    public void DevCommandsShowDigAndReportTheSeams()
     {
         Colony();
         string run = Host.Run($"dev {Dev("Cliff: camera on the next seam face")}", $"dev {Dev("Cliff: report the seams on this map")}",
@@ -111,7 +111,7 @@ public class Issue4Tests : IDisposable
     }
 
     [Fact]
-    public void Job6_LabCommandsAnswerThroughTheTriggerHandler()
+    public void LabCommandsAnswerThroughTheTriggerHandler()
     {
         Colony();
         var run = typeof(CliffMine).GetMethod("Run", Priv);
@@ -132,7 +132,7 @@ public class Issue4Tests : IDisposable
     }
 
     [Fact]
-    public void Job7_AnOpeningUnderRockComesDownAfterItsWarning()
+    public void AnOpeningUnderRockComesDownAfterItsWarning()
     {
         Colony();
         Vector3I at = DigOut(22, 0, 30);

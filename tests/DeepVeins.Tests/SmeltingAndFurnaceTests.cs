@@ -19,7 +19,7 @@ using Xunit;
 namespace DeepVeins.Tests;
 
 [Collection("Game")]
-public class Issue6Tests
+public class SmeltingAndFurnaceTests
 {
     private const string Colony = "new 7 TemperateGrassland 48";
     private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static;

@@ -12,7 +12,7 @@ using Xunit;
 namespace DeepVeins.Tests;
 
 [Collection("Game")]
-public class Issue5Tests
+public class PickaxeTierAndSampleTests
 {
     private static Map Map => World.Active.HomeMap;
     private static ResearchManager Rm => World.Active.ResearchManager;
@@ -46,7 +46,7 @@ public class Issue5Tests
     }
 
     [Fact]
-    public void Job1_TierComesFromPickaxeResearchDoneAndMiningSkill()
+    public void TierComesFromPickaxeResearchDoneAndMiningSkill()
     {
         var (x, _, z) = Colony();
         string said = Host.Run($"spawn AshIronOre 5 {x} {z}", $"build ResearchBench {x + 2} {z}", "skill Ada Mining 3", "research AshIronPickaxes", "tick 40", Dev(Report));
@@ -57,7 +57,7 @@ public class Issue5Tests
     }
 
     [Fact]
-    public void Job2_BlocksTwoTiersUpArePassedOverOneUpIsDugSlowlyWithTheTierPickaxe()
+    public void BlocksTwoTiersUpArePassedOverOneUpIsDugSlowlyWithTheTierPickaxe()
     {
         var (x, y, z) = Colony();
         Status("AshIronPickaxes").Completed = true;
@@ -80,7 +80,7 @@ public class Issue5Tests
     }
 
     [Fact]
-    public void Job3_InfoTellsThePickaxeItNeedsAndHowYourBestMinerFares()
+    public void InfoTellsThePickaxeItNeedsAndHowYourBestMinerFares()
     {
         var (x, y, z) = Colony();
         Block("AshTitaniumVein", x + 3, z);
@@ -98,7 +98,7 @@ public class Issue5Tests
     }
 
     [Fact]
-    public void Job4_OutOfReachAlertWhileABlockTwoTiersOverWasPassedOverInTenSeconds()
+    public void OutOfReachAlertWhileABlockTwoTiersOverWasPassedOverInTenSeconds()
     {
         var (x, y, z) = Colony();
         Entity uranium = Block("AshUraniumVein", x, z);
@@ -109,7 +109,7 @@ public class Issue5Tests
     }
 
     [Fact]
-    public void Job5_HeldResearchWaitsForItsSampleFetchedFromStorage()
+    public void HeldResearchWaitsForItsSampleFetchedFromStorage()
     {
         var (x, _, z) = Colony();
         string said = Host.Run($"build ResearchBench {x + 2} {z}", "research AshIronPickaxes", "tick 22", "colonists", "tick 2.1", "alerts");
@@ -125,7 +125,7 @@ public class Issue5Tests
     }
 
     [Fact]
-    public void Job6_NeedsOreAlertOpensTheDialogWhichTellsSamplesAndTier()
+    public void NeedsOreAlertOpensTheDialogWhichTellsSamplesAndTier()
     {
         var (x, _, z) = Colony();
         Host.Run("research AshIronPickaxes", $"spawn AshIronOre 2 {x + 3} {z}");
@@ -145,7 +145,7 @@ public class Issue5Tests
     }
 
     [Fact]
-    public void Job7_ASaveMadeDuringADeliveryLoadsWithTheTaskAndItsCounts()
+    public void ASaveMadeDuringADeliveryLoadsWithTheTaskAndItsCounts()
     {
         var (x, _, z) = Colony();
         string file = Path.Combine(Path.GetTempPath(), "dv-issue5-delivery.sav");

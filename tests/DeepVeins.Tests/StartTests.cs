@@ -13,7 +13,7 @@ using Xunit;
 namespace DeepVeins.Tests;
 
 [Collection("Game")]
-public class Issue2Tests
+public class StartTests
 {
     private const string Notice = "renrimex.nativekit.loaderRequired";
 
