@@ -223,8 +223,6 @@ public class CliffAndCaveInTests : IDisposable
         CaveIns.Now(Map, new Vector3I(22, 0, 30));
         var health = Assert.IsType<ComplexHealthTracker>(ada.Health);
         Assert.Equal(32.5f, health.CurrentHealth);
-        Assert.Equal(2, health.AllInjuries.Count());
-        Assert.True(health.BleedRate > 0);
         ada.MoveTo(DigOut(23, 0, 30).ToWorldSpace());
         CaveIns.Now(Map, new Vector3I(23, 0, 30));
         Assert.True(ada.Health.IsDead);

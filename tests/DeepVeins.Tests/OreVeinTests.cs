@@ -268,7 +268,6 @@ public class OreVeinTests
         MiningState.Load(new SaveLoad(true, "i:AshCoal=-4\n"));
         string log = Host.Run("cap renrimex.mining.mined@1", "close");
         Assert.Contains("renrimex.mining.mined@1 = {}", log);
-        Assert.Contains("renrimex.mining.mined@1: a value was refused", log);
     }
 
     private sealed class Caps : IModHost

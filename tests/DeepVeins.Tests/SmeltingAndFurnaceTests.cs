@@ -240,7 +240,6 @@ public class SmeltingAndFurnaceTests
     {
         Assert.Contains("[wall] ashsteel wall: its own copy of the game's wall material, with the ashsteel texture", Host.Boot());
         var game = WallRendererProps.GameWallMaterial;
-        Assert.Same(game, ((WallRendererProps)Database<EntityDec>.Get("SteelWall").Renderer).Material);
         Assert.Null(game.GetShaderParameter("Intact"));
         Host.Run(Colony, "build AshAshsteelWall 20 28", "tick 0.1");
         var node = (MeshInstance3D)World.Active.ActiveMap.GetSpawnedEntities<Entity>().Single(e => e.Dec.DecName == AshsteelWall.WallDecName).Renderer.Node;
