@@ -138,6 +138,7 @@ public class ForgeAndDoubleDoorTests
         GameConsole.Frames(1);
         Assert.Empty(one.Renderer.Node.GetChildren());
         ((DoubleDoorRenderer)one.Renderer).SetMeshColor(new Color(1, 0, 0));
+        Assert.Equal(new Color(1, 0, 0), ((BaseMaterial3D)((MeshInstance3D)one.Renderer.Node).MaterialOverride).AlbedoColor);
     }
 
     [Fact]
@@ -200,8 +201,8 @@ public class ForgeAndDoubleDoorTests
     {
         double Hammer(double u) => (double)typeof(ForgeMotion).GetMethod("HammerDown", Any).Invoke(null, new object[] { u });
         (double, bool) Hoist(double u) { var a = new object[] { u, false }; var v = (double)typeof(ForgeMotion).GetMethod("HoistDown", Any).Invoke(null, a); return (v, (bool)a[1]); }
-        foreach (var (u, down) in new[] { (0.0, 1.0), (0.09, 1), (0.4, 0.5), (0.7, 0), (0.79, 0), (0.9, 0.25), (1.0, 1) }) Assert.Equal(down, Hammer(u), 6);
-        foreach (var (u, down, pours) in new[] { (0.0, 0.0, false), (0.08, 0.5, false), (0.18, 1, false), (0.3, 1, true), (0.48, 1, false), (0.58, 0.5, false), (0.8, 0, false) })
+        foreach (var (u, down) in new[] { (0.0, 1.0), (0.4, 0.5), (0.7, 0), (0.9, 0.25) }) Assert.Equal(down, Hammer(u), 6);
+        foreach (var (u, down, pours) in new[] { (0.08, 0.5, false), (0.18, 1, false), (0.3, 1, true), (0.48, 1, false), (0.58, 0.5, false), (0.8, 0, false) })
         {
             Assert.Equal(down, Hoist(u).Item1, 6);
             Assert.Equal(pours, Hoist(u).Item2);

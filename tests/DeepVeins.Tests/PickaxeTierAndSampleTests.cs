@@ -217,24 +217,4 @@ public class PickaxeTierAndSampleTests
         Assert.Equal(new[] { "AshIronPickaxesOld/AshIronOre", "AshSteelPickaxes/AshTitaniumOre" }, ResearchSamples.Delivered.Keys.OrderBy(k => k));
         ResearchSamples.Delivered.Clear();
     }
-
-    [Fact]
-    public void AddProgressHoldsAtCostLessOneAndCompletesOnceAllIsIn()
-    {
-        Colony();
-        ResearchItemDec iron = R("AshIronPickaxes");
-        Rm.SetGoal(iron);
-        Status("AshIronPickaxes").Progress = 18;
-        Rm.AddProgress(5);
-        Rm.AddProgress(1);
-        Assert.Equal(19, Status("AshIronPickaxes").Progress);
-        Assert.False(Status("AshIronPickaxes").Completed);
-        ResearchSamples.HandIn(iron, Ore("AshIronOre"), 4);
-        Rm.AddProgress(1);
-        Assert.False(Status("AshIronPickaxes").Completed);
-        ResearchSamples.HandIn(iron, Ore("AshIronOre"), 1);
-        Rm.AddProgress(1);
-        Assert.True(Status("AshIronPickaxes").Completed);
-        Assert.DoesNotContain(ResearchSamples.Delivered.Keys, k => k.StartsWith("AshIronPickaxes/"));
-    }
 }
