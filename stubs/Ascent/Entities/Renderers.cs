@@ -183,7 +183,6 @@ public struct AttachmentData
 public class RigNode : Node3D
 {
     public Agent TrackedAgent;
-    public AttachmentData Shown;
 
     public AttachmentData GetCurrentAttachments() => new()
     {
@@ -193,7 +192,6 @@ public class RigNode : Node3D
 
     internal void Refresh()
     {
-        Shown = GetCurrentAttachments();
         if (TrackedAgent != null) Position = TrackedAgent.PositionWorld;
     }
 }

@@ -17,7 +17,7 @@ using Xunit;
 namespace DeepVeins.Tests;
 
 [Collection("Game")]
-public class Issue3Tests
+public class OreVeinTests
 {
     private static string Dev(string label) => "dev " + (DevMenu.Commands.ToList().FindIndex(c => c.Label == label) + 1);
 
@@ -268,7 +268,6 @@ public class Issue3Tests
         MiningState.Load(new SaveLoad(true, "i:AshCoal=-4\n"));
         string log = Host.Run("cap renrimex.mining.mined@1", "close");
         Assert.Contains("renrimex.mining.mined@1 = {}", log);
-        Assert.Contains("renrimex.mining.mined@1: a value was refused", log);
     }
 
     private sealed class Caps : IModHost

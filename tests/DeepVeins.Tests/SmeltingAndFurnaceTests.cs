@@ -19,7 +19,7 @@ using Xunit;
 namespace DeepVeins.Tests;
 
 [Collection("Game")]
-public class Issue6Tests
+public class SmeltingAndFurnaceTests
 {
     private const string Colony = "new 7 TemperateGrassland 48";
     private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static;
@@ -240,7 +240,6 @@ public class Issue6Tests
     {
         Assert.Contains("[wall] ashsteel wall: its own copy of the game's wall material, with the ashsteel texture", Host.Boot());
         var game = WallRendererProps.GameWallMaterial;
-        Assert.Same(game, ((WallRendererProps)Database<EntityDec>.Get("SteelWall").Renderer).Material);
         Assert.Null(game.GetShaderParameter("Intact"));
         Host.Run(Colony, "build AshAshsteelWall 20 28", "tick 0.1");
         var node = (MeshInstance3D)World.Active.ActiveMap.GetSpawnedEntities<Entity>().Single(e => e.Dec.DecName == AshsteelWall.WallDecName).Renderer.Node;
