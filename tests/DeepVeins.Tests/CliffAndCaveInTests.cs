@@ -13,7 +13,7 @@ using Xunit;
 
 namespace DeepVeins.Tests;
 
-/// <summary>Issue 4: cliffs and cave-ins. Seed 7 on a 48 map: a ridge at z 30-32, levels 0-2, a coal seam at x 31-33.</summary>
+/// <summary>Cliffs and cave-ins. Seed 7 on a 48 map: a ridge at z 30-32, levels 0-2, a coal seam at x 31-33.</summary>
 [Collection("Game")]
 public class CliffAndCaveInTests : IDisposable
 {
@@ -236,7 +236,7 @@ public class CliffAndCaveInTests : IDisposable
     {
         Colony();
         DigOut(22, 0, 30);
-        string file = Path.Combine(Path.GetTempPath(), $"issue4-{Environment.ProcessId}.sav");
+        string file = Path.Combine(Path.GetTempPath(), $"dv-caveins-{Environment.ProcessId}.sav");
         Host.Run("save " + file);
         Colony(9);
         Assert.Empty(CaveIns.PendingTiles);

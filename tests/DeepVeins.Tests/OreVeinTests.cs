@@ -44,6 +44,16 @@ public class OreVeinTests
     }
 
     [Fact]
+    public void AVeinNoWalkReachesGetsNoMinerAndAClickedDigThereEnds()
+    {
+        string log = Host.Run("new 11 Desert 40", "mine 15 0 28", "mine 14 0 24", "tick 60", "colonists");
+        Assert.Contains("copper ore mined from AshCopperVein", log);
+        Assert.DoesNotContain("Mining iron vein", log);
+        Assert.Contains(Veins(), v => v.PositionWorld.ToMapSpace() == new Vector3I(15, 0, 28));
+        Assert.DoesNotContain("Mining iron vein", Host.Run("context Ada 15 0 28 1", "tick 1", "colonists"));
+    }
+
+    [Fact]
     public void NewMapsBloomSeamsReproduciblyAndKeepAshsteelOffTheHomeMap()
     {
         string a = Host.Run("new 7 TemperateGrassland 48"), b = Host.Run("new 7 TemperateGrassland 48");
@@ -117,7 +127,7 @@ public class OreVeinTests
     [Fact]
     public void SaveAndLoadKeepTheStateWhileANewColonyAndCloseStartAtZero()
     {
-        string file = Path.Combine(Path.GetTempPath(), $"dv-issue3-{Guid.NewGuid():N}.sav");
+        string file = Path.Combine(Path.GetTempPath(), $"dv-oreveins-{Guid.NewGuid():N}.sav");
         Host.Run("new 7 TemperateGrassland 48", "tick 1");
         MiningState.TotalOreProduced = 7;
         MiningState.RecordItem("AshCoal", 7);
@@ -129,7 +139,7 @@ public class OreVeinTests
         try
         {
             Host.Run($"save {file}", "new 8 TemperateGrassland 48", "tick 1");
-            Assert.Equal("ore=0\n", MiningState.Save());
+            Assert.Equal("ore=0\nsurvey=1\n", MiningState.Save());
             Host.Run($"load {file}", "tick 1");
             Assert.Equal(blob, MiningState.Save());
             Assert.Contains("total mined       : 7 item(s)", Host.Run(Dev("Report mining (veins, guarantees, ore mined)")));

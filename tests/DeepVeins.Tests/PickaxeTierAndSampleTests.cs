@@ -148,7 +148,7 @@ public class PickaxeTierAndSampleTests
     public void ASaveMadeDuringADeliveryLoadsWithTheTaskAndItsCounts()
     {
         var (x, _, z) = Colony();
-        string file = Path.Combine(Path.GetTempPath(), "dv-issue5-delivery.sav");
+        string file = Path.Combine(Path.GetTempPath(), "dv-sample-delivery.sav");
         Host.Run($"build ResearchBench {x} {z}", "research AshIronPickaxes", $"spawn AshIronOre 6 {x + 7} {z}");
         Status("AshIronPickaxes").Progress = 19;
         ResearchSamples.HandIn(R("AshIronPickaxes"), Ore("AshIronOre"), 3);

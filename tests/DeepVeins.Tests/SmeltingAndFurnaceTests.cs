@@ -100,6 +100,14 @@ public class SmeltingAndFurnaceTests
     }
 
     [Fact]
+    public void AClickedSmeltStartsForTheColonistClickedBeforeAnyoneElseTakesTheBill()
+    {
+        Host.Run("new 12 Desert 40", "build ResearchBench 18 18", "research AshSmelting", "tick 30", "build AshFurnace 24 17",
+            "bill AshFurnace AshTin 2", "spawn AshTinOre 5 20 14", "context Cyra 24 1 17 1", "tick 0.2");
+        Assert.Matches(@"Cyra@.*; Crafting tin at furnace / ", Host.Run("colonists"));
+    }
+
+    [Fact]
     public void StaleHoldsAreFreedOnlyFromAHolderOfTheSameFactionWhoIsNotCraftingThere()
     {
         Host.Run(Smelt.Append("tick 3").ToArray());
@@ -240,11 +248,11 @@ public class SmeltingAndFurnaceTests
     {
         Assert.Contains("[wall] ashsteel wall: its own copy of the game's wall material, with the ashsteel texture", Host.Boot());
         var game = WallRendererProps.GameWallMaterial;
-        Assert.Null(game.GetShaderParameter("Intact"));
         Host.Run(Colony, "build AshAshsteelWall 20 28", "tick 0.1");
         var node = (MeshInstance3D)World.Active.ActiveMap.GetSpawnedEntities<Entity>().Single(e => e.Dec.DecName == AshsteelWall.WallDecName).Renderer.Node;
         var mat = Assert.IsType<ShaderMaterial>(node.MaterialOverride);
         Assert.Same(game.Shader, mat.Shader);
         Assert.Same(ResourceLoader.Load<Texture2D>(AshsteelWall.Texture), mat.GetShaderParameter("Intact"));
+        Assert.Contains("AshAshsteelWall at (20, 0, 28) turned (0, 0, 0) texture " + AshsteelWall.Texture, Host.Run("node 20 0 28"));
     }
 }

@@ -37,10 +37,10 @@ public class StartTests
     {
         Host.Boot();
         var log = new List<string>();
-        var host = new NativeHost("dv.issue2", "native route", log.Add, "Issue 2");
-        host.PublishCapability("dv.issue2", "route", 1, () => 2.5, 0.0, v => v > 0, "", v => v, double.NaN, double.NaN, 1);
+        var host = new NativeHost("dv.start", "native route", log.Add, "Start test");
+        host.PublishCapability("dv.start", "route", 1, () => 2.5, 0.0, v => v > 0, "", v => v, double.NaN, double.NaN, 1);
         Assert.Equal("native route", host.Route);
-        Assert.Contains("dv.issue2.route@1 = 2.5", Host.Run("tick 0.1", "cap dv.issue2.route@1"));
+        Assert.Contains("dv.start.route@1 = 2.5", Host.Run("tick 0.1", "cap dv.start.route@1"));
         Assert.Empty(log);
     }
 
@@ -91,7 +91,7 @@ public class StartTests
             .DefineDynamicModule("Patches").DefineType("MissingPatch", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
         type.SetCustomAttribute(new CustomAttributeBuilder(typeof(GamePatchAttribute).GetConstructor([typeof(Type), typeof(string)]), [typeof(Map), "NoSuchMember"]));
         type.DefineMethod("Prefix", MethodAttributes.Public | MethodAttributes.Static, typeof(void), Type.EmptyTypes).GetILGenerator().Emit(OpCodes.Ret);
-        var e = Assert.Throws<GamePatchException>(() => GamePatches.Apply(new Harmony("dv.issue2"), type.CreateType().Assembly));
+        var e = Assert.Throws<GamePatchException>(() => GamePatches.Apply(new Harmony("dv.start"), type.CreateType().Assembly));
         Assert.Equal("MissingPatch: cannot patch Map.NoSuchMember: no such member declared on Ascent.Maps.Map", e.Message);
         Assert.IsType<MissingMemberException>(e.InnerException);
     }

@@ -27,7 +27,7 @@ public class SurveyTests
     {
         Host.Run("new 7 TemperateGrassland 48", "tick 1");
         Veins().ForEach(v => v.Destroy());
-        string path = Path.Combine(Path.GetTempPath(), "dv-issue8-old.sav");
+        string path = Path.Combine(Path.GetTempPath(), "dv-survey-old.sav");
         Host.Run("save " + path);
         File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), "<ModData>.*?</ModData>", "<ModData />", RegexOptions.Singleline));
         return (path, Rocks());
