@@ -179,7 +179,7 @@ public struct AttachmentData
     public Item HauledItem;
 }
 
-/// <summary>A colonist's rig: each frame it shows what the current attachments say.</summary>
+/// <summary>A colonist's rig: it follows the agent, and its current attachments say what it shows in the hands.</summary>
 public class RigNode : Node3D
 {
     public Agent TrackedAgent;
