@@ -1063,7 +1063,7 @@ void fragment() {
                     return;
                 }
                 if (research.ResearchGoal != goal && !research.IsTechUnlocked(goal)) research.SetGoal(goal);
-                research.AddProgress(float.Parse(args[2]));
+                research.AddProgress(float.Parse(args[2], CultureInfo.InvariantCulture));
                 var status = research.GetOrInitResearchStatus()[goal];
                 W($"rgoal {args[1]}: active {research.ActiveResearch?.DecName ?? "none"}, progress {status.Progress:0}/{goal.Cost}, done {status.Completed}");
                 return;
@@ -1301,7 +1301,7 @@ void fragment() {
             }
             case "caverate":
             {
-                CaveIns.RateScale = double.Parse(args[1]);
+                CaveIns.RateScale = double.Parse(args[1], CultureInfo.InvariantCulture);
                 W("caverate x" + CaveIns.RateScale);
                 return;
             }

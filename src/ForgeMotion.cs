@@ -326,9 +326,9 @@ internal static class ForgeMotion
             for (int i = Forges.Count - 1; i >= 0; i--)
             {
                 var f = Forges[i];
-                // An invalid hammer means the render node is gone, so the record and its effects
-                // are dropped.
-                if (f.Owner == null || f.Owner.IsDestroyed || (f.Hammer != null && !GodotObject.IsInstanceValid(f.Hammer)))
+                // An invalid render node (or hammer, one of its pieces) means the node is gone, so the
+                // record and its effects are dropped.
+                if (f.Owner == null || f.Owner.IsDestroyed || (f.Hammer != null && !GodotObject.IsInstanceValid(f.Hammer)) || !GodotObject.IsInstanceValid(f.Node))
                 {
                     ForgeFx.End(f.Fx);
                     Forges.RemoveAt(i);

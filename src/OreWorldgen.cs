@@ -766,7 +766,8 @@ internal static class OreWorldgen
     private static int GrowthRoom(Seam seam, int want, Vector3I size, bool[,] occ, bool[,]? road, bool[,]? parcel, MapGenerator inst)
     {
         List<Vector3I> cells = new List<Vector3I>(seam.Tiles);
-        HashSet<long> taken = new HashSet<long>();
+        // The seam's own tiles are taken already, so a site not yet claimed is not counted twice.
+        HashSet<long> taken = new HashSet<long>(seam.Tiles.Select(t => TileKey(t.X, t.Z)));
         for (int i = 0; i < cells.Count && cells.Count < want; i++)
         {
             foreach (Vector3I step in Neighbours)

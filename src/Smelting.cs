@@ -84,7 +84,7 @@ public static class Smelting
         CraftingStationDec furnace = Dec.Database<CraftingStationDec>.Get("AshFurnace");
         MiningMod.Log($"[smelting] {installed} recipe(s) on the game's own items"
             + (missing.Count > 0 ? "; SKIPPED (a dec is missing): " + string.Join(", ", missing) : "")
-            + (furnace != null ? "; furnace makes " + string.Join(", ", furnace.Craftables.Select(c => c.DecName)) : ""));
+            + (furnace?.Craftables != null ? "; furnace makes " + string.Join(", ", furnace.Craftables.Select(c => c.DecName)) : ""));
     }
 
     /// What the iron veins yield: with IronGivesSteel set they drop steel directly,
