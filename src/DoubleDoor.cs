@@ -46,7 +46,7 @@ public class DoubleDoorRendererProps : DoorRendererProps
 /// <summary>Door renderer with a second leaf.</summary>
 public class DoubleDoorRenderer : DoorRenderer
 {
-    MeshInstance3D _b;
+    MeshInstance3D _leafB;
 
     public DoubleDoorRenderer(MeshRendererProps props, Entity owner) : base(props, owner) { }
 
@@ -56,7 +56,7 @@ public class DoubleDoorRenderer : DoorRenderer
     {
         var node = base.GetRenderNode();
         var props = Props as DoubleDoorRendererProps;
-        // With no second mesh, _b stays null, so FollowLeafA and the colour setters do nothing.
+        // With no second mesh, _leafB stays null, so FollowLeafA and the colour setters do nothing.
         if (props?.SecondMesh == null) return node;
         // Leaf B gets its own duplicate, so tinting it leaves the source material alone. It falls
         // back to the body material.
@@ -64,9 +64,9 @@ public class DoubleDoorRenderer : DoorRenderer
         // Build sites drop the next pass, so leaf B gets no outline there. SetOutlineColor then
         // skips it.
         if (Owner is BuildSite && mat != null) mat.NextPass = null;
-        _b = new MeshInstance3D { Name = "DoorB", Mesh = props.SecondMesh, MaterialOverride = mat,
+        _leafB = new MeshInstance3D { Name = "DoorB", Mesh = props.SecondMesh, MaterialOverride = mat,
             Position = new Vector3(0.4f, 0, 0) };
-        node.AddChild(_b);
+        node.AddChild(_leafB);
         return node;
     }
 
@@ -74,22 +74,22 @@ public class DoubleDoorRenderer : DoorRenderer
     internal void FollowLeafA()
     {
         // Also covers a node Godot has already freed while this renderer remains.
-        if (_b == null || !GodotObject.IsInstanceValid(_b)) return;
+        if (_leafB == null || !GodotObject.IsInstanceValid(_leafB)) return;
         // A door rotation r gives leaf B -r about Y. X and Z are reset to zero on every call.
-        _b.Rotation = new Vector3(0, -GetDoorRotation(), 0);
+        _leafB.Rotation = new Vector3(0, -GetDoorRotation(), 0);
     }
 
     public override void SetMeshColor(Color color)
     {
         base.SetMeshColor(color);
-        if (_b != null && GodotObject.IsInstanceValid(_b)) RendererHelper.SetMaterialColor(_b.MaterialOverride, color);
+        if (_leafB != null && GodotObject.IsInstanceValid(_leafB)) RendererHelper.SetMaterialColor(_leafB.MaterialOverride, color);
     }
 
     public override void SetOutlineColor(Color color)
     {
         base.SetOutlineColor(color);
         // Only when B's material still has an outline pass.
-        if (_b != null && GodotObject.IsInstanceValid(_b) && _b.MaterialOverride?.NextPass != null)
-            RendererHelper.SetMaterialColor(_b.MaterialOverride.NextPass, color);
+        if (_leafB != null && GodotObject.IsInstanceValid(_leafB) && _leafB.MaterialOverride?.NextPass != null)
+            RendererHelper.SetMaterialColor(_leafB.MaterialOverride.NextPass, color);
     }
 }

@@ -24,7 +24,7 @@ namespace AshMining
         }
 
         /// <summary>Loader v5 <c>host</c> contract; see <see cref="DelegateHost"/>.</summary>
-        public static void StartFromLoader(System.Collections.Generic.Dictionary<string, object> spec) { Start(new DelegateHost(spec, Log)); }
+        public static void StartFromLoader(Dictionary<string, object> spec) { Start(new DelegateHost(spec, Log)); }
 
         public static void Start(IModHost2 host)
         {
@@ -74,7 +74,7 @@ namespace AshMining
                                      System.Reflection.Assembly.GetExecutingAssembly());
 
                 // Save data
-                host.RegisterSaveData(ModId, 4, MiningState.Save, MiningState.Load);
+                host.RegisterSaveData(ModId, MiningState.BlobVersion, MiningState.Save, MiningState.Load);
                 // Each optional part sits in its own try, so one failure is logged and the rest
                 // still install.
                 try { host.Subscribe("WorldClosed", _ => MiningState.OnWorldClosed()); }
@@ -150,7 +150,7 @@ namespace AshMining
         }
         private static void ReportMining()
         {
-            Func<RockDec, string, string> V1 = (d, n) => d != null ? n + " OK" : n + " MISSING";
+            Func<RockDec, string, string> Status = (d, n) => d != null ? n + " OK" : n + " MISSING";
             try
             {
                 ReportHeader("deep veins");
@@ -158,8 +158,8 @@ namespace AshMining
                 // The expected total is ores times grades, e.g. 5 ores and 3 grades give 15.
                 Log("  typed vein decs   : " + typed + " of " + OreTable.All.Length * OreTable.GradeNames.Length
                     + " loaded (" + OreTable.All.Length + " ores x lean/common/rich)");
-                Log("  1.x decs (iron)   : " + V1(OreVeins.LeanVeinDec, "AshOreVeinLean") + ", "
-                    + V1(OreVeins.VeinDec, "AshOreVein") + ", " + V1(OreVeins.RichVeinDec, "AshOreVeinRich")
+                Log("  1.x decs (iron)   : " + Status(OreVeins.LeanVeinDec, "AshOreVeinLean") + ", "
+                    + Status(OreVeins.VeinDec, "AshOreVein") + ", " + Status(OreVeins.RichVeinDec, "AshOreVeinRich")
                     + " (kept for old saves)");
                 Log("  scrap heap decs   : " + OreTable.ScrapHeaps.Length + " of " + OreTable.ScrapNames.Length);
                 Log("  vein cells on map : " + OreVeins.RemainingCells() + " (every ore and grade, and scrap heaps)");

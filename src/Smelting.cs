@@ -34,20 +34,20 @@ public static class Smelting
         var missing = new List<string>();
         // Each row: result, count made, work, research, station, ingredient counts (see
         // NativeRecipes).
-        foreach (var (out_, count, work, research, station, ingredients) in NativeRecipes)
+        foreach (var (product, count, work, research, station, ingredients) in NativeRecipes)
         {
-            ItemDec result = Item(out_);
-            ResearchItemDec research_ = Dec.Database<ResearchItemDec>.Get(research);
+            ItemDec result = Item(product);
+            ResearchItemDec requiredResearch = Dec.Database<ResearchItemDec>.Get(research);
             CraftingStationDec st = Dec.Database<CraftingStationDec>.Get(station);
             var missingIngredients = ingredients.Keys.Where(k => Item(k) == null).ToList();
 
             // A row with any missing dec is skipped and listed in the boot line, not half
             // installed.
-            if (result == null || research_ == null || st == null || missingIngredients.Count > 0)
+            if (result == null || requiredResearch == null || st == null || missingIngredients.Count > 0)
             {
-                missing.Add(out_ +
+                missing.Add(product +
                     (result == null ? " (no item)" : "") +
-                    (research_ == null ? $" (no research {research})" : "") +
+                    (requiredResearch == null ? $" (no research {research})" : "") +
                     (st == null ? $" (no station {station})" : "") +
                     (missingIngredients.Count > 0 ? $" (no ingredient {string.Join(", ", missingIngredients)})" : ""));
                 continue;
@@ -58,14 +58,14 @@ public static class Smelting
 
             if (result.Recipe != null)
                 // an existing recipe is replaced by ours, so say so instead of doing it in silence
-                MiningMod.Log($"[smelting] {out_} already has a recipe (from another mod?): replaced by Deep Veins'");
+                MiningMod.Log($"[smelting] {product} already has a recipe (from another mod?): replaced by Deep Veins'");
             // machining-table recipes are a mechanics job, all others a mining one
             bool notMachining = station != "MachiningTable";
             Attach(result, new ItemDec.CraftingData
             {
                 Count = count,
                 WorkAmount = work,
-                RequiredResearch = research_,
+                RequiredResearch = requiredResearch,
                 Ingredients = reagents,
                 CraftingSkill = notMachining ? mining : mech,
                 CraftingStat = notMachining ? miningStat : craftStat,
@@ -96,7 +96,7 @@ public static class Smelting
         if (ore == null || steel == null) return;
 
         // swap whichever of the two the veins drop now for the other one
-        ItemDec want = MiningTunables.IronGivesSteel ? ore : steel;
+        ItemDec current = MiningTunables.IronGivesSteel ? ore : steel;
         ItemDec other = MiningTunables.IronGivesSteel ? steel : ore;
         // Typed iron veins plus the three generic vein decs; whichever of those is null is
         // dropped.
@@ -106,9 +106,9 @@ public static class Smelting
         int n = 0;
         foreach (var d in veins)
             foreach (MineableProps m in d.Components.OfType<MineableProps>())
-                if (m.Harvest.TryGetValue(want, out int c))
+                if (m.Harvest.TryGetValue(current, out int c))
                 {
-                    m.Harvest.Remove(want);
+                    m.Harvest.Remove(current);
                     // The amount carries over: a vein giving 3 ore gives 3 steel.
                     m.Harvest[other] = c;
                     n++;

@@ -73,9 +73,9 @@ public class TaskWorker_Smelt : TaskWorker
             if (b.Worker != null && b.Worker != agent && !CraftingAt(b.Worker, station, b))
                 b.Worker = null;
 
-        if (Reservations?.GetValue(null) is not IDictionary allMaps) return;
+        if (Reservations?.GetValue(null) is not IDictionary byEntity) return;
         // Only this faction's hold is looked at; another faction's hold on the station is kept.
-        var own = allMaps[station] as Dictionary<FactionDec, Agent>;
+        var own = byEntity[station] as Dictionary<FactionDec, Agent>;
         if (own == null || agent.Faction == null
             || !own.TryGetValue(agent.Faction, out Agent holder) || holder == agent
             || CraftingAt(holder, station)) return;

@@ -60,9 +60,9 @@ internal sealed class LoaderCopy
         {
             // The loader's Harmony is a separate assembly, so its types are found by name; this
             // mod's own HarmonyLib types can't be handed to it.
-            var hub = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "AshHarmony");
-            var harmonyType = hub?.GetType("HarmonyLib.Harmony", false);
-            var methodType = hub?.GetType("HarmonyLib.HarmonyMethod", false);
+            var harmonyAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "AshHarmony");
+            var harmonyType = harmonyAssembly?.GetType("HarmonyLib.Harmony", false);
+            var methodType = harmonyAssembly?.GetType("HarmonyLib.HarmonyMethod", false);
             // No loader copy, or the loader's Harmony is this mod's own one.
             if (harmonyType == null || methodType == null || harmonyType == typeof(Harmony)) return null;
             // The Patch overload taking the original method, then the patch methods.
@@ -111,14 +111,14 @@ internal sealed class LoaderCopy
         var own = typeof(Harmony).Assembly;
         // Walks arrays, pointers and generic arguments, so a List<HarmonyMethod> or Harmony[]
         // parameter also counts.
-        bool Type(Type t)
+        bool Mentions(Type t)
         {
             if (t == null) return false;
-            if (t.HasElementType) return Type(t.GetElementType());
-            if (t.IsGenericType && t.GetGenericArguments().Any(Type)) return true;
+            if (t.HasElementType) return Mentions(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericArguments().Any(Mentions)) return true;
             return t.Assembly == own;
         }
-        return Type(m.ReturnType) || m.GetParameters().Any(p => Type(p.ParameterType));
+        return Mentions(m.ReturnType) || m.GetParameters().Any(p => Mentions(p.ParameterType));
     }
 }
 

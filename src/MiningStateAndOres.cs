@@ -383,7 +383,7 @@ namespace AshMining
 
             // The untyped generic veins map to the first ore in All (Iron), so TryGet reports them
             // as Iron with their grade.
-            Ore junk = All[0];
+            Ore first = All[0];
             foreach ((string name, string grade) in new[]
                      {
                          ("AshOreVeinLean", "lean"),
@@ -393,7 +393,7 @@ namespace AshMining
             {
                 RockDec dec = Dec.Database<RockDec>.Get(name);
                 if (dec != null)
-                    _byDec[dec] = (junk, grade);
+                    _byDec[dec] = (first, grade);
             }
         }
 

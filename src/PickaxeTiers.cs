@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using RenriMex;
 using RenriMex.NativeKit;
 using Ascent.AI;
 using Ascent.Entities;
@@ -116,7 +115,7 @@ namespace AshMining
 
         internal static bool AnyWaitingForOre() => ResearchSamples.Held();
 
-        private static string A(int tier) => Names[tier] is "iron" or "ashsteel" ? "an" : "a";
+        private static string Article(int tier) => Names[tier] is "iron" or "ashsteel" ? "an" : "a";
 
         private static DisplayToolDec Tool(int tier)
         {
@@ -129,19 +128,19 @@ namespace AshMining
                 _tools = new DisplayToolDec[Names.Length];
                 for (int t = 1; t < Names.Length; t++)
                 {
-                    string road = $"res://renrimex.mining/Tools/Pickaxe_{Names[t]}.png";
-                    Texture2D look = ResourceLoader.Load<Texture2D>(road, null, ResourceLoader.CacheMode.Reuse);
-                    if (look == null || stone.Material is not StandardMaterial3D back)
+                    string path = $"res://renrimex.mining/Tools/Pickaxe_{Names[t]}.png";
+                    Texture2D texture = ResourceLoader.Load<Texture2D>(path, null, ResourceLoader.CacheMode.Reuse);
+                    if (texture == null || stone.Material is not StandardMaterial3D stoneMaterial)
                     {
-                        MiningMod.Log($"[pickaxe] {road} not served: the {Names[t]} pickaxe looks like stone");
+                        MiningMod.Log($"[pickaxe] {path} not served: the {Names[t]} pickaxe looks like stone");
                         _tools[t] = stone;
                         continue;
                     }
                     // The stone material is duplicated so that changing its texture does not
                     // affect the stone pickaxe.
-                    StandardMaterial3D look3 = (StandardMaterial3D)back.Duplicate(false);
-                    look3.AlbedoTexture = look;
-                    _tools[t] = new DisplayToolDec { MeshPath = stone.MeshPath, Mesh = stone.Mesh, Material = look3 };
+                    StandardMaterial3D tinted = (StandardMaterial3D)stoneMaterial.Duplicate(false);
+                    tinted.AlbedoTexture = texture;
+                    _tools[t] = new DisplayToolDec { MeshPath = stone.MeshPath, Mesh = stone.Mesh, Material = tinted };
                 }
             }
             return _tools[tier];
@@ -366,10 +365,10 @@ namespace AshMining
                     // `?` if the research is missing rather than NullReferenceException
                     string name = PickaxeTiers.ResearchOf(tier)?.Label ?? "?";
                     Ascent.UI.WidgetMaker.MakeText("AshPickaxeNeeds",
-                        $"Needs {PickaxeTiers.A(tier)} {PickaxeTiers.Names[tier]} pickaxe " +
+                        $"Needs {PickaxeTiers.Article(tier)} {PickaxeTiers.Names[tier]} pickaxe " +
                         $"({name} research, Mining {PickaxeTiers.MinSkill[tier]}+)", parent);
                     // tier is at least 1 at this point, so tier - 1 is a valid index.
-                    Ascent.UI.WidgetMaker.MakeText("AshPickaxeSlow", $"Slow with {PickaxeTiers.A(tier - 1)} {PickaxeTiers.Names[tier - 1]} pickaxe", parent);
+                    Ascent.UI.WidgetMaker.MakeText("AshPickaxeSlow", $"Slow with {PickaxeTiers.Article(tier - 1)} {PickaxeTiers.Names[tier - 1]} pickaxe", parent);
                     int best = PickaxeTiers.BestTier(World.Active?.HomeMap);
                     Ascent.UI.WidgetMaker.MakeText("AshPickaxeUs",
                         best >= tier ? "Your best miner digs it at full speed"
