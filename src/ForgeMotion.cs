@@ -6,10 +6,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Ascent.Engine;
 using Ascent.Entities;
-using Ascent.Maps;
 using Ascent.Worlds;
 using RenriMex.NativeKit;
-using Dec;
 using Godot;
 
 namespace AshMining;

@@ -2,9 +2,7 @@ using System;
 using Godot;
 using Ascent.AI;
 using Ascent.Audio;
-using Ascent.Entities;
 using RenriMex.NativeKit;
-using HarmonyLib;
 using System.Collections.Generic;
 
 namespace AshMining

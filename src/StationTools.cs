@@ -1,5 +1,4 @@
 using System;
-using HarmonyLib;
 using Ascent.AI;
 using Ascent.Entities;
 using Dec;
