@@ -386,7 +386,7 @@ namespace AshMining
         /// Found through reflection, so if the property or its setter is missing, every call
         /// through the ?. is skipped and the task keeps its interruptibility.
         /// </summary>
-        private static readonly System.Reflection.MethodInfo SetInterruptible = typeof(Task).GetProperty("IsInterruptible", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetSetMethod(true);
+        private static readonly MethodInfo SetInterruptible = typeof(Task).GetProperty("IsInterruptible", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetSetMethod(true);
         private static readonly Vector2 Lip = new Vector2(2.2f, -0.66f);
         private static readonly Vector2 AtDoor = new Vector2(0.61f, -0.85f);
 
@@ -403,8 +403,8 @@ namespace AshMining
             /// Unlike SetInterruptible, these two are not null-checked. A missing property makes
             /// the type's initialiser throw the first time DeckWalk is used.
             /// </summary>
-            private static readonly System.Reflection.MethodInfo SetSpeed = typeof(ToilMove).GetProperty("SpeedFactor").GetSetMethod(true);
-            private static readonly System.Reflection.MethodInfo SetDirection = typeof(ToilMove).GetProperty("MovementDirection").GetSetMethod(true);
+            private static readonly MethodInfo SetSpeed = typeof(ToilMove).GetProperty("SpeedFactor").GetSetMethod(true);
+            private static readonly MethodInfo SetDirection = typeof(ToilMove).GetProperty("MovementDirection").GetSetMethod(true);
             private readonly Task _task;
             private readonly Vector3 _gate;
             private readonly Vector3[] _points;
@@ -520,7 +520,7 @@ namespace AshMining
             {
                 try
                 {
-                    Agent agent = AgentOf((Toil)__instance);
+                    Agent agent = AgentOf(__instance);
                     if (___station?.Dec?.DecName != "RenriMexStation" || !IsOnDeck(agent))
                     {
                         return;
