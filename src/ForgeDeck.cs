@@ -202,7 +202,7 @@ namespace AshMining
                     // The task is made uninterruptible from here, before the walk. Only the
                     // leaving DeckWalk sets it back.
                     SetInterruptible?.Invoke(task, new object[] { false });
-                    ForgeMotion.SetIngot(station, 1);
+                    ForgeMotion.SetIngot(station, ForgeMotion.IngotWaits);
 
                     Vector3 stand = At(mid, ax, az, AtHammer);
                     Vector3 round = At(mid, ax, az, Round);
@@ -338,7 +338,7 @@ namespace AshMining
                     MiningMod.Log("forge ingot: " + e.Message);
                 }
                 // The station's ingot state is reset to 0 even when the spawn threw.
-                ForgeMotion.SetIngot(Station, 0);
+                ForgeMotion.SetIngot(Station, ForgeMotion.NoIngot);
             }
         }
 
@@ -614,7 +614,7 @@ namespace AshMining
                 if (!_taken && Progress >= TongsFrom)
                 {
                     _taken = true;
-                    ForgeMotion.SetIngot(_pending.Station, 2);
+                    ForgeMotion.SetIngot(_pending.Station, ForgeMotion.IngotTaken);
                 }
                 // The ingot is shown in the tongs only between lift and set-down, so it is never
                 // seen both in the tongs and beside the furnace.
@@ -622,7 +622,7 @@ namespace AshMining
                 if (!_set && Progress >= TongsUntil)
                 {
                     _set = true;
-                    ForgeMotion.SetIngot(_pending.Station, 3);
+                    ForgeMotion.SetIngot(_pending.Station, ForgeMotion.IngotOnPallet);
                 }
                 return Progress >= 1f;
             }
