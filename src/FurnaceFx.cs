@@ -138,10 +138,10 @@ namespace AshMining
                             // to show: a furnace nobody has worked at yet
                             // is simply dark.
                             if (!cooling) continue;
-                            var made = f.Owner.WorldTransform;
-                            f.Smoke = ForgeFx.Stand(f.Map, "smoke", made * Chimney, 1f);
-                            f.HeatL = ForgeFx.Stand(f.Map, "heat", made * HearthL, 0.7f);
-                            f.HeatR = ForgeFx.Stand(f.Map, "heat", made * HearthR, 0.7f);
+                            var at = f.Owner.WorldTransform;
+                            f.Smoke = ForgeFx.Stand(f.Map, "smoke", at * Chimney, 1f);
+                            f.HeatL = ForgeFx.Stand(f.Map, "heat", at * HearthL, 0.7f);
+                            f.HeatR = ForgeFx.Stand(f.Map, "heat", at * HearthR, 0.7f);
                             f.Made = true;
                         }
 
