@@ -118,8 +118,7 @@ namespace AshMining
                 // OnlyWhereSet stations keep the load clip the game gives them; only their timing
                 // and release points from Loads apply.
                 if (l == null || l.OnlyWhereSet) return;
-                var key = station.Dec.DecName + LoadSuffix;
-                var d = Database<ActionAnimType>.Get(key);
+                var d = Database<ActionAnimType>.Get(station.Dec.DecName + LoadSuffix);
                 // If no such clip exists, the game's own clip stays.
                 if (d != null) __instance.AnimType = d;
             }
