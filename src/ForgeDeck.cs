@@ -5,9 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using RenriMex.NativeKit;
-using Ascent;
 using Ascent.AI;
-using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;
 using Dec;
@@ -204,7 +202,7 @@ namespace AshMining
                     // The task is made uninterruptible from here, before the walk. Only the
                     // leaving DeckWalk sets it back.
                     SetInterruptible?.Invoke(task, new object[] { false });
-                    ForgeMotion.SetIngot(station, 1);
+                    ForgeMotion.SetIngot(station, ForgeMotion.IngotWaits);
 
                     Vector3 stand = At(mid, ax, az, AtHammer);
                     Vector3 round = At(mid, ax, az, Round);
@@ -340,7 +338,7 @@ namespace AshMining
                     MiningMod.Log("forge ingot: " + e.Message);
                 }
                 // The station's ingot state is reset to 0 even when the spawn threw.
-                ForgeMotion.SetIngot(Station, 0);
+                ForgeMotion.SetIngot(Station, ForgeMotion.NoIngot);
             }
         }
 
@@ -388,7 +386,7 @@ namespace AshMining
         /// Found through reflection, so if the property or its setter is missing, every call
         /// through the ?. is skipped and the task keeps its interruptibility.
         /// </summary>
-        private static readonly System.Reflection.MethodInfo SetInterruptible = typeof(Task).GetProperty("IsInterruptible", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetSetMethod(true);
+        private static readonly MethodInfo SetInterruptible = typeof(Task).GetProperty("IsInterruptible", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetSetMethod(true);
         private static readonly Vector2 Lip = new Vector2(2.2f, -0.66f);
         private static readonly Vector2 AtDoor = new Vector2(0.61f, -0.85f);
 
@@ -405,8 +403,8 @@ namespace AshMining
             /// Unlike SetInterruptible, these two are not null-checked. A missing property makes
             /// the type's initialiser throw the first time DeckWalk is used.
             /// </summary>
-            private static readonly System.Reflection.MethodInfo SetSpeed = typeof(ToilMove).GetProperty("SpeedFactor").GetSetMethod(true);
-            private static readonly System.Reflection.MethodInfo SetDirection = typeof(ToilMove).GetProperty("MovementDirection").GetSetMethod(true);
+            private static readonly MethodInfo SetSpeed = typeof(ToilMove).GetProperty("SpeedFactor").GetSetMethod(true);
+            private static readonly MethodInfo SetDirection = typeof(ToilMove).GetProperty("MovementDirection").GetSetMethod(true);
             private readonly Task _task;
             private readonly Vector3 _gate;
             private readonly Vector3[] _points;
@@ -522,7 +520,7 @@ namespace AshMining
             {
                 try
                 {
-                    Agent agent = AgentOf((Toil)__instance);
+                    Agent agent = AgentOf(__instance);
                     if (___station?.Dec?.DecName != "RenriMexStation" || !IsOnDeck(agent))
                     {
                         return;
@@ -616,7 +614,7 @@ namespace AshMining
                 if (!_taken && Progress >= TongsFrom)
                 {
                     _taken = true;
-                    ForgeMotion.SetIngot(_pending.Station, 2);
+                    ForgeMotion.SetIngot(_pending.Station, ForgeMotion.IngotTaken);
                 }
                 // The ingot is shown in the tongs only between lift and set-down, so it is never
                 // seen both in the tongs and beside the furnace.
@@ -624,7 +622,7 @@ namespace AshMining
                 if (!_set && Progress >= TongsUntil)
                 {
                     _set = true;
-                    ForgeMotion.SetIngot(_pending.Station, 3);
+                    ForgeMotion.SetIngot(_pending.Station, ForgeMotion.IngotOnPallet);
                 }
                 return Progress >= 1f;
             }
