@@ -242,7 +242,7 @@ internal static class OreWorldgen
             int total = 0;
             // Yield per cell is the sum of every positive harvest amount over all MineableProps;
             // any failure while reading counts as no yield.
-            foreach (MineableProps props in ((IEnumerable)dec.Components).OfType<MineableProps>())
+            foreach (MineableProps props in dec.Components.OfType<MineableProps>())
             {
                 if (props?.Harvest == null)
                     continue;
