@@ -873,8 +873,7 @@ internal static class OreWorldgen
                 long key = TileKey(x, z);
                 if (_thingTiles.Contains(key))
                     continue;
-                bool reserved = _reservedTiles.Contains(key);
-                if (occ[z, x] && !reserved)
+                if (occ[z, x] && !_reservedTiles.Contains(key))
                     continue;
                 if (road != null && road[z, x])
                     continue;
