@@ -242,7 +242,7 @@ internal static class OreWorldgen
             int total = 0;
             // Yield per cell is the sum of every positive harvest amount over all MineableProps;
             // any failure while reading counts as no yield.
-            foreach (MineableProps props in ((IEnumerable)dec.Components).OfType<MineableProps>())
+            foreach (MineableProps props in dec.Components.OfType<MineableProps>())
             {
                 if (props?.Harvest == null)
                     continue;
@@ -873,8 +873,7 @@ internal static class OreWorldgen
                 long key = TileKey(x, z);
                 if (_thingTiles.Contains(key))
                     continue;
-                bool reserved = _reservedTiles.Contains(key);
-                if (occ[z, x] && !reserved)
+                if (occ[z, x] && !_reservedTiles.Contains(key))
                     continue;
                 if (road != null && road[z, x])
                     continue;
