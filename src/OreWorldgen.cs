@@ -433,14 +433,14 @@ internal static class OreWorldgen
             }
 
             List<string> placed = new List<string>();
-            List<string> short_ = new List<string>();
+            List<string> shortOres = new List<string>();
             foreach (OreTable.Ore ore in OreTable.All)
             {
                 if (ore.RichOnly)
                     continue;
                 if (OreTable.Vein(ore.Name, "common") == null)
                 {
-                    short_.Add(ore.Name + " (no vein dec)");
+                    shortOres.Add(ore.Name + " (no vein dec)");
                     continue;
                 }
                 HashSet<Seam> tried = new HashSet<Seam>();
@@ -453,18 +453,18 @@ internal static class OreWorldgen
                     {
                         // No source was left, so the ore is reported short with the yield it
                         // reached.
-                        short_.Add($"{ore.Name} ({OreYield(ore.Name)} ore)");
+                        shortOres.Add($"{ore.Name} ({OreYield(ore.Name)} ore)");
                         break;
                     }
                     placed.Add(ore.Name + " ← " + what);
                 }
             }
 
-            _everyOre = placed.Count == 0 && short_.Count == 0
+            _everyOre = placed.Count == 0 && shortOres.Count == 0
                 ? $"all rolled (≥{GuaranteedOre} ore each)"
                 : string.Join("; ", placed)
-                  + (short_.Count > 0
-                      ? (placed.Count > 0 ? "; " : "") + "COULD NOT place enough " + string.Join(", ", short_)
+                  + (shortOres.Count > 0
+                      ? (placed.Count > 0 ? "; " : "") + "COULD NOT place enough " + string.Join(", ", shortOres)
                       : "");
         }
         catch (Exception e)
