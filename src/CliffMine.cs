@@ -56,10 +56,10 @@ internal static class CliffMine
             host.AddDevCommand("Deep Veins", "Cliff: Veins glow less", () => Step(ref _glow, Glows, -1, "glow", "glow"));
             host.AddDevCommand("Deep Veins", "Cliff: Veins bevel more", () => Step(ref _bevel, Bevels, +1, "bevel", "bevel"));
             host.AddDevCommand("Deep Veins", "Cliff: Veins bevel less", () => Step(ref _bevel, Bevels, -1, "bevel", "bevel"));
-            host.AddDevCommand("Deep Veins", "Cliff: Veins sharp on/off", () => { _sharp = !_sharp; Each(m => m.SetShaderParameter("sharp", _sharp)); W("veins sharp " + _sharp); });
-            host.AddDevCommand("Deep Veins", "Cliff: Veins shine on/off", () => { _shine = !_shine; Each(m => m.SetShaderParameter("shine", _shine ? 1f : 0f)); W("veins shine " + _shine); });
+            host.AddDevCommand("Deep Veins", "Cliff: Veins sharp on/off", () => { _sharp = !_sharp; Each(m => m.SetShaderParameter("sharp", _sharp)); Log("veins sharp " + _sharp); });
+            host.AddDevCommand("Deep Veins", "Cliff: Veins shine on/off", () => { _shine = !_shine; Each(m => m.SetShaderParameter("shine", _shine ? 1f : 0f)); Log("veins shine " + _shine); });
         }
-        W("ready");
+        Log("ready");
     }
 
     // ---------------------------------------------------------------------
@@ -69,7 +69,7 @@ internal static class CliffMine
     private static void CaveTick()
     {
         try { CaveIns.Tick(World.Active?.ActiveMap); }
-        catch (System.Exception x) { W($"⚠ cave-ins: {x.Message}"); }
+        catch (System.Exception x) { Log($"⚠ cave-ins: {x.Message}"); }
     }
 
     // ---------------------------------------------------------------------
@@ -93,13 +93,13 @@ internal static class CliffMine
         int grade = code % 3;
         // Each ore code has its own bag sized by grade. Lean wins once in 3, common once in 2, and
         // rich every time, because a bag of 1 always holds the win.
-        if (!Draw(IronBags[code], IronEvery[grade])) return;
+        if (!Draw(OreBags[code], OreEvery[grade])) return;
         // The tier is clamped to the last DropScale entry, so tiers above 4 all use 0.35. A
         // negative tier would throw.
         float scale = DropScale[System.Math.Min(DropScale.Length - 1, PickaxeTiers.TierOfOre(ore.Name))];
         // Worked example: a rich roll of 40 at tier 3 gives 40 × 0.5 = 20. Max(1, …) keeps a
         // winning draw from ever dropping an empty stack, even at the smallest scale.
-        Drop(at, ore.Item, System.Math.Max(1, (int)System.Math.Round((double)(Roll(IronRoll[grade]) * scale))));
+        Drop(at, ore.Item, System.Math.Max(1, (int)System.Math.Round((double)(Roll(OreRoll[grade]) * scale))));
     }
 
     /// <summary>
@@ -219,7 +219,7 @@ internal static class CliffMine
         i = System.Math.Clamp(i + by, 0, steps.Length - 1);
         float v = steps[i];
         Each(m => m.SetShaderParameter(param, v));
-        W($"veins {what}: {v}");
+        Log($"veins {what}: {v}");
     }
 
     private static void VeinSize(int step)
@@ -227,7 +227,7 @@ internal static class CliffMine
         _size = System.Math.Clamp(_size + step, 0, Sizes.Length - 1);
         Each(m => m.SetShaderParameter("vein_tile", Sizes[_size]));
         // 8 m is the shader's default tile. Sizes[2] = 8 gives "1x"; 16 m would give "2x".
-        W($"veins: one tile = {Sizes[_size]} m ({Sizes[_size] / 8f:0.##}x the painted size)");
+        Log($"veins: one tile = {Sizes[_size]} m ({Sizes[_size] / 8f:0.##}x the painted size)");
     }
 
     private static void SeamNearUs()
@@ -237,7 +237,7 @@ internal static class CliffMine
         var colonists = map?.GetSpawnedEntities<Human>().Where(h => h.Faction != null && h.Faction.IsPlayer && !h.IsDeadOrDowned).ToList();
         if (colonists == null || colonists.Count == 0)
         {
-            W("seam: no colonists");
+            Log("seam: no colonists");
             return;
         }
         // The middle point is averaged on the ground plane only; height is ignored for the
@@ -249,7 +249,7 @@ internal static class CliffMine
             .FirstOrDefault();
         if (nearest == null)
         {
-            W("seam: no cliff on this map");
+            Log("seam: no cliff on this map");
             return;
         }
         Vector3I at = Tile(nearest);
@@ -511,7 +511,7 @@ void fragment() {
 
     private static int _faceAt;
 
-    internal static void W(string s)
+    internal static void Log(string s)
     {
         // Lab runs also append to a temp log. A failed write is ignored so logging never stops a
         // tick.
@@ -555,7 +555,7 @@ void fragment() {
         int was = stone.MaxStackCount;
         stone.MaxStackCount = StoneStack;
         _patched = true;
-        W($"cliff blocks mineable: 60 s, stone by lottery ({StoneRoll.Lo}-{StoneRoll.Hi} in every {LotteryEvery}); StoneBlocks stack {was} -> {StoneStack}");
+        Log($"cliff blocks mineable: 60 s, stone by lottery ({StoneRoll.Lo}-{StoneRoll.Hi} in every {LotteryEvery}); StoneBlocks stack {was} -> {StoneStack}");
     }
 
     private static void SeamsTick()
@@ -570,9 +570,9 @@ void fragment() {
             // than as soon as it loads.
             if (!map.GetSpawnedEntities<Human>().Any()) return;
             Lay(map);
-            W("seams laid: " + SeamReport(map));
+            Log("seams laid: " + SeamReport(map));
         }
-        catch (System.Exception x) { W("⚠ seams: " + x.Message); }
+        catch (System.Exception x) { Log("⚠ seams: " + x.Message); }
     }
 
     /// <summary>
@@ -756,7 +756,7 @@ void fragment() {
         var faces = Faces(map);
         if (faces.Count == 0)
         {
-            W("face: no seam shows on a face on this map");
+            Log("face: no seam shows on a face on this map");
             return;
         }
         // _faceAt steps through the list on each call, wrapping. The list is rebuilt every time,
@@ -764,7 +764,7 @@ void fragment() {
         Entity face = faces[_faceAt++ % faces.Count];
         // The yaw turns 90° per call so successive faces are seen from different sides.
         CameraManager.OverridePositionAndRotation(face.PositionWorld, new Vector3(0f, 35f + 90f * (_faceAt % 4), 0f), 0.32f, true);
-        W($"face: {GradeOf(face)} {OreOf(face)!.Name} at {Tile(face)} ({faces.Count} on a face)");
+        Log($"face: {GradeOf(face)} {OreOf(face)!.Name} at {Tile(face)} ({faces.Count} on a face)");
     }
 
     private static void DevDigFaces()
@@ -772,7 +772,7 @@ void fragment() {
         Map? map = World.Active?.ActiveMap;
         if (map == null) return;
         var faces = Faces(map).Take(6).ToList();
-        W("dig: " + string.Join(", ", faces.Select(e => $"{GradeOf(e)} {OreOf(e)!.Name} {Tile(e)}")));
+        Log("dig: " + string.Join(", ", faces.Select(e => $"{GradeOf(e)} {OreOf(e)!.Name} {Tile(e)}")));
         CliffPick.MineNow(faces);
     }
 
@@ -831,15 +831,15 @@ void fragment() {
                 if (args.Length == 0) continue;
                 if (map == null)
                 {
-                    W("no map: " + line);
+                    Log("no map: " + line);
                     continue;
                 }
                 // Each line is isolated. One bad command is logged and the rest still run.
                 try { Run(map, args); }
-                catch (System.Exception x) { W(line + " → " + x); }
+                catch (System.Exception x) { Log(line + " → " + x); }
             }
         }
-        catch (System.Exception x) { W("poll: " + x.Message); }
+        catch (System.Exception x) { Log("poll: " + x.Message); }
     }
 
     /// <summary>
@@ -863,7 +863,7 @@ void fragment() {
                 var tiles = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).Select(e => Tile(e))
                     .Where(p => p.X >= x0 && p.X < x1 && p.Z >= z0 && p.Z < z1)
                     .Select(p => (p.X, p.Z)).Distinct().OrderBy(p => p.Z).ThenBy(p => p.X).ToList();
-                W($"cols {x0},{z0} {Num(3)}x{Num(4)}: {tiles.Count} tiles — " + string.Join(" | ", tiles.Select(p => Column(map, p.X, p.Z))));
+                Log($"cols {x0},{z0} {Num(3)}x{Num(4)}: {tiles.Count} tiles — " + string.Join(" | ", tiles.Select(p => Column(map, p.X, p.Z))));
                 return;
             }
             case "col":
@@ -876,7 +876,7 @@ void fragment() {
                     if (tile == null || (tile.CurrentTerrain == null && !tile.EntitiesOnTile.Any())) continue;
                     lines.Add($"y{y} terrain {tile.CurrentTerrain?.DecName ?? "-"} [{string.Join(",", tile.EntitiesOnTile.Select(e => e.Dec.DecName + (e.Order != null ? "(" + e.Order.DecName + ")" : "")))}]");
                 }
-                W($"col {x},{z} ground {map.GetTerrainHeightAtPosition(x, z)}: " + string.Join("; ", lines));
+                Log($"col {x},{z} ground {map.GetTerrainHeightAtPosition(x, z)}: " + string.Join("; ", lines));
                 return;
             }
             case "dig":
@@ -884,12 +884,12 @@ void fragment() {
                 Entity? block = CliffsAt(map, Num(1), Num(2), Num(3)).FirstOrDefault();
                 if (block == null)
                 {
-                    W($"dig {Num(1)},{Num(2)},{Num(3)}: no cliff block there");
+                    Log($"dig {Num(1)},{Num(2)},{Num(3)}: no cliff block there");
                     return;
                 }
                 block.Order = OrderDecOf.Mine;
                 Watched[block] = Tile(block);
-                W($"dig {Num(1)},{Num(2)},{Num(3)}: ordered, order now {block.Order?.DecName ?? "NONE (refused)"}, mineable {block.HasComponent<MineableComp>()}");
+                Log($"dig {Num(1)},{Num(2)},{Num(3)}: ordered, order now {block.Order?.DecName ?? "NONE (refused)"}, mineable {block.HasComponent<MineableComp>()}");
                 return;
             }
             case "near":
@@ -897,7 +897,7 @@ void fragment() {
                 var colonists = map.GetSpawnedEntities<Human>().Where(h => h.Faction != null && h.Faction.IsPlayer && !h.IsDeadOrDowned).ToList();
                 if (colonists.Count == 0)
                 {
-                    W("near: no colonists");
+                    Log("near: no colonists");
                     return;
                 }
                 float ax = colonists.Average(h => h.PositionWorld.X);
@@ -907,7 +907,7 @@ void fragment() {
                 var tiles = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).Select(e => Tile(e))
                     .Where(p => System.Math.Abs(p.X - mid.X) <= r && System.Math.Abs(p.Z - mid.Z) <= r)
                     .Select(p => (p.X, p.Z)).Distinct().OrderBy(p => p.Z).ThenBy(p => p.X).ToList();
-                W($"near: colonists {string.Join(" ", colonists.Select(h => h.ShortNameOrLabel + "@" + Tile(h).X + "," + Tile(h).Y + "," + Tile(h).Z))}; middle {mid.X},{mid.Z}; map {map.Data.Bounds}; {tiles.Count} cliff tiles within {r} — "
+                Log($"near: colonists {string.Join(" ", colonists.Select(h => h.ShortNameOrLabel + "@" + Tile(h).X + "," + Tile(h).Y + "," + Tile(h).Z))}; middle {mid.X},{mid.Z}; map {map.Data.Bounds}; {tiles.Count} cliff tiles within {r} — "
                     + string.Join(" | ", tiles.Select(p => Column(map, p.X, p.Z))));
                 return;
             }
@@ -923,7 +923,7 @@ void fragment() {
                         offer = task.TaskWorker.TryGetTaskFor(h, out var found) ? found.GetType().Name + " " + found.InfoReadoutString : "none";
                     }
                     catch (System.Exception x) { offer = "threw " + x.Message; }
-                    W($"why {h.ShortNameOrLabel}@{Tile(h)}: mining priority {h.Priorities.GetPriorityFor(task.Category)}, now {h.ActiveTask?.GetType().Name}; reach next to: "
+                    Log($"why {h.ShortNameOrLabel}@{Tile(h)}: mining priority {h.Priorities.GetPriorityFor(task.Category)}, now {h.ActiveTask?.GetType().Name}; reach next to: "
                         + string.Join(" ", watched.Select(e => $"{Watched[e]}={h.PathFinder.IsPathReachable(e.PositionWorld, Ascent.Maps.Pathfinder.PathEndBehavior.Adjacent)}"))
                         + "; worker offers " + offer);
                 }
@@ -933,7 +933,7 @@ void fragment() {
             {
                 // "reveal off" turns fog on. Any other argument or none turns it off.
                 map.FogOfWar.IsEnabled = args.Length > 1 && args[1] == "off";
-                W("reveal: fog of war " + (map.FogOfWar.IsEnabled ? "on" : "off"));
+                Log("reveal: fog of war " + (map.FogOfWar.IsEnabled ? "on" : "off"));
                 return;
             }
             case "seam":
@@ -965,9 +965,9 @@ void fragment() {
                     // 0 to 2.
                     Mark(e, grade);
                 }
-                W($"seam grades: lean {counts[0]}, common {counts[1]}, rich {counts[2]}");
+                Log($"seam grades: lean {counts[0]}, common {counts[1]}, rich {counts[2]}");
                 var faces = blocks.Select(e => Tile(e)).Where(p => Exposed(map, p)).OrderBy(p => p.Y).ThenBy(p => p.Z).ToList();
-                W($"seam {cx},{cz} r{r} (map seed {map.Data.Seed}): {blocks.Count} iron blocks, by level "
+                Log($"seam {cx},{cz} r{r} (map seed {map.Data.Seed}): {blocks.Count} iron blocks, by level "
                     + string.Join(" ", blocks.GroupBy(e => Tile(e).Y).OrderBy(g => g.Key).Select(g => $"y{g.Key}={g.Count()}"))
                     + $"; on a face {faces.Count}: " + string.Join(" ", faces.Select(p => $"{p.X},{p.Y},{p.Z}")));
                 return;
@@ -979,7 +979,7 @@ void fragment() {
                 int high = args.Length > 4 ? Num(4) : 2;
                 if (Cliff == null)
                 {
-                    W("mininglab: no Cliff dec");
+                    Log("mininglab: no Cliff dec");
                     return;
                 }
                 var cleared = map.GetSpawnedEntities<Entity>()
@@ -1012,7 +1012,7 @@ void fragment() {
                         Mark(block, grade);
                     }
                 }
-                W($"mininglab {x0},{z0}: cleared {cleared.Count} (trees, rocks, cliffs), raised {raised} cliff blocks ({n} long, {high} high) — lean {counts[0]}, common {counts[1]}, rich {counts[2]}, faces open on both long sides (z {z0 - 1} and {z0 + 1})");
+                Log($"mininglab {x0},{z0}: cleared {cleared.Count} (trees, rocks, cliffs), raised {raised} cliff blocks ({n} long, {high} high) — lean {counts[0]}, common {counts[1]}, rich {counts[2]}, faces open on both long sides (z {z0 - 1} and {z0 + 1})");
                 return;
             }
             case "orelook":
@@ -1024,24 +1024,24 @@ void fragment() {
                     && RenderNode.GetValue(renderer) is Node3D node
                     && node.GetChild<MeshInstance3D>(0).GetSurfaceOverrideMaterial(0) == OreMats[code]);
                 int props = standing.Count(e => e.TryGetComponent<MineableComp>(out MineableComp comp) && OreMines.Contains(comp.MineableProps));
-                W($"orelook: {wearing}/{standing.Count} standing iron blocks wear their grade's material; put back after a rebuild {Reapplied} times; mined {Ore.Count - standing.Count}; ore mined props {props}/{standing.Count}");
+                Log($"orelook: {wearing}/{standing.Count} standing iron blocks wear their grade's material; put back after a rebuild {Reapplied} times; mined {Ore.Count - standing.Count}; ore mined props {props}/{standing.Count}");
                 return;
             }
             case "ore":
             {
-                W($"ore {Num(1)},{Num(2)},{Num(3)}: " + (CliffsAt(map, Num(1), Num(2), Num(3)).Any(Ore.Contains) ? "iron" : "plain"));
+                Log($"ore {Num(1)},{Num(2)},{Num(3)}: " + (CliffsAt(map, Num(1), Num(2), Num(3)).Any(Ore.Contains) ? "iron" : "plain"));
                 return;
             }
             case "rock":
             {
                 if (Database<RockDec>.Get(args[1])?.MakeEntity() is not StaticEntity rock)
                 {
-                    W("rock: no rock " + args[1]);
+                    Log("rock: no rock " + args[1]);
                     return;
                 }
                 int x = Num(2), z = Num(3);
                 rock.Spawn(map, new Vector3I(x, map.GetTerrainHeightAtPosition(x, z), z).ToWorldSpace(), Vector3.Zero, true);
-                W($"rock {args[1]} at {x},{z}");
+                Log($"rock {args[1]} at {x},{z}");
                 return;
             }
             case "skill":
@@ -1049,7 +1049,7 @@ void fragment() {
                 foreach (Human h in map.GetSpawnedEntities<Human>().Where(c => (c.Faction?.IsPlayer ?? false) && (args.Length < 3 || c.ShortNameOrLabel.StartsWith(args[2]))))
                 {
                     h.Skills.SetLevel(SkillDecOf.Mining, Num(1));
-                    W($"skill: {h.ShortNameOrLabel} Mining {h.Skills.GetLevel(SkillDecOf.Mining)}");
+                    Log($"skill: {h.ShortNameOrLabel} Mining {h.Skills.GetLevel(SkillDecOf.Mining)}");
                 }
                 break;
             }
@@ -1059,13 +1059,13 @@ void fragment() {
                 var research = World.Active.ResearchManager;
                 if (goal == null)
                 {
-                    W("rgoal: no research " + args[1]);
+                    Log("rgoal: no research " + args[1]);
                     return;
                 }
                 if (research.ResearchGoal != goal && !research.IsTechUnlocked(goal)) research.SetGoal(goal);
                 research.AddProgress(float.Parse(args[2], CultureInfo.InvariantCulture));
                 var status = research.GetOrInitResearchStatus()[goal];
-                W($"rgoal {args[1]}: active {research.ActiveResearch?.DecName ?? "none"}, progress {status.Progress:0}/{goal.Cost}, done {status.Completed}");
+                Log($"rgoal {args[1]}: active {research.ActiveResearch?.DecName ?? "none"}, progress {status.Progress:0}/{goal.Cost}, done {status.Completed}");
                 return;
             }
             case "rdlg":
@@ -1083,7 +1083,7 @@ void fragment() {
                 }
                 if (dialog != null && item != null)
                     typeof(ResearchDialog).GetMethod("OnSelectResearch", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(dialog, new object[] { item });
-                W("rdlg " + args[1] + ": dialog " + (dialog != null ? "open" : "not found"));
+                Log("rdlg " + args[1] + ": dialog " + (dialog != null ? "open" : "not found"));
                 if (dialog == null) break;
                 var labels = new Stack<Node>();
                 labels.Push(dialog);
@@ -1091,7 +1091,7 @@ void fragment() {
                 {
                     Node node = labels.Pop();
                     if (node is Label label && !string.IsNullOrWhiteSpace(label.Text) && node.GetPath().ToString().Contains("DetailContainer"))
-                        W("  text: " + label.Text.Replace("\n", " | "));
+                        Log("  text: " + label.Text.Replace("\n", " | "));
                     foreach (Node child in node.GetChildren()) labels.Push(child);
                 }
                 return;
@@ -1101,11 +1101,11 @@ void fragment() {
                 Selection.Clear();
                 if (args.Length < 3)
                 {
-                    W("sel: cleared");
+                    Log("sel: cleared");
                     return;
                 }
                 Entity? target = map.GetSpawnedEntities<Entity>().FirstOrDefault(e => e.Dec is RockDec && Tile(e).X == Num(1) && Tile(e).Z == Num(2));
-                W($"sel {Num(1)},{Num(2)}: " + (target != null ? Selection.Select(target) + " " + target.Dec.DecName : "nothing"));
+                Log($"sel {Num(1)},{Num(2)}: " + (target != null ? Selection.Select(target) + " " + target.Dec.DecName : "nothing"));
                 return;
             }
             case "dlgdump":
@@ -1115,14 +1115,14 @@ void fragment() {
                     ?? (typeof(DialogMaker).GetField("DialogRootNode", Any)?.GetValue(null) as Node);
                 if (root == null)
                 {
-                    W("dlgdump: no dialog root");
+                    Log("dlgdump: no dialog root");
                     return;
                 }
                 var chain = new List<string>();
                 for (Node? node = root; node != null; node = node.GetParent())
                     chain.Add($"{node.Name}({node.GetType().Name},{Vis(node)})");
-                W("dlgdump root: " + string.Join(" < ", chain));
-                foreach (Node child in root.GetChildren()) W($"  child {child.Name} {Vis(child)}");
+                Log("dlgdump root: " + string.Join(" < ", chain));
+                foreach (Node child in root.GetChildren()) Log($"  child {child.Name} {Vis(child)}");
                 if (root.GetChildCount() <= 1) break;
                 var open = new Stack<Node>();
                 open.Push(root.GetChild(root.GetChildCount() - 1));
@@ -1130,7 +1130,7 @@ void fragment() {
                 {
                     Node node = open.Pop();
                     if (node is Label label && !string.IsNullOrWhiteSpace(label.Text))
-                        W("  text: " + label.Text.Replace("\n", " | "));
+                        Log("  text: " + label.Text.Replace("\n", " | "));
                     foreach (Node child in node.GetChildren()) open.Push(child);
                 }
                 return;
@@ -1155,7 +1155,7 @@ void fragment() {
                         }
                     }
                 }
-                W("nomenu: " + (menu == null ? "no menu" : hidden + " parts hidden"));
+                Log("nomenu: " + (menu == null ? "no menu" : hidden + " parts hidden"));
                 return;
             }
             case "hollow":
@@ -1176,7 +1176,7 @@ void fragment() {
                         }
                     }
                 }
-                W($"hollow {Num(1)},{Num(2)} {Num(3)}x{Num(4)} y{y}: {gone} blocks gone");
+                Log($"hollow {Num(1)},{Num(2)} {Num(3)}x{Num(4)} y{y}: {gone} blocks gone");
                 return;
             }
             case "beam":
@@ -1185,12 +1185,12 @@ void fragment() {
                 var dec = Database<EntityDec>.Get(name);
                 if (dec == null)
                 {
-                    W("beam: no " + name + " dec loaded");
+                    Log("beam: no " + name + " dec loaded");
                     return;
                 }
                 Entity beam = dec.MakeEntity();
                 beam.Spawn(map, new Vector3I(Num(1), Num(2), Num(3)).ToWorldSpace(), Vector3.Zero, false);
-                W($"beam {name} at {Num(1)},{Num(2)},{Num(3)}: spawned {beam.IsSpawned}");
+                Log($"beam {name} at {Num(1)},{Num(2)},{Num(3)}: spawned {beam.IsSpawned}");
                 return;
             }
             case "unbeam":
@@ -1198,12 +1198,12 @@ void fragment() {
                 var at = new Vector3I(Num(1), Num(2), Num(3));
                 var beams = map.GetSpawnedEntities<Entity>().Where(e => CaveIns.IsBeam(e.Dec) && e.PositionWorld.ToMapSpace() == at).ToList();
                 foreach (Entity e in beams) EntitySpawner.DestroyDeferred(e);
-                W($"unbeam {Num(1)},{Num(2)},{Num(3)}: {beams.Count} gone");
+                Log($"unbeam {Num(1)},{Num(2)},{Num(3)}: {beams.Count} gone");
                 return;
             }
             case "reach":
             {
-                W($"reach {Num(1)},{Num(2)},{Num(3)}: " + CaveIns.ReachEast(map, new Vector3I(Num(1), Num(2), Num(3))));
+                Log($"reach {Num(1)},{Num(2)},{Num(3)}: " + CaveIns.ReachEast(map, new Vector3I(Num(1), Num(2), Num(3))));
                 return;
             }
             case "walk":
@@ -1211,11 +1211,11 @@ void fragment() {
                 Human? h = map.GetSpawnedEntities<Human>().FirstOrDefault(p => string.Equals(p.ShortNameOrLabel, args[1], StringComparison.OrdinalIgnoreCase));
                 if (h == null)
                 {
-                    W("walk: no " + args[1]);
+                    Log("walk: no " + args[1]);
                     return;
                 }
                 h.Tasks.Enqueue(new TaskMove(h, new Vector3I(Num(2), Num(3), Num(4)).ToWorldSpace(), false, false), true);
-                W($"walk {args[1]} to {Num(2)},{Num(3)},{Num(4)}");
+                Log($"walk {args[1]} to {Num(2)},{Num(3)},{Num(4)}");
                 return;
             }
             case "hp":
@@ -1223,10 +1223,10 @@ void fragment() {
                 Human? h = map.GetSpawnedEntities<Human>().FirstOrDefault(p => string.Equals(p.ShortNameOrLabel, args[1], StringComparison.OrdinalIgnoreCase));
                 if (h == null)
                 {
-                    W("hp: no " + args[1]);
+                    Log("hp: no " + args[1]);
                     return;
                 }
-                W($"hp {args[1]} at {Tile(h)}: dead {h.Health?.IsDead}, health {h.Health?.CurrentHealth:0.00}"
+                Log($"hp {args[1]} at {Tile(h)}: dead {h.Health?.IsDead}, health {h.Health?.CurrentHealth:0.00}"
                     + (h.Health is ComplexHealthTracker tracker
                         ? $", {tracker.AllInjuries.Count()} injuries ({string.Join(", ", tracker.Injuries.Where(kv => kv.Value.Count > 0).Select(kv => kv.Key + " " + kv.Value.Count))}), bleeding {tracker.BleedRate:0.00}"
                         : ""));
@@ -1234,7 +1234,7 @@ void fragment() {
             }
             case "caves":
             {
-                W(CaveIns.Report(map));
+                Log(CaveIns.Report(map));
                 return;
             }
             case "cavein":
@@ -1254,11 +1254,11 @@ void fragment() {
                 Human? h = map.GetSpawnedEntities<Human>().FirstOrDefault(p => string.Equals(p.ShortNameOrLabel, args[1], StringComparison.OrdinalIgnoreCase));
                 if (h == null)
                 {
-                    W("put: no " + args[1]);
+                    Log("put: no " + args[1]);
                     return;
                 }
                 h.MoveTo(new Vector3I(Num(2), Num(3), Num(4)).ToWorldSpace());
-                W($"put {args[1]} at {Num(2)},{Num(3)},{Num(4)}: now {Tile(h)}");
+                Log($"put {args[1]} at {Num(2)},{Num(3)},{Num(4)}: now {Tile(h)}");
                 return;
             }
             case "trap":
@@ -1272,7 +1272,7 @@ void fragment() {
                     var at = new Vector3I(Num(i + 1), Num(i + 2), Num(i + 3));
                     if (h == null)
                     {
-                        W("trap: no " + args[i]);
+                        Log("trap: no " + args[i]);
                     }
                     else
                     {
@@ -1290,26 +1290,26 @@ void fragment() {
                 {
                     CaveIns.Force(map, trapped);
                 }
-                W($"trap {args[1]}: {trapped.Count} colonists under the rock");
+                Log($"trap {args[1]}: {trapped.Count} colonists under the rock");
                 return;
             }
             case "tile":
             {
                 var tile = map.GetTileAt(new Vector3I(Num(1), Num(2), Num(3)));
-                W($"tile {Num(1)},{Num(2)},{Num(3)}: " + string.Join(", ", tile?.EntitiesOnTile.Select(e => e.GetType().Name + ":" + e.ShortNameOrLabel) ?? Enumerable.Empty<string>()));
+                Log($"tile {Num(1)},{Num(2)},{Num(3)}: " + string.Join(", ", tile?.EntitiesOnTile.Select(e => e.GetType().Name + ":" + e.ShortNameOrLabel) ?? Enumerable.Empty<string>()));
                 return;
             }
             case "caverate":
             {
                 CaveIns.RateScale = double.Parse(args[1], CultureInfo.InvariantCulture);
-                W("caverate x" + CaveIns.RateScale);
+                Log("caverate x" + CaveIns.RateScale);
                 return;
             }
             case "tiers":
             {
                 Type? tiers = AppDomain.CurrentDomain.GetAssemblies().Select(x => x.GetType("AshMining.PickaxeTiers")).FirstOrDefault(x => x != null);
                 tiers?.GetMethod("Report", BindingFlags.Static | BindingFlags.NonPublic)?.Invoke(null, null);
-                W(tiers == null ? "tiers: Deep Veins not loaded" : "tiers: reported to ashmining.log");
+                Log(tiers == null ? "tiers: Deep Veins not loaded" : "tiers: reported to ashmining.log");
                 return;
             }
             case "noconsole":
@@ -1317,7 +1317,7 @@ void fragment() {
                 object? console = typeof(DevMenu).GetField("Console", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
                 if (console is CanvasItem item) item.Visible = false;
                 else if (console is Window window) window.Visible = false;
-                W("noconsole: " + (console == null ? "no console" : console.GetType().Name + " hidden"));
+                Log("noconsole: " + (console == null ? "no console" : console.GetType().Name + " hidden"));
                 return;
             }
             case "vset":
@@ -1327,13 +1327,13 @@ void fragment() {
                 float v = float.Parse(args[2], CultureInfo.InvariantCulture);
                 if (args[1] == "sharp") Each(m => m.SetShaderParameter("sharp", v != 0f));
                 else Each(m => m.SetShaderParameter(args[1], v));
-                W($"vset {args[1]} {v}");
+                Log($"vset {args[1]} {v}");
                 return;
             }
             case "veinsize":
             {
                 Each(m => m.SetShaderParameter("vein_tile", float.Parse(args[1], CultureInfo.InvariantCulture)));
-                W("veinsize " + args[1] + " m");
+                Log("veinsize " + args[1] + " m");
                 return;
             }
             case "oretex":
@@ -1341,7 +1341,7 @@ void fragment() {
                 _oreTex = args[1];
                 // Every existing material reloads its overlay under the override name.
                 for (int i = 0; i < OreMats.Length; i++)
-                    if (OreMats[i] != null) W($"oretex {_oreTex} {Grades[i % 3]}: " + SetVeins(OreMats[i]!, i));
+                    if (OreMats[i] != null) Log($"oretex {_oreTex} {Grades[i % 3]}: " + SetVeins(OreMats[i]!, i));
                 return;
             }
             case "veins":
@@ -1349,19 +1349,19 @@ void fragment() {
                 if (args.Length > 1 && args[1] == "off")
                 {
                     Each(m => m.SetShaderParameter("has_veins", false));
-                    W("veins off: generated cracks");
+                    Log("veins off: generated cracks");
                     return;
                 }
                 // Rebuilds each material from its overlay file, which also turns has_veins back on
                 // where a file exists.
                 for (int i = 0; i < OreMats.Length; i++)
-                    if (OreMats[i] != null) W("veins " + Grades[i % 3] + ": " + SetVeins(OreMats[i]!, i));
+                    if (OreMats[i] != null) Log("veins " + Grades[i % 3] + ": " + SetVeins(OreMats[i]!, i));
                 return;
             }
             case "faces":
             {
                 var faces = Faces(map).Where(e => args.Length < 2 || string.Equals(OreOf(e)!.Name, args[1], StringComparison.OrdinalIgnoreCase)).Take(8).ToList();
-                W("faces" + (args.Length > 1 ? " " + args[1] : "") + ": " + (faces.Count == 0 ? "none" : string.Join(" | ", faces.Select(e =>
+                Log("faces" + (args.Length > 1 ? " " + args[1] : "") + ": " + (faces.Count == 0 ? "none" : string.Join(" | ", faces.Select(e =>
                 {
                     Vector3I p = Tile(e);
                     var open = new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }
@@ -1374,11 +1374,11 @@ void fragment() {
             }
             case "orders":
             {
-                W("orders: " + string.Join(" ", Watched.Where(kv => !kv.Key.IsDestroyed).Select(kv => $"{kv.Value.X},{kv.Value.Y},{kv.Value.Z}={kv.Key.Order?.DecName ?? "none"}")));
+                Log("orders: " + string.Join(" ", Watched.Where(kv => !kv.Key.IsDestroyed).Select(kv => $"{kv.Value.X},{kv.Value.Y},{kv.Value.Z}={kv.Key.Order?.DecName ?? "none"}")));
                 return;
             }
             default:
-                W("unknown: " + string.Join(" ", args));
+                Log("unknown: " + string.Join(" ", args));
                 break;
         }
     }
@@ -1394,7 +1394,7 @@ void fragment() {
         {
             Watched.Remove(kv.Key);
             Vector3I at = kv.Value;
-            W($"MINED {at.X},{at.Y},{at.Z} at game {World.Active?.Time?.CurrentTime.TotalSeconds:F0}s — now {(map == null ? "?" : Column(map, at.X, at.Z))}");
+            Log($"MINED {at.X},{at.Y},{at.Z} at game {World.Active?.Time?.CurrentTime.TotalSeconds:F0}s — now {(map == null ? "?" : Column(map, at.X, at.Z))}");
         }
     }
 
@@ -1419,15 +1419,15 @@ void fragment() {
     // one vein material per ore code
     private static readonly ShaderMaterial?[] OreMats = new ShaderMaterial[OreTable.All.Length * 3];
     private static readonly MineableProps?[] OreMines = new MineableProps[3];   // per grade
-    private static readonly int[] IronEvery = { 3, 2, 1 };                      // ore chunk odds per grade: 1 in 3, 1 in 2, every time
+    private static readonly int[] OreEvery = { 3, 2, 1 };                      // ore chunk odds per grade: 1 in 3, 1 in 2, every time
     private static readonly (int Lo, int Hi) StoneRoll = (10, 40);
-    private static readonly (int Lo, int Hi)[] IronRoll = { (10, 30), (15, 40), (25, 55) };   // index by grade
+    private static readonly (int Lo, int Hi)[] OreRoll = { (10, 30), (15, 40), (25, 55) };   // index by grade
     private static readonly float[] DropScale = { 1f, 1f, 0.7f, 0.5f, 0.35f };           // by the ore's pickaxe tier
 
     /// <summary>
     /// One lottery bag per ore code, so each ore and grade keeps its own rhythm.
     /// </summary>
-    private static readonly List<bool>[] IronBags = Enumerable.Range(0, OreTable.All.Length * 3).Select(_ => new List<bool>()).ToArray();
+    private static readonly List<bool>[] OreBags = Enumerable.Range(0, OreTable.All.Length * 3).Select(_ => new List<bool>()).ToArray();
 
     /// <summary>ore entity → ore code, for the info readout.</summary>
     private static readonly Dictionary<Entity, int> OreGrade = new();

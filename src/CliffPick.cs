@@ -32,7 +32,7 @@ sealed class CliffPick : MouseModeDrag
     protected override void OnDragApply(IEnumerable<TileData> tilesToApply)
     {
         int n = MineNow(tilesToApply.Where(t => t != null).SelectMany(t => t.EntitiesOnTile.Where(Mineable)));
-        CliffMine.W($"pick: {n} cliff blocks queued");
+        CliffMine.Log($"pick: {n} cliff blocks queued");
     }
 
     /// <summary>Queues every mineable entity on the active map that carries the
@@ -42,7 +42,7 @@ sealed class CliffPick : MouseModeDrag
         var map = World.Active?.ActiveMap;
         if (map == null) return;
         int n = MineNow(map.GetSpawnedEntities<Entity>().Where(e => e.Order == OrderDecOf.Mine && e.HasComponent<MineableComp>()));
-        CliffMine.W($"mine marked: {n} blocks queued");
+        CliffMine.Log($"mine marked: {n} blocks queued");
     }
 
     internal static int MineNow(IEnumerable<Entity> targets)
