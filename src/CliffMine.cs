@@ -176,9 +176,9 @@ internal static class CliffMine
     /// <summary>
     /// The parameter is the full ore code, not a grade. One material is cached per code.
     /// </summary>
-    private static Material OreMat(Material cliff, int grade)
+    private static Material OreMat(Material cliff, int code)
     {
-        if (OreMats[grade] != null) return OreMats[grade]!;
+        if (OreMats[code] != null) return OreMats[code]!;
         // A ShaderMaterial here means the renderer already holds one of these vein materials. The
         // new code is duplicated from an existing one, which keeps the rock texture and colour
         // taken from the original StandardMaterial3D. That relies on some slot being filled
@@ -186,7 +186,7 @@ internal static class CliffMine
         if (cliff is ShaderMaterial)
         {
             ShaderMaterial first = OreMats.First(x => x != null)!;
-            return OreMats[grade] = Copy(first, grade);
+            return OreMats[code] = Copy(first, code);
         }
         // The first ore code ever seen builds the shader from the cliff's standard material. Its
         // albedo texture, UV scale and colour feed the triplanar rock base.
@@ -195,17 +195,17 @@ internal static class CliffMine
         mat.SetShaderParameter("rock", std.AlbedoTexture);
         mat.SetShaderParameter("rock_scale", std.Uv1Scale.X);
         mat.SetShaderParameter("Color", std.AlbedoColor);
-        OreMats[grade] = mat;
-        SetVeins(mat, grade);
+        OreMats[code] = mat;
+        SetVeins(mat, code);
         return mat;
     }
 
-    private static ShaderMaterial Copy(ShaderMaterial from, int grade)
+    private static ShaderMaterial Copy(ShaderMaterial from, int code)
     {
         // A duplicate shares the shader but gets its own parameters, so SetVeins can change the
         // overlay and grade look for this code alone.
         var mat = (ShaderMaterial)from.Duplicate();
-        SetVeins(mat, grade);
+        SetVeins(mat, code);
         return mat;
     }
 
@@ -258,14 +258,14 @@ internal static class CliffMine
         Run(map, new[] { "seam", at.X.ToString(), at.Z.ToString(), "14" });
     }
 
-    private static string SetVeins(ShaderMaterial m, int grade)
+    private static string SetVeins(ShaderMaterial m, int code)
     {
         // One overlay texture per ore; code / 3 picks the ore. The _oreTex dev override replaces
         // the name for every ore.
-        string path = "res://renrimex.mining/Ore/Ore_" + (_oreTex ?? OreTable.All[grade / 3].Name) + "_overlay.png";
+        string path = "res://renrimex.mining/Ore/Ore_" + (_oreTex ?? OreTable.All[code / 3].Name) + "_overlay.png";
         // The grade look is written before the texture loads. Grades still differ when the
         // generated-cracks fallback is used.
-        var look = GradeLook[grade % 3];
+        var look = GradeLook[code % 3];
         m.SetShaderParameter("rot", look.Rot);
         m.SetShaderParameter("flip", look.Flip);
         m.SetShaderParameter("shift", look.Shift);
@@ -307,8 +307,8 @@ internal static class CliffMine
     /// Mining props are shared per grade, not per ore. Every ore block takes 90 s against 60 s for
     /// plain cliff. Harvest is empty because drops come from StoneLottery instead.
     /// </summary>
-    private static MineableProps OreMine(int grade) =>
-        OreMines[grade % 3] ??= new MineableProps { Harvest = new Dictionary<ItemDec, int>(), TimeToMine = 90f };
+    private static MineableProps OreMine(int code) =>
+        OreMines[code % 3] ??= new MineableProps { Harvest = new Dictionary<ItemDec, int>(), TimeToMine = 90f };
 
     private const string VeinShader = @"
 shader_type spatial;
