@@ -99,7 +99,7 @@ internal static class CliffMine
         float scale = DropScale[System.Math.Min(DropScale.Length - 1, PickaxeTiers.TierOfOre(ore.Name))];
         // Worked example: a rich roll of 40 at tier 3 gives 40 × 0.5 = 20. Max(1, …) keeps a
         // winning draw from ever dropping an empty stack, even at the smallest scale.
-        Drop(at, ore.Item, System.Math.Max(1, (int)System.Math.Round((double)(Roll(OreRoll[grade]) * scale))));
+        Drop(at, ore.Item, System.Math.Max(1, (int)System.Math.Round(Roll(OreRoll[grade]) * scale)));
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ internal static class CliffMine
     {
         // The item name must resolve to a dec. A missing dec throws here, and callers inside the
         // mining postfix swallow that.
-        var chunk = (Item)((EntityDec)Database<ItemDec>.Get(item)).MakeEntity();
+        var chunk = (Item)Database<ItemDec>.Get(item).MakeEntity();
         chunk.StackCount = count;
         EntitySpawner.SpawnDeferred(chunk, at.Map, at.PositionWorld, false);
     }
@@ -185,8 +185,7 @@ internal static class CliffMine
         // already; First throws otherwise.
         if (cliff is ShaderMaterial)
         {
-            ShaderMaterial first = OreMats.First(x => x != null)!;
-            return OreMats[code] = Copy(first, code);
+            return OreMats[code] = Copy(OreMats.First(x => x != null)!, code);
         }
         // The first ore code ever seen builds the shader from the cliff's standard material. Its
         // albedo texture, UV scale and colour feed the triplanar rock base.
@@ -524,7 +523,7 @@ void fragment() {
     /// <summary>
     /// A null result is not cached by ??=, so lookup retries every tick until the dec exists.
     /// </summary>
-    private static EntityDec? Cliff => _cliff ??= (EntityDec)Database<EntityDec>.Get("Cliff");
+    private static EntityDec? Cliff => _cliff ??= Database<EntityDec>.Get("Cliff");
 
     // ---------------------------------------------------------------------
     // Seams
@@ -900,9 +899,7 @@ void fragment() {
                     Log("near: no colonists");
                     return;
                 }
-                float ax = colonists.Average(h => h.PositionWorld.X);
-                float az = colonists.Average(h => h.PositionWorld.Z);
-                Vector3I mid = new Vector3(ax, 0f, az).ToMapSpace();
+                Vector3I mid = new Vector3(colonists.Average(h => h.PositionWorld.X), 0f, colonists.Average(h => h.PositionWorld.Z)).ToMapSpace();
                 int r = Num(1);
                 var tiles = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).Select(e => Tile(e))
                     .Where(p => System.Math.Abs(p.X - mid.X) <= r && System.Math.Abs(p.Z - mid.Z) <= r)
