@@ -69,7 +69,7 @@ internal static class CliffMine
     private static void CaveTick()
     {
         try { CaveIns.Tick(World.Active?.ActiveMap); }
-        catch (System.Exception x) { Log($"⚠ cave-ins: {x.Message}"); }
+        catch (Exception x) { Log($"⚠ cave-ins: {x.Message}"); }
     }
 
     // ---------------------------------------------------------------------
@@ -96,10 +96,10 @@ internal static class CliffMine
         if (!Draw(OreBags[code], OreEvery[grade])) return;
         // The tier is clamped to the last DropScale entry, so tiers above 4 all use 0.35. A
         // negative tier would throw.
-        float scale = DropScale[System.Math.Min(DropScale.Length - 1, PickaxeTiers.TierOfOre(ore.Name))];
+        float scale = DropScale[Math.Min(DropScale.Length - 1, PickaxeTiers.TierOfOre(ore.Name))];
         // Worked example: a rich roll of 40 at tier 3 gives 40 × 0.5 = 20. Max(1, …) keeps a
         // winning draw from ever dropping an empty stack, even at the smallest scale.
-        Drop(at, ore.Item, System.Math.Max(1, (int)System.Math.Round(Roll(OreRoll[grade]) * scale)));
+        Drop(at, ore.Item, Math.Max(1, (int)Math.Round(Roll(OreRoll[grade]) * scale)));
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ internal static class CliffMine
     /// One draw from a shuffled bag: the bag is <paramref name="every"/> tickets long, one of them a win,
     /// refilled and reshuffled when empty.
     /// </summary>
-    private static bool Draw(System.Collections.Generic.List<bool> bag, int every)
+    private static bool Draw(List<bool> bag, int every)
     {
         // The bag refills only when empty, so odds are exact over each full bag rather than per
         // draw. With every ≤ 0 nothing is added and bag[^1] throws.
@@ -215,7 +215,7 @@ internal static class CliffMine
     /// </summary>
     private static void Step(ref int i, float[] steps, int by, string what, string param)
     {
-        i = System.Math.Clamp(i + by, 0, steps.Length - 1);
+        i = Math.Clamp(i + by, 0, steps.Length - 1);
         float v = steps[i];
         Each(m => m.SetShaderParameter(param, v));
         Log($"veins {what}: {v}");
@@ -223,7 +223,7 @@ internal static class CliffMine
 
     private static void VeinSize(int step)
     {
-        _size = System.Math.Clamp(_size + step, 0, Sizes.Length - 1);
+        _size = Math.Clamp(_size + step, 0, Sizes.Length - 1);
         Each(m => m.SetShaderParameter("vein_tile", Sizes[_size]));
         // 8 m is the shader's default tile. Sizes[2] = 8 gives "1x"; 16 m would give "2x".
         Log($"veins: one tile = {Sizes[_size]} m ({Sizes[_size] / 8f:0.##}x the painted size)");
@@ -530,7 +530,7 @@ void fragment() {
     // ---------------------------------------------------------------------
 
     private static bool InSeam(FastNoiseLite n, int x, int y, int z, int cx, int cz) =>
-        System.Math.Abs(x - cx + 0.5f * (z - cz) + 0.8f * y + 1.6f * n.GetNoise3D(x * 6f, y * 6f, z * 6f)) < 0.9f;
+        Math.Abs(x - cx + 0.5f * (z - cz) + 0.8f * y + 1.6f * n.GetNoise3D(x * 6f, y * 6f, z * 6f)) < 0.9f;
 
     /// <summary>
     /// A block shows on a face when any of its four side neighbours on the same level holds no
@@ -571,7 +571,7 @@ void fragment() {
             Lay(map);
             Log("seams laid: " + SeamReport(map));
         }
-        catch (System.Exception x) { Log("⚠ seams: " + x.Message); }
+        catch (Exception x) { Log("⚠ seams: " + x.Message); }
     }
 
     /// <summary>
@@ -594,8 +594,8 @@ void fragment() {
         double total = weights.Sum();
         var cliffs = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).ToList();
         // A map smaller than one cell still gets one seam per axis.
-        int cols = System.Math.Max(1, map.Data.Bounds.X / SeamCell);
-        int rows = System.Math.Max(1, map.Data.Bounds.Z / SeamCell);
+        int cols = Math.Max(1, map.Data.Bounds.X / SeamCell);
+        int rows = Math.Max(1, map.Data.Bounds.Z / SeamCell);
         int k = 0;
         for (int col = 0; col < cols; col++)
         {
@@ -641,14 +641,14 @@ void fragment() {
     /// </summary>
     private static int CodeIn((int X, int Z, int Reach, int Ore, FastNoiseLite Noise) s, Vector3I p)
     {
-        if (System.Math.Abs(p.X - s.X) > s.Reach || System.Math.Abs(p.Z - s.Z) > s.Reach || !InSeam(s.Noise, p.X, p.Y, p.Z, s.X, s.Z)) return -1;
+        if (Math.Abs(p.X - s.X) > s.Reach || Math.Abs(p.Z - s.Z) > s.Reach || !InSeam(s.Noise, p.X, p.Y, p.Z, s.X, s.Z)) return -1;
         // across is the distance along the seam's width direction, with (0.5, -1) scaled to unit
         // length by 1.118 ≈ √1.25. half = 1.342 × reach approximates the largest |across| inside
         // the square. Across + half is mapped onto the 7 Band slots, so the middle slot is rich
         // and the outer ones lean.
         float half = 1.342f * s.Reach;
         float across = ((p.X - s.X) * 0.5f - (p.Z - s.Z)) / 1.118f;
-        int grade = Band[System.Math.Clamp((int)((across + half) / (2f * half + 0.001f) * Band.Length), 0, Band.Length - 1)];
+        int grade = Band[Math.Clamp((int)((across + half) / (2f * half + 0.001f) * Band.Length), 0, Band.Length - 1)];
         // A rich-only ore marks only the rich middle of its seam; its other blocks stay plain.
         if (!OreTable.All[s.Ore].RichOnly || grade == 2) return s.Ore * 3 + grade;
         return -1;
@@ -835,10 +835,10 @@ void fragment() {
                 }
                 // Each line is isolated. One bad command is logged and the rest still run.
                 try { Run(map, args); }
-                catch (System.Exception x) { Log(line + " → " + x); }
+                catch (Exception x) { Log(line + " → " + x); }
             }
         }
-        catch (System.Exception x) { Log("poll: " + x.Message); }
+        catch (Exception x) { Log("poll: " + x.Message); }
     }
 
     /// <summary>
@@ -902,7 +902,7 @@ void fragment() {
                 Vector3I mid = new Vector3(colonists.Average(h => h.PositionWorld.X), 0f, colonists.Average(h => h.PositionWorld.Z)).ToMapSpace();
                 int r = Num(1);
                 var tiles = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).Select(e => Tile(e))
-                    .Where(p => System.Math.Abs(p.X - mid.X) <= r && System.Math.Abs(p.Z - mid.Z) <= r)
+                    .Where(p => Math.Abs(p.X - mid.X) <= r && Math.Abs(p.Z - mid.Z) <= r)
                     .Select(p => (p.X, p.Z)).Distinct().OrderBy(p => p.Z).ThenBy(p => p.X).ToList();
                 Log($"near: colonists {string.Join(" ", colonists.Select(h => h.ShortNameOrLabel + "@" + Tile(h).X + "," + Tile(h).Y + "," + Tile(h).Z))}; middle {mid.X},{mid.Z}; map {map.Data.Bounds}; {tiles.Count} cliff tiles within {r} — "
                     + string.Join(" | ", tiles.Select(p => Column(map, p.X, p.Z))));
@@ -919,9 +919,9 @@ void fragment() {
                     {
                         offer = task.TaskWorker.TryGetTaskFor(h, out var found) ? found.GetType().Name + " " + found.InfoReadoutString : "none";
                     }
-                    catch (System.Exception x) { offer = "threw " + x.Message; }
+                    catch (Exception x) { offer = "threw " + x.Message; }
                     Log($"why {h.ShortNameOrLabel}@{Tile(h)}: mining priority {h.Priorities.GetPriorityFor(task.Category)}, now {h.ActiveTask?.GetType().Name}; reach next to: "
-                        + string.Join(" ", watched.Select(e => $"{Watched[e]}={h.PathFinder.IsPathReachable(e.PositionWorld, Ascent.Maps.Pathfinder.PathEndBehavior.Adjacent)}"))
+                        + string.Join(" ", watched.Select(e => $"{Watched[e]}={h.PathFinder.IsPathReachable(e.PositionWorld, Pathfinder.PathEndBehavior.Adjacent)}"))
                         + "; worker offers " + offer);
                 }
                 break;
@@ -947,7 +947,7 @@ void fragment() {
                 var blocks = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).Where(e =>
                 {
                     Vector3I p = Tile(e);
-                    return System.Math.Abs(p.X - cx) <= r && System.Math.Abs(p.Z - cz) <= r && InSeam(noise, p.X, p.Y, p.Z, cx, cz);
+                    return Math.Abs(p.X - cx) <= r && Math.Abs(p.Z - cz) <= r && InSeam(noise, p.X, p.Y, p.Z, cx, cz);
                 }).ToList();
                 // Grades here are banded across the blocks actually found. With no blocks the 0 to
                 // 1 span only avoids a divide by zero.
@@ -956,7 +956,7 @@ void fragment() {
                 var counts = new int[3];
                 foreach (Entity e in blocks)
                 {
-                    int grade = Band[System.Math.Clamp((int)((Across(e) - lo) / (hi - lo + 0.001f) * Band.Length), 0, Band.Length - 1)];
+                    int grade = Band[Math.Clamp((int)((Across(e) - lo) / (hi - lo + 0.001f) * Band.Length), 0, Band.Length - 1)];
                     counts[grade]++;
                     // The grade alone is passed as the code, so every block becomes ore 0, grades
                     // 0 to 2.
