@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using RenriMex.NativeKit;
 using Ascent.AI;
-using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;
 using Ascent.UI;

@@ -4,7 +4,6 @@ using Ascent.Entities;
 using Ascent.Maps;
 using Ascent.UI;
 using Ascent.Worlds;
-using Godot;
 
 namespace AshMining;
 
