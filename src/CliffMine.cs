@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using RenriMex.NativeKit;
 using Ascent.AI;
-using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;
 using Ascent.UI;
@@ -56,10 +55,10 @@ internal static class CliffMine
             host.AddDevCommand("Deep Veins", "Cliff: Veins glow less", () => Step(ref _glow, Glows, -1, "glow", "glow"));
             host.AddDevCommand("Deep Veins", "Cliff: Veins bevel more", () => Step(ref _bevel, Bevels, +1, "bevel", "bevel"));
             host.AddDevCommand("Deep Veins", "Cliff: Veins bevel less", () => Step(ref _bevel, Bevels, -1, "bevel", "bevel"));
-            host.AddDevCommand("Deep Veins", "Cliff: Veins sharp on/off", () => { _sharp = !_sharp; Each(m => m.SetShaderParameter("sharp", _sharp)); W("veins sharp " + _sharp); });
-            host.AddDevCommand("Deep Veins", "Cliff: Veins shine on/off", () => { _shine = !_shine; Each(m => m.SetShaderParameter("shine", _shine ? 1f : 0f)); W("veins shine " + _shine); });
+            host.AddDevCommand("Deep Veins", "Cliff: Veins sharp on/off", () => { _sharp = !_sharp; Each(m => m.SetShaderParameter("sharp", _sharp)); Log("veins sharp " + _sharp); });
+            host.AddDevCommand("Deep Veins", "Cliff: Veins shine on/off", () => { _shine = !_shine; Each(m => m.SetShaderParameter("shine", _shine ? 1f : 0f)); Log("veins shine " + _shine); });
         }
-        W("ready");
+        Log("ready");
     }
 
     // ---------------------------------------------------------------------
@@ -69,7 +68,7 @@ internal static class CliffMine
     private static void CaveTick()
     {
         try { CaveIns.Tick(World.Active?.ActiveMap); }
-        catch (System.Exception x) { W($"⚠ cave-ins: {x.Message}"); }
+        catch (Exception x) { Log($"⚠ cave-ins: {x.Message}"); }
     }
 
     // ---------------------------------------------------------------------
@@ -93,13 +92,13 @@ internal static class CliffMine
         int grade = code % 3;
         // Each ore code has its own bag sized by grade. Lean wins once in 3, common once in 2, and
         // rich every time, because a bag of 1 always holds the win.
-        if (!Draw(IronBags[code], IronEvery[grade])) return;
+        if (!Draw(OreBags[code], OreEvery[grade])) return;
         // The tier is clamped to the last DropScale entry, so tiers above 4 all use 0.35. A
         // negative tier would throw.
-        float scale = DropScale[System.Math.Min(DropScale.Length - 1, PickaxeTiers.TierOfOre(ore.Name))];
+        float scale = DropScale[Math.Min(DropScale.Length - 1, PickaxeTiers.TierOfOre(ore.Name))];
         // Worked example: a rich roll of 40 at tier 3 gives 40 × 0.5 = 20. Max(1, …) keeps a
         // winning draw from ever dropping an empty stack, even at the smallest scale.
-        Drop(at, ore.Item, System.Math.Max(1, (int)System.Math.Round((double)(Roll(IronRoll[grade]) * scale))));
+        Drop(at, ore.Item, Math.Max(1, (int)Math.Round(Roll(OreRoll[grade]) * scale)));
     }
 
     /// <summary>
@@ -113,7 +112,7 @@ internal static class CliffMine
     /// One draw from a shuffled bag: the bag is <paramref name="every"/> tickets long, one of them a win,
     /// refilled and reshuffled when empty.
     /// </summary>
-    private static bool Draw(System.Collections.Generic.List<bool> bag, int every)
+    private static bool Draw(List<bool> bag, int every)
     {
         // The bag refills only when empty, so odds are exact over each full bag rather than per
         // draw. With every ≤ 0 nothing is added and bag[^1] throws.
@@ -136,7 +135,7 @@ internal static class CliffMine
     {
         // The item name must resolve to a dec. A missing dec throws here, and callers inside the
         // mining postfix swallow that.
-        var chunk = (Item)((EntityDec)Database<ItemDec>.Get(item)).MakeEntity();
+        var chunk = (Item)Database<ItemDec>.Get(item).MakeEntity();
         chunk.StackCount = count;
         EntitySpawner.SpawnDeferred(chunk, at.Map, at.PositionWorld, false);
     }
@@ -176,17 +175,16 @@ internal static class CliffMine
     /// <summary>
     /// The parameter is the full ore code, not a grade. One material is cached per code.
     /// </summary>
-    private static Material OreMat(Material cliff, int grade)
+    private static Material OreMat(Material cliff, int code)
     {
-        if (OreMats[grade] != null) return OreMats[grade]!;
+        if (OreMats[code] != null) return OreMats[code]!;
         // A ShaderMaterial here means the renderer already holds one of these vein materials. The
         // new code is duplicated from an existing one, which keeps the rock texture and colour
         // taken from the original StandardMaterial3D. That relies on some slot being filled
         // already; First throws otherwise.
         if (cliff is ShaderMaterial)
         {
-            ShaderMaterial first = OreMats.First(x => x != null)!;
-            return OreMats[grade] = Copy(first, grade);
+            return OreMats[code] = Copy(OreMats.First(x => x != null)!, code);
         }
         // The first ore code ever seen builds the shader from the cliff's standard material. Its
         // albedo texture, UV scale and colour feed the triplanar rock base.
@@ -195,17 +193,17 @@ internal static class CliffMine
         mat.SetShaderParameter("rock", std.AlbedoTexture);
         mat.SetShaderParameter("rock_scale", std.Uv1Scale.X);
         mat.SetShaderParameter("Color", std.AlbedoColor);
-        OreMats[grade] = mat;
-        SetVeins(mat, grade);
+        OreMats[code] = mat;
+        SetVeins(mat, code);
         return mat;
     }
 
-    private static ShaderMaterial Copy(ShaderMaterial from, int grade)
+    private static ShaderMaterial Copy(ShaderMaterial from, int code)
     {
         // A duplicate shares the shader but gets its own parameters, so SetVeins can change the
         // overlay and grade look for this code alone.
         var mat = (ShaderMaterial)from.Duplicate();
-        SetVeins(mat, grade);
+        SetVeins(mat, code);
         return mat;
     }
 
@@ -216,18 +214,18 @@ internal static class CliffMine
     /// </summary>
     private static void Step(ref int i, float[] steps, int by, string what, string param)
     {
-        i = System.Math.Clamp(i + by, 0, steps.Length - 1);
+        i = Math.Clamp(i + by, 0, steps.Length - 1);
         float v = steps[i];
         Each(m => m.SetShaderParameter(param, v));
-        W($"veins {what}: {v}");
+        Log($"veins {what}: {v}");
     }
 
     private static void VeinSize(int step)
     {
-        _size = System.Math.Clamp(_size + step, 0, Sizes.Length - 1);
+        _size = Math.Clamp(_size + step, 0, Sizes.Length - 1);
         Each(m => m.SetShaderParameter("vein_tile", Sizes[_size]));
         // 8 m is the shader's default tile. Sizes[2] = 8 gives "1x"; 16 m would give "2x".
-        W($"veins: one tile = {Sizes[_size]} m ({Sizes[_size] / 8f:0.##}x the painted size)");
+        Log($"veins: one tile = {Sizes[_size]} m ({Sizes[_size] / 8f:0.##}x the painted size)");
     }
 
     private static void SeamNearUs()
@@ -237,7 +235,7 @@ internal static class CliffMine
         var colonists = map?.GetSpawnedEntities<Human>().Where(h => h.Faction != null && h.Faction.IsPlayer && !h.IsDeadOrDowned).ToList();
         if (colonists == null || colonists.Count == 0)
         {
-            W("seam: no colonists");
+            Log("seam: no colonists");
             return;
         }
         // The middle point is averaged on the ground plane only; height is ignored for the
@@ -249,7 +247,7 @@ internal static class CliffMine
             .FirstOrDefault();
         if (nearest == null)
         {
-            W("seam: no cliff on this map");
+            Log("seam: no cliff on this map");
             return;
         }
         Vector3I at = Tile(nearest);
@@ -258,14 +256,14 @@ internal static class CliffMine
         Run(map, new[] { "seam", at.X.ToString(), at.Z.ToString(), "14" });
     }
 
-    private static string SetVeins(ShaderMaterial m, int grade)
+    private static string SetVeins(ShaderMaterial m, int code)
     {
         // One overlay texture per ore; code / 3 picks the ore. The _oreTex dev override replaces
         // the name for every ore.
-        string path = "res://renrimex.mining/Ore/Ore_" + (_oreTex ?? OreTable.All[grade / 3].Name) + "_overlay.png";
+        string path = "res://renrimex.mining/Ore/Ore_" + (_oreTex ?? OreTable.All[code / 3].Name) + "_overlay.png";
         // The grade look is written before the texture loads. Grades still differ when the
         // generated-cracks fallback is used.
-        var look = GradeLook[grade % 3];
+        var look = GradeLook[code % 3];
         m.SetShaderParameter("rot", look.Rot);
         m.SetShaderParameter("flip", look.Flip);
         m.SetShaderParameter("shift", look.Shift);
@@ -307,8 +305,8 @@ internal static class CliffMine
     /// Mining props are shared per grade, not per ore. Every ore block takes 90 s against 60 s for
     /// plain cliff. Harvest is empty because drops come from StoneLottery instead.
     /// </summary>
-    private static MineableProps OreMine(int grade) =>
-        OreMines[grade % 3] ??= new MineableProps { Harvest = new Dictionary<ItemDec, int>(), TimeToMine = 90f };
+    private static MineableProps OreMine(int code) =>
+        OreMines[code % 3] ??= new MineableProps { Harvest = new Dictionary<ItemDec, int>(), TimeToMine = 90f };
 
     private const string VeinShader = @"
 shader_type spatial;
@@ -511,7 +509,7 @@ void fragment() {
 
     private static int _faceAt;
 
-    internal static void W(string s)
+    internal static void Log(string s)
     {
         // Lab runs also append to a temp log. A failed write is ignored so logging never stops a
         // tick.
@@ -524,14 +522,14 @@ void fragment() {
     /// <summary>
     /// A null result is not cached by ??=, so lookup retries every tick until the dec exists.
     /// </summary>
-    private static EntityDec? Cliff => _cliff ??= (EntityDec)Database<EntityDec>.Get("Cliff");
+    private static EntityDec? Cliff => _cliff ??= Database<EntityDec>.Get("Cliff");
 
     // ---------------------------------------------------------------------
     // Seams
     // ---------------------------------------------------------------------
 
     private static bool InSeam(FastNoiseLite n, int x, int y, int z, int cx, int cz) =>
-        System.Math.Abs(x - cx + 0.5f * (z - cz) + 0.8f * y + 1.6f * n.GetNoise3D(x * 6f, y * 6f, z * 6f)) < 0.9f;
+        Math.Abs(x - cx + 0.5f * (z - cz) + 0.8f * y + 1.6f * n.GetNoise3D(x * 6f, y * 6f, z * 6f)) < 0.9f;
 
     /// <summary>
     /// A block shows on a face when any of its four side neighbours on the same level holds no
@@ -555,7 +553,7 @@ void fragment() {
         int was = stone.MaxStackCount;
         stone.MaxStackCount = StoneStack;
         _patched = true;
-        W($"cliff blocks mineable: 60 s, stone by lottery ({StoneRoll.Lo}-{StoneRoll.Hi} in every {LotteryEvery}); StoneBlocks stack {was} -> {StoneStack}");
+        Log($"cliff blocks mineable: 60 s, stone by lottery ({StoneRoll.Lo}-{StoneRoll.Hi} in every {LotteryEvery}); StoneBlocks stack {was} -> {StoneStack}");
     }
 
     private static void SeamsTick()
@@ -570,9 +568,9 @@ void fragment() {
             // than as soon as it loads.
             if (!map.GetSpawnedEntities<Human>().Any()) return;
             Lay(map);
-            W("seams laid: " + SeamReport(map));
+            Log("seams laid: " + SeamReport(map));
         }
-        catch (System.Exception x) { W("⚠ seams: " + x.Message); }
+        catch (Exception x) { Log("⚠ seams: " + x.Message); }
     }
 
     /// <summary>
@@ -595,8 +593,8 @@ void fragment() {
         double total = weights.Sum();
         var cliffs = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).ToList();
         // A map smaller than one cell still gets one seam per axis.
-        int cols = System.Math.Max(1, map.Data.Bounds.X / SeamCell);
-        int rows = System.Math.Max(1, map.Data.Bounds.Z / SeamCell);
+        int cols = Math.Max(1, map.Data.Bounds.X / SeamCell);
+        int rows = Math.Max(1, map.Data.Bounds.Z / SeamCell);
         int k = 0;
         for (int col = 0; col < cols; col++)
         {
@@ -642,14 +640,14 @@ void fragment() {
     /// </summary>
     private static int CodeIn((int X, int Z, int Reach, int Ore, FastNoiseLite Noise) s, Vector3I p)
     {
-        if (System.Math.Abs(p.X - s.X) > s.Reach || System.Math.Abs(p.Z - s.Z) > s.Reach || !InSeam(s.Noise, p.X, p.Y, p.Z, s.X, s.Z)) return -1;
+        if (Math.Abs(p.X - s.X) > s.Reach || Math.Abs(p.Z - s.Z) > s.Reach || !InSeam(s.Noise, p.X, p.Y, p.Z, s.X, s.Z)) return -1;
         // across is the distance along the seam's width direction, with (0.5, -1) scaled to unit
         // length by 1.118 ≈ √1.25. half = 1.342 × reach approximates the largest |across| inside
         // the square. Across + half is mapped onto the 7 Band slots, so the middle slot is rich
         // and the outer ones lean.
         float half = 1.342f * s.Reach;
         float across = ((p.X - s.X) * 0.5f - (p.Z - s.Z)) / 1.118f;
-        int grade = Band[System.Math.Clamp((int)((across + half) / (2f * half + 0.001f) * Band.Length), 0, Band.Length - 1)];
+        int grade = Band[Math.Clamp((int)((across + half) / (2f * half + 0.001f) * Band.Length), 0, Band.Length - 1)];
         // A rich-only ore marks only the rich middle of its seam; its other blocks stay plain.
         if (!OreTable.All[s.Ore].RichOnly || grade == 2) return s.Ore * 3 + grade;
         return -1;
@@ -756,7 +754,7 @@ void fragment() {
         var faces = Faces(map);
         if (faces.Count == 0)
         {
-            W("face: no seam shows on a face on this map");
+            Log("face: no seam shows on a face on this map");
             return;
         }
         // _faceAt steps through the list on each call, wrapping. The list is rebuilt every time,
@@ -764,7 +762,7 @@ void fragment() {
         Entity face = faces[_faceAt++ % faces.Count];
         // The yaw turns 90° per call so successive faces are seen from different sides.
         CameraManager.OverridePositionAndRotation(face.PositionWorld, new Vector3(0f, 35f + 90f * (_faceAt % 4), 0f), 0.32f, true);
-        W($"face: {GradeOf(face)} {OreOf(face)!.Name} at {Tile(face)} ({faces.Count} on a face)");
+        Log($"face: {GradeOf(face)} {OreOf(face)!.Name} at {Tile(face)} ({faces.Count} on a face)");
     }
 
     private static void DevDigFaces()
@@ -772,7 +770,7 @@ void fragment() {
         Map? map = World.Active?.ActiveMap;
         if (map == null) return;
         var faces = Faces(map).Take(6).ToList();
-        W("dig: " + string.Join(", ", faces.Select(e => $"{GradeOf(e)} {OreOf(e)!.Name} {Tile(e)}")));
+        Log("dig: " + string.Join(", ", faces.Select(e => $"{GradeOf(e)} {OreOf(e)!.Name} {Tile(e)}")));
         CliffPick.MineNow(faces);
     }
 
@@ -831,15 +829,15 @@ void fragment() {
                 if (args.Length == 0) continue;
                 if (map == null)
                 {
-                    W("no map: " + line);
+                    Log("no map: " + line);
                     continue;
                 }
                 // Each line is isolated. One bad command is logged and the rest still run.
                 try { Run(map, args); }
-                catch (System.Exception x) { W(line + " → " + x); }
+                catch (Exception x) { Log(line + " → " + x); }
             }
         }
-        catch (System.Exception x) { W("poll: " + x.Message); }
+        catch (Exception x) { Log("poll: " + x.Message); }
     }
 
     /// <summary>
@@ -863,7 +861,7 @@ void fragment() {
                 var tiles = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).Select(e => Tile(e))
                     .Where(p => p.X >= x0 && p.X < x1 && p.Z >= z0 && p.Z < z1)
                     .Select(p => (p.X, p.Z)).Distinct().OrderBy(p => p.Z).ThenBy(p => p.X).ToList();
-                W($"cols {x0},{z0} {Num(3)}x{Num(4)}: {tiles.Count} tiles — " + string.Join(" | ", tiles.Select(p => Column(map, p.X, p.Z))));
+                Log($"cols {x0},{z0} {Num(3)}x{Num(4)}: {tiles.Count} tiles — " + string.Join(" | ", tiles.Select(p => Column(map, p.X, p.Z))));
                 return;
             }
             case "col":
@@ -876,7 +874,7 @@ void fragment() {
                     if (tile == null || (tile.CurrentTerrain == null && !tile.EntitiesOnTile.Any())) continue;
                     lines.Add($"y{y} terrain {tile.CurrentTerrain?.DecName ?? "-"} [{string.Join(",", tile.EntitiesOnTile.Select(e => e.Dec.DecName + (e.Order != null ? "(" + e.Order.DecName + ")" : "")))}]");
                 }
-                W($"col {x},{z} ground {map.GetTerrainHeightAtPosition(x, z)}: " + string.Join("; ", lines));
+                Log($"col {x},{z} ground {map.GetTerrainHeightAtPosition(x, z)}: " + string.Join("; ", lines));
                 return;
             }
             case "dig":
@@ -884,12 +882,12 @@ void fragment() {
                 Entity? block = CliffsAt(map, Num(1), Num(2), Num(3)).FirstOrDefault();
                 if (block == null)
                 {
-                    W($"dig {Num(1)},{Num(2)},{Num(3)}: no cliff block there");
+                    Log($"dig {Num(1)},{Num(2)},{Num(3)}: no cliff block there");
                     return;
                 }
                 block.Order = OrderDecOf.Mine;
                 Watched[block] = Tile(block);
-                W($"dig {Num(1)},{Num(2)},{Num(3)}: ordered, order now {block.Order?.DecName ?? "NONE (refused)"}, mineable {block.HasComponent<MineableComp>()}");
+                Log($"dig {Num(1)},{Num(2)},{Num(3)}: ordered, order now {block.Order?.DecName ?? "NONE (refused)"}, mineable {block.HasComponent<MineableComp>()}");
                 return;
             }
             case "near":
@@ -897,17 +895,15 @@ void fragment() {
                 var colonists = map.GetSpawnedEntities<Human>().Where(h => h.Faction != null && h.Faction.IsPlayer && !h.IsDeadOrDowned).ToList();
                 if (colonists.Count == 0)
                 {
-                    W("near: no colonists");
+                    Log("near: no colonists");
                     return;
                 }
-                float ax = colonists.Average(h => h.PositionWorld.X);
-                float az = colonists.Average(h => h.PositionWorld.Z);
-                Vector3I mid = new Vector3(ax, 0f, az).ToMapSpace();
+                Vector3I mid = new Vector3(colonists.Average(h => h.PositionWorld.X), 0f, colonists.Average(h => h.PositionWorld.Z)).ToMapSpace();
                 int r = Num(1);
                 var tiles = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).Select(e => Tile(e))
-                    .Where(p => System.Math.Abs(p.X - mid.X) <= r && System.Math.Abs(p.Z - mid.Z) <= r)
+                    .Where(p => Math.Abs(p.X - mid.X) <= r && Math.Abs(p.Z - mid.Z) <= r)
                     .Select(p => (p.X, p.Z)).Distinct().OrderBy(p => p.Z).ThenBy(p => p.X).ToList();
-                W($"near: colonists {string.Join(" ", colonists.Select(h => h.ShortNameOrLabel + "@" + Tile(h).X + "," + Tile(h).Y + "," + Tile(h).Z))}; middle {mid.X},{mid.Z}; map {map.Data.Bounds}; {tiles.Count} cliff tiles within {r} — "
+                Log($"near: colonists {string.Join(" ", colonists.Select(h => h.ShortNameOrLabel + "@" + Tile(h).X + "," + Tile(h).Y + "," + Tile(h).Z))}; middle {mid.X},{mid.Z}; map {map.Data.Bounds}; {tiles.Count} cliff tiles within {r} — "
                     + string.Join(" | ", tiles.Select(p => Column(map, p.X, p.Z))));
                 return;
             }
@@ -922,9 +918,9 @@ void fragment() {
                     {
                         offer = task.TaskWorker.TryGetTaskFor(h, out var found) ? found.GetType().Name + " " + found.InfoReadoutString : "none";
                     }
-                    catch (System.Exception x) { offer = "threw " + x.Message; }
-                    W($"why {h.ShortNameOrLabel}@{Tile(h)}: mining priority {h.Priorities.GetPriorityFor(task.Category)}, now {h.ActiveTask?.GetType().Name}; reach next to: "
-                        + string.Join(" ", watched.Select(e => $"{Watched[e]}={h.PathFinder.IsPathReachable(e.PositionWorld, Ascent.Maps.Pathfinder.PathEndBehavior.Adjacent)}"))
+                    catch (Exception x) { offer = "threw " + x.Message; }
+                    Log($"why {h.ShortNameOrLabel}@{Tile(h)}: mining priority {h.Priorities.GetPriorityFor(task.Category)}, now {h.ActiveTask?.GetType().Name}; reach next to: "
+                        + string.Join(" ", watched.Select(e => $"{Watched[e]}={h.PathFinder.IsPathReachable(e.PositionWorld, Pathfinder.PathEndBehavior.Adjacent)}"))
                         + "; worker offers " + offer);
                 }
                 break;
@@ -933,7 +929,7 @@ void fragment() {
             {
                 // "reveal off" turns fog on. Any other argument or none turns it off.
                 map.FogOfWar.IsEnabled = args.Length > 1 && args[1] == "off";
-                W("reveal: fog of war " + (map.FogOfWar.IsEnabled ? "on" : "off"));
+                Log("reveal: fog of war " + (map.FogOfWar.IsEnabled ? "on" : "off"));
                 return;
             }
             case "seam":
@@ -950,7 +946,7 @@ void fragment() {
                 var blocks = map.GetSpawnedEntities<Entity>().Where(e => e.Dec == Cliff).Where(e =>
                 {
                     Vector3I p = Tile(e);
-                    return System.Math.Abs(p.X - cx) <= r && System.Math.Abs(p.Z - cz) <= r && InSeam(noise, p.X, p.Y, p.Z, cx, cz);
+                    return Math.Abs(p.X - cx) <= r && Math.Abs(p.Z - cz) <= r && InSeam(noise, p.X, p.Y, p.Z, cx, cz);
                 }).ToList();
                 // Grades here are banded across the blocks actually found. With no blocks the 0 to
                 // 1 span only avoids a divide by zero.
@@ -959,15 +955,15 @@ void fragment() {
                 var counts = new int[3];
                 foreach (Entity e in blocks)
                 {
-                    int grade = Band[System.Math.Clamp((int)((Across(e) - lo) / (hi - lo + 0.001f) * Band.Length), 0, Band.Length - 1)];
+                    int grade = Band[Math.Clamp((int)((Across(e) - lo) / (hi - lo + 0.001f) * Band.Length), 0, Band.Length - 1)];
                     counts[grade]++;
                     // The grade alone is passed as the code, so every block becomes ore 0, grades
                     // 0 to 2.
                     Mark(e, grade);
                 }
-                W($"seam grades: lean {counts[0]}, common {counts[1]}, rich {counts[2]}");
+                Log($"seam grades: lean {counts[0]}, common {counts[1]}, rich {counts[2]}");
                 var faces = blocks.Select(e => Tile(e)).Where(p => Exposed(map, p)).OrderBy(p => p.Y).ThenBy(p => p.Z).ToList();
-                W($"seam {cx},{cz} r{r} (map seed {map.Data.Seed}): {blocks.Count} iron blocks, by level "
+                Log($"seam {cx},{cz} r{r} (map seed {map.Data.Seed}): {blocks.Count} iron blocks, by level "
                     + string.Join(" ", blocks.GroupBy(e => Tile(e).Y).OrderBy(g => g.Key).Select(g => $"y{g.Key}={g.Count()}"))
                     + $"; on a face {faces.Count}: " + string.Join(" ", faces.Select(p => $"{p.X},{p.Y},{p.Z}")));
                 return;
@@ -979,7 +975,7 @@ void fragment() {
                 int high = args.Length > 4 ? Num(4) : 2;
                 if (Cliff == null)
                 {
-                    W("mininglab: no Cliff dec");
+                    Log("mininglab: no Cliff dec");
                     return;
                 }
                 var cleared = map.GetSpawnedEntities<Entity>()
@@ -1012,7 +1008,7 @@ void fragment() {
                         Mark(block, grade);
                     }
                 }
-                W($"mininglab {x0},{z0}: cleared {cleared.Count} (trees, rocks, cliffs), raised {raised} cliff blocks ({n} long, {high} high) — lean {counts[0]}, common {counts[1]}, rich {counts[2]}, faces open on both long sides (z {z0 - 1} and {z0 + 1})");
+                Log($"mininglab {x0},{z0}: cleared {cleared.Count} (trees, rocks, cliffs), raised {raised} cliff blocks ({n} long, {high} high) — lean {counts[0]}, common {counts[1]}, rich {counts[2]}, faces open on both long sides (z {z0 - 1} and {z0 + 1})");
                 return;
             }
             case "orelook":
@@ -1024,24 +1020,24 @@ void fragment() {
                     && RenderNode.GetValue(renderer) is Node3D node
                     && node.GetChild<MeshInstance3D>(0).GetSurfaceOverrideMaterial(0) == OreMats[code]);
                 int props = standing.Count(e => e.TryGetComponent<MineableComp>(out MineableComp comp) && OreMines.Contains(comp.MineableProps));
-                W($"orelook: {wearing}/{standing.Count} standing iron blocks wear their grade's material; put back after a rebuild {Reapplied} times; mined {Ore.Count - standing.Count}; ore mined props {props}/{standing.Count}");
+                Log($"orelook: {wearing}/{standing.Count} standing iron blocks wear their grade's material; put back after a rebuild {Reapplied} times; mined {Ore.Count - standing.Count}; ore mined props {props}/{standing.Count}");
                 return;
             }
             case "ore":
             {
-                W($"ore {Num(1)},{Num(2)},{Num(3)}: " + (CliffsAt(map, Num(1), Num(2), Num(3)).Any(Ore.Contains) ? "iron" : "plain"));
+                Log($"ore {Num(1)},{Num(2)},{Num(3)}: " + (CliffsAt(map, Num(1), Num(2), Num(3)).Any(Ore.Contains) ? "iron" : "plain"));
                 return;
             }
             case "rock":
             {
                 if (Database<RockDec>.Get(args[1])?.MakeEntity() is not StaticEntity rock)
                 {
-                    W("rock: no rock " + args[1]);
+                    Log("rock: no rock " + args[1]);
                     return;
                 }
                 int x = Num(2), z = Num(3);
                 rock.Spawn(map, new Vector3I(x, map.GetTerrainHeightAtPosition(x, z), z).ToWorldSpace(), Vector3.Zero, true);
-                W($"rock {args[1]} at {x},{z}");
+                Log($"rock {args[1]} at {x},{z}");
                 return;
             }
             case "skill":
@@ -1049,7 +1045,7 @@ void fragment() {
                 foreach (Human h in map.GetSpawnedEntities<Human>().Where(c => (c.Faction?.IsPlayer ?? false) && (args.Length < 3 || c.ShortNameOrLabel.StartsWith(args[2]))))
                 {
                     h.Skills.SetLevel(SkillDecOf.Mining, Num(1));
-                    W($"skill: {h.ShortNameOrLabel} Mining {h.Skills.GetLevel(SkillDecOf.Mining)}");
+                    Log($"skill: {h.ShortNameOrLabel} Mining {h.Skills.GetLevel(SkillDecOf.Mining)}");
                 }
                 break;
             }
@@ -1059,13 +1055,13 @@ void fragment() {
                 var research = World.Active.ResearchManager;
                 if (goal == null)
                 {
-                    W("rgoal: no research " + args[1]);
+                    Log("rgoal: no research " + args[1]);
                     return;
                 }
                 if (research.ResearchGoal != goal && !research.IsTechUnlocked(goal)) research.SetGoal(goal);
                 research.AddProgress(float.Parse(args[2], CultureInfo.InvariantCulture));
                 var status = research.GetOrInitResearchStatus()[goal];
-                W($"rgoal {args[1]}: active {research.ActiveResearch?.DecName ?? "none"}, progress {status.Progress:0}/{goal.Cost}, done {status.Completed}");
+                Log($"rgoal {args[1]}: active {research.ActiveResearch?.DecName ?? "none"}, progress {status.Progress:0}/{goal.Cost}, done {status.Completed}");
                 return;
             }
             case "rdlg":
@@ -1083,7 +1079,7 @@ void fragment() {
                 }
                 if (dialog != null && item != null)
                     typeof(ResearchDialog).GetMethod("OnSelectResearch", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(dialog, new object[] { item });
-                W("rdlg " + args[1] + ": dialog " + (dialog != null ? "open" : "not found"));
+                Log("rdlg " + args[1] + ": dialog " + (dialog != null ? "open" : "not found"));
                 if (dialog == null) break;
                 var labels = new Stack<Node>();
                 labels.Push(dialog);
@@ -1091,7 +1087,7 @@ void fragment() {
                 {
                     Node node = labels.Pop();
                     if (node is Label label && !string.IsNullOrWhiteSpace(label.Text) && node.GetPath().ToString().Contains("DetailContainer"))
-                        W("  text: " + label.Text.Replace("\n", " | "));
+                        Log("  text: " + label.Text.Replace("\n", " | "));
                     foreach (Node child in node.GetChildren()) labels.Push(child);
                 }
                 return;
@@ -1101,11 +1097,11 @@ void fragment() {
                 Selection.Clear();
                 if (args.Length < 3)
                 {
-                    W("sel: cleared");
+                    Log("sel: cleared");
                     return;
                 }
                 Entity? target = map.GetSpawnedEntities<Entity>().FirstOrDefault(e => e.Dec is RockDec && Tile(e).X == Num(1) && Tile(e).Z == Num(2));
-                W($"sel {Num(1)},{Num(2)}: " + (target != null ? Selection.Select(target) + " " + target.Dec.DecName : "nothing"));
+                Log($"sel {Num(1)},{Num(2)}: " + (target != null ? Selection.Select(target) + " " + target.Dec.DecName : "nothing"));
                 return;
             }
             case "dlgdump":
@@ -1115,14 +1111,14 @@ void fragment() {
                     ?? (typeof(DialogMaker).GetField("DialogRootNode", Any)?.GetValue(null) as Node);
                 if (root == null)
                 {
-                    W("dlgdump: no dialog root");
+                    Log("dlgdump: no dialog root");
                     return;
                 }
                 var chain = new List<string>();
                 for (Node? node = root; node != null; node = node.GetParent())
                     chain.Add($"{node.Name}({node.GetType().Name},{Vis(node)})");
-                W("dlgdump root: " + string.Join(" < ", chain));
-                foreach (Node child in root.GetChildren()) W($"  child {child.Name} {Vis(child)}");
+                Log("dlgdump root: " + string.Join(" < ", chain));
+                foreach (Node child in root.GetChildren()) Log($"  child {child.Name} {Vis(child)}");
                 if (root.GetChildCount() <= 1) break;
                 var open = new Stack<Node>();
                 open.Push(root.GetChild(root.GetChildCount() - 1));
@@ -1130,7 +1126,7 @@ void fragment() {
                 {
                     Node node = open.Pop();
                     if (node is Label label && !string.IsNullOrWhiteSpace(label.Text))
-                        W("  text: " + label.Text.Replace("\n", " | "));
+                        Log("  text: " + label.Text.Replace("\n", " | "));
                     foreach (Node child in node.GetChildren()) open.Push(child);
                 }
                 return;
@@ -1155,7 +1151,7 @@ void fragment() {
                         }
                     }
                 }
-                W("nomenu: " + (menu == null ? "no menu" : hidden + " parts hidden"));
+                Log("nomenu: " + (menu == null ? "no menu" : hidden + " parts hidden"));
                 return;
             }
             case "hollow":
@@ -1176,7 +1172,7 @@ void fragment() {
                         }
                     }
                 }
-                W($"hollow {Num(1)},{Num(2)} {Num(3)}x{Num(4)} y{y}: {gone} blocks gone");
+                Log($"hollow {Num(1)},{Num(2)} {Num(3)}x{Num(4)} y{y}: {gone} blocks gone");
                 return;
             }
             case "beam":
@@ -1185,12 +1181,12 @@ void fragment() {
                 var dec = Database<EntityDec>.Get(name);
                 if (dec == null)
                 {
-                    W("beam: no " + name + " dec loaded");
+                    Log("beam: no " + name + " dec loaded");
                     return;
                 }
                 Entity beam = dec.MakeEntity();
                 beam.Spawn(map, new Vector3I(Num(1), Num(2), Num(3)).ToWorldSpace(), Vector3.Zero, false);
-                W($"beam {name} at {Num(1)},{Num(2)},{Num(3)}: spawned {beam.IsSpawned}");
+                Log($"beam {name} at {Num(1)},{Num(2)},{Num(3)}: spawned {beam.IsSpawned}");
                 return;
             }
             case "unbeam":
@@ -1198,12 +1194,12 @@ void fragment() {
                 var at = new Vector3I(Num(1), Num(2), Num(3));
                 var beams = map.GetSpawnedEntities<Entity>().Where(e => CaveIns.IsBeam(e.Dec) && e.PositionWorld.ToMapSpace() == at).ToList();
                 foreach (Entity e in beams) EntitySpawner.DestroyDeferred(e);
-                W($"unbeam {Num(1)},{Num(2)},{Num(3)}: {beams.Count} gone");
+                Log($"unbeam {Num(1)},{Num(2)},{Num(3)}: {beams.Count} gone");
                 return;
             }
             case "reach":
             {
-                W($"reach {Num(1)},{Num(2)},{Num(3)}: " + CaveIns.ReachEast(map, new Vector3I(Num(1), Num(2), Num(3))));
+                Log($"reach {Num(1)},{Num(2)},{Num(3)}: " + CaveIns.ReachEast(map, new Vector3I(Num(1), Num(2), Num(3))));
                 return;
             }
             case "walk":
@@ -1211,11 +1207,11 @@ void fragment() {
                 Human? h = map.GetSpawnedEntities<Human>().FirstOrDefault(p => string.Equals(p.ShortNameOrLabel, args[1], StringComparison.OrdinalIgnoreCase));
                 if (h == null)
                 {
-                    W("walk: no " + args[1]);
+                    Log("walk: no " + args[1]);
                     return;
                 }
                 h.Tasks.Enqueue(new TaskMove(h, new Vector3I(Num(2), Num(3), Num(4)).ToWorldSpace(), false, false), true);
-                W($"walk {args[1]} to {Num(2)},{Num(3)},{Num(4)}");
+                Log($"walk {args[1]} to {Num(2)},{Num(3)},{Num(4)}");
                 return;
             }
             case "hp":
@@ -1223,10 +1219,10 @@ void fragment() {
                 Human? h = map.GetSpawnedEntities<Human>().FirstOrDefault(p => string.Equals(p.ShortNameOrLabel, args[1], StringComparison.OrdinalIgnoreCase));
                 if (h == null)
                 {
-                    W("hp: no " + args[1]);
+                    Log("hp: no " + args[1]);
                     return;
                 }
-                W($"hp {args[1]} at {Tile(h)}: dead {h.Health?.IsDead}, health {h.Health?.CurrentHealth:0.00}"
+                Log($"hp {args[1]} at {Tile(h)}: dead {h.Health?.IsDead}, health {h.Health?.CurrentHealth:0.00}"
                     + (h.Health is ComplexHealthTracker tracker
                         ? $", {tracker.AllInjuries.Count()} injuries ({string.Join(", ", tracker.Injuries.Where(kv => kv.Value.Count > 0).Select(kv => kv.Key + " " + kv.Value.Count))}), bleeding {tracker.BleedRate:0.00}"
                         : ""));
@@ -1234,7 +1230,7 @@ void fragment() {
             }
             case "caves":
             {
-                W(CaveIns.Report(map));
+                Log(CaveIns.Report(map));
                 return;
             }
             case "cavein":
@@ -1254,11 +1250,11 @@ void fragment() {
                 Human? h = map.GetSpawnedEntities<Human>().FirstOrDefault(p => string.Equals(p.ShortNameOrLabel, args[1], StringComparison.OrdinalIgnoreCase));
                 if (h == null)
                 {
-                    W("put: no " + args[1]);
+                    Log("put: no " + args[1]);
                     return;
                 }
                 h.MoveTo(new Vector3I(Num(2), Num(3), Num(4)).ToWorldSpace());
-                W($"put {args[1]} at {Num(2)},{Num(3)},{Num(4)}: now {Tile(h)}");
+                Log($"put {args[1]} at {Num(2)},{Num(3)},{Num(4)}: now {Tile(h)}");
                 return;
             }
             case "trap":
@@ -1272,7 +1268,7 @@ void fragment() {
                     var at = new Vector3I(Num(i + 1), Num(i + 2), Num(i + 3));
                     if (h == null)
                     {
-                        W("trap: no " + args[i]);
+                        Log("trap: no " + args[i]);
                     }
                     else
                     {
@@ -1290,26 +1286,26 @@ void fragment() {
                 {
                     CaveIns.Force(map, trapped);
                 }
-                W($"trap {args[1]}: {trapped.Count} colonists under the rock");
+                Log($"trap {args[1]}: {trapped.Count} colonists under the rock");
                 return;
             }
             case "tile":
             {
                 var tile = map.GetTileAt(new Vector3I(Num(1), Num(2), Num(3)));
-                W($"tile {Num(1)},{Num(2)},{Num(3)}: " + string.Join(", ", tile?.EntitiesOnTile.Select(e => e.GetType().Name + ":" + e.ShortNameOrLabel) ?? Enumerable.Empty<string>()));
+                Log($"tile {Num(1)},{Num(2)},{Num(3)}: " + string.Join(", ", tile?.EntitiesOnTile.Select(e => e.GetType().Name + ":" + e.ShortNameOrLabel) ?? Enumerable.Empty<string>()));
                 return;
             }
             case "caverate":
             {
                 CaveIns.RateScale = double.Parse(args[1], CultureInfo.InvariantCulture);
-                W("caverate x" + CaveIns.RateScale);
+                Log("caverate x" + CaveIns.RateScale);
                 return;
             }
             case "tiers":
             {
                 Type? tiers = AppDomain.CurrentDomain.GetAssemblies().Select(x => x.GetType("AshMining.PickaxeTiers")).FirstOrDefault(x => x != null);
                 tiers?.GetMethod("Report", BindingFlags.Static | BindingFlags.NonPublic)?.Invoke(null, null);
-                W(tiers == null ? "tiers: Deep Veins not loaded" : "tiers: reported to ashmining.log");
+                Log(tiers == null ? "tiers: Deep Veins not loaded" : "tiers: reported to ashmining.log");
                 return;
             }
             case "noconsole":
@@ -1317,7 +1313,7 @@ void fragment() {
                 object? console = typeof(DevMenu).GetField("Console", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
                 if (console is CanvasItem item) item.Visible = false;
                 else if (console is Window window) window.Visible = false;
-                W("noconsole: " + (console == null ? "no console" : console.GetType().Name + " hidden"));
+                Log("noconsole: " + (console == null ? "no console" : console.GetType().Name + " hidden"));
                 return;
             }
             case "vset":
@@ -1327,13 +1323,13 @@ void fragment() {
                 float v = float.Parse(args[2], CultureInfo.InvariantCulture);
                 if (args[1] == "sharp") Each(m => m.SetShaderParameter("sharp", v != 0f));
                 else Each(m => m.SetShaderParameter(args[1], v));
-                W($"vset {args[1]} {v}");
+                Log($"vset {args[1]} {v}");
                 return;
             }
             case "veinsize":
             {
                 Each(m => m.SetShaderParameter("vein_tile", float.Parse(args[1], CultureInfo.InvariantCulture)));
-                W("veinsize " + args[1] + " m");
+                Log("veinsize " + args[1] + " m");
                 return;
             }
             case "oretex":
@@ -1341,7 +1337,7 @@ void fragment() {
                 _oreTex = args[1];
                 // Every existing material reloads its overlay under the override name.
                 for (int i = 0; i < OreMats.Length; i++)
-                    if (OreMats[i] != null) W($"oretex {_oreTex} {Grades[i % 3]}: " + SetVeins(OreMats[i]!, i));
+                    if (OreMats[i] != null) Log($"oretex {_oreTex} {Grades[i % 3]}: " + SetVeins(OreMats[i]!, i));
                 return;
             }
             case "veins":
@@ -1349,19 +1345,19 @@ void fragment() {
                 if (args.Length > 1 && args[1] == "off")
                 {
                     Each(m => m.SetShaderParameter("has_veins", false));
-                    W("veins off: generated cracks");
+                    Log("veins off: generated cracks");
                     return;
                 }
                 // Rebuilds each material from its overlay file, which also turns has_veins back on
                 // where a file exists.
                 for (int i = 0; i < OreMats.Length; i++)
-                    if (OreMats[i] != null) W("veins " + Grades[i % 3] + ": " + SetVeins(OreMats[i]!, i));
+                    if (OreMats[i] != null) Log("veins " + Grades[i % 3] + ": " + SetVeins(OreMats[i]!, i));
                 return;
             }
             case "faces":
             {
                 var faces = Faces(map).Where(e => args.Length < 2 || string.Equals(OreOf(e)!.Name, args[1], StringComparison.OrdinalIgnoreCase)).Take(8).ToList();
-                W("faces" + (args.Length > 1 ? " " + args[1] : "") + ": " + (faces.Count == 0 ? "none" : string.Join(" | ", faces.Select(e =>
+                Log("faces" + (args.Length > 1 ? " " + args[1] : "") + ": " + (faces.Count == 0 ? "none" : string.Join(" | ", faces.Select(e =>
                 {
                     Vector3I p = Tile(e);
                     var open = new[] { (1, 0), (-1, 0), (0, 1), (0, -1) }
@@ -1374,11 +1370,11 @@ void fragment() {
             }
             case "orders":
             {
-                W("orders: " + string.Join(" ", Watched.Where(kv => !kv.Key.IsDestroyed).Select(kv => $"{kv.Value.X},{kv.Value.Y},{kv.Value.Z}={kv.Key.Order?.DecName ?? "none"}")));
+                Log("orders: " + string.Join(" ", Watched.Where(kv => !kv.Key.IsDestroyed).Select(kv => $"{kv.Value.X},{kv.Value.Y},{kv.Value.Z}={kv.Key.Order?.DecName ?? "none"}")));
                 return;
             }
             default:
-                W("unknown: " + string.Join(" ", args));
+                Log("unknown: " + string.Join(" ", args));
                 break;
         }
     }
@@ -1394,7 +1390,7 @@ void fragment() {
         {
             Watched.Remove(kv.Key);
             Vector3I at = kv.Value;
-            W($"MINED {at.X},{at.Y},{at.Z} at game {World.Active?.Time?.CurrentTime.TotalSeconds:F0}s — now {(map == null ? "?" : Column(map, at.X, at.Z))}");
+            Log($"MINED {at.X},{at.Y},{at.Z} at game {World.Active?.Time?.CurrentTime.TotalSeconds:F0}s — now {(map == null ? "?" : Column(map, at.X, at.Z))}");
         }
     }
 
@@ -1419,15 +1415,15 @@ void fragment() {
     // one vein material per ore code
     private static readonly ShaderMaterial?[] OreMats = new ShaderMaterial[OreTable.All.Length * 3];
     private static readonly MineableProps?[] OreMines = new MineableProps[3];   // per grade
-    private static readonly int[] IronEvery = { 3, 2, 1 };                      // ore chunk odds per grade: 1 in 3, 1 in 2, every time
+    private static readonly int[] OreEvery = { 3, 2, 1 };                      // ore chunk odds per grade: 1 in 3, 1 in 2, every time
     private static readonly (int Lo, int Hi) StoneRoll = (10, 40);
-    private static readonly (int Lo, int Hi)[] IronRoll = { (10, 30), (15, 40), (25, 55) };   // index by grade
+    private static readonly (int Lo, int Hi)[] OreRoll = { (10, 30), (15, 40), (25, 55) };   // index by grade
     private static readonly float[] DropScale = { 1f, 1f, 0.7f, 0.5f, 0.35f };           // by the ore's pickaxe tier
 
     /// <summary>
     /// One lottery bag per ore code, so each ore and grade keeps its own rhythm.
     /// </summary>
-    private static readonly List<bool>[] IronBags = Enumerable.Range(0, OreTable.All.Length * 3).Select(_ => new List<bool>()).ToArray();
+    private static readonly List<bool>[] OreBags = Enumerable.Range(0, OreTable.All.Length * 3).Select(_ => new List<bool>()).ToArray();
 
     /// <summary>ore entity → ore code, for the info readout.</summary>
     private static readonly Dictionary<Entity, int> OreGrade = new();
