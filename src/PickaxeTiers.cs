@@ -175,7 +175,7 @@ namespace AshMining
                 foreach (Human h in map?.GetSpawnedEntities<Human>().Where(h => h.Faction?.IsPlayer ?? false) ?? Enumerable.Empty<Human>())
                     MiningMod.Log($"  {h.ShortNameOrLabel}: Mining {h.Skills?.GetLevel(SkillDecOf.Mining)}, {Names[TierOf(h)]} pickaxe");
             }
-            catch (System.Exception x) { MiningMod.Log("[pickaxe] report failed: " + x); }
+            catch (Exception x) { MiningMod.Log("[pickaxe] report failed: " + x); }
         }
         private static string Ores(int tier) =>
             string.Join(", ", OreTier.Where(kv => kv.Value == tier).Select(kv => kv.Key.ToLowerInvariant()));
@@ -213,7 +213,7 @@ namespace AshMining
                         __result = false;
                     }
                 }
-                catch (System.Exception x) { MiningMod.Log("[pickaxe] gate failed: " + x.Message); }
+                catch (Exception x) { MiningMod.Log("[pickaxe] gate failed: " + x.Message); }
             }
         }
 
@@ -227,7 +227,7 @@ namespace AshMining
                     if (__instance is TaskWorker_Mine && !CanTake(agent, target))
                         __result = Enumerable.Empty<Ascent.UI.ButtonData>();
                 }
-                catch (System.Exception x) { MiningMod.Log("[pickaxe] context menu failed: " + x.Message); }
+                catch (Exception x) { MiningMod.Log("[pickaxe] context menu failed: " + x.Message); }
             }
         }
 
@@ -247,7 +247,7 @@ namespace AshMining
                     if (target != null && PickaxeTiers.Dug.TryGetValue(target, out var left))
                         __instance.Progress = left.Value;
                 }
-                catch (System.Exception x) { MiningMod.Log("[pickaxe] swing failed: " + x.Message); }
+                catch (Exception x) { MiningMod.Log("[pickaxe] swing failed: " + x.Message); }
             }
         }
 
@@ -310,7 +310,7 @@ namespace AshMining
                     st.Progress = r.Cost - 1;
                     return false;
                 }
-                catch (System.Exception x) { MiningMod.Log("[pickaxe] research hold failed: " + x.Message); return true; }
+                catch (Exception x) { MiningMod.Log("[pickaxe] research hold failed: " + x.Message); return true; }
             }
         }
 
@@ -329,7 +329,7 @@ namespace AshMining
                             : $"- Bring {PickaxeTiers.Line(q)} to a research bench: {ResearchSamples.Handed(___selection, q)} in, {PickaxeTiers.Stored(map, q)} more on the map",
                             parent);
                 }
-                catch (System.Exception x) { MiningMod.Log("[pickaxe] research panel failed: " + x.Message); }
+                catch (Exception x) { MiningMod.Log("[pickaxe] research panel failed: " + x.Message); }
             }
         }
 
@@ -349,7 +349,7 @@ namespace AshMining
                     if (t + 1 < PickaxeTiers.Names.Length)
                         Ascent.UI.WidgetMaker.MakeText("AshPickaxeCrawl", $"- {PickaxeTiers.Ores(t + 1)} slowly", parent);
                 }
-                catch (System.Exception x) { MiningMod.Log("[pickaxe] research panel failed: " + x.Message); }
+                catch (Exception x) { MiningMod.Log("[pickaxe] research panel failed: " + x.Message); }
             }
         }
 
@@ -375,7 +375,7 @@ namespace AshMining
                         : best == tier - 1 ? "Your best miner digs it slowly"
                         : "None of your miners can dig it yet", parent);
                 }
-                catch (System.Exception x) { MiningMod.Log("[pickaxe] readout failed: " + x.Message); }
+                catch (Exception x) { MiningMod.Log("[pickaxe] readout failed: " + x.Message); }
             }
         }
     }
