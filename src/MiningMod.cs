@@ -150,7 +150,7 @@ namespace AshMining
         }
         private static void ReportMining()
         {
-            Func<RockDec, string, string> Status = (d, n) => d != null ? n + " OK" : n + " MISSING";
+            Func<RockDec, string, string> status = (d, n) => d != null ? n + " OK" : n + " MISSING";
             try
             {
                 ReportHeader("deep veins");
@@ -158,8 +158,8 @@ namespace AshMining
                 // The expected total is ores times grades, e.g. 5 ores and 3 grades give 15.
                 Log("  typed vein decs   : " + typed + " of " + OreTable.All.Length * OreTable.GradeNames.Length
                     + " loaded (" + OreTable.All.Length + " ores x lean/common/rich)");
-                Log("  1.x decs (iron)   : " + Status(OreVeins.LeanVeinDec, "AshOreVeinLean") + ", "
-                    + Status(OreVeins.VeinDec, "AshOreVein") + ", " + Status(OreVeins.RichVeinDec, "AshOreVeinRich")
+                Log("  1.x decs (iron)   : " + status(OreVeins.LeanVeinDec, "AshOreVeinLean") + ", "
+                    + status(OreVeins.VeinDec, "AshOreVein") + ", " + status(OreVeins.RichVeinDec, "AshOreVeinRich")
                     + " (kept for old saves)");
                 Log("  scrap heap decs   : " + OreTable.ScrapHeaps.Length + " of " + OreTable.ScrapNames.Length);
                 Log("  vein cells on map : " + OreVeins.RemainingCells() + " (every ore and grade, and scrap heaps)");
